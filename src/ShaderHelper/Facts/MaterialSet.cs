@@ -1,0 +1,114 @@
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace ShaderHelper.Facts
+{
+    // instance-id membership plus suffix-stripped name membership, reusable by the equipment and piece facts.
+    // AddFrom takes every renderer under the root, inactive ones included
+    internal sealed class MaterialSet
+    {
+        private readonly HashSet<int> _ids = new HashSet<int>();
+        private readonly HashSet<string> _names = new HashSet<string>(StringComparer.Ordinal);
+        /// <summary>
+        /// the buffers are static and shared by every set, so AddFrom is not reentrant and assumes
+        /// a single thread
+        /// </summary>
+        private static readonly List<Renderer> _renderers = new List<Renderer>();
+        private static readonly List<Material> _materials = new List<Material>();
+
+        internal int Count => _ids.Count;
+
+        /// <summary>
+        /// Returns how many instance ids were new. Names are added either way. seen receives every
+        /// non-null slot, repeats included, so callers dedupe.
+        /// </summary>
+        internal int AddFrom(GameObject root, List<Material> seen = null)
+        {
+            if (root == null) return 0;
+            int added = 0;
+            _renderers.Clear();
+            root.GetComponentsInChildren(true, _renderers);
+            foreach (var r in _renderers)
+            {
+                if (r == null) continue;
+                _materials.Clear();
+                r.GetSharedMaterials(_materials);
+                foreach (var m in _materials)
+                {
+                    if (m == null) continue;
+                    if (_ids.Add(m.GetInstanceID())) ++added;
+                    bool copy;
+                    _names.Add(Names.MaterialBase(m.name, out copy));
+                    seen?.Add(m);
+                }
+            }
+            _renderers.Clear();
+            _materials.Clear();
+            return added;
+        }
+
+        /// <summary>
+        /// The name fallback applies only when the queried material is a copy. An original whose id
+        /// is unknown never matches by name, even if a copy of it is held.
+        /// </summary>
+        internal bool Contains(int id, string baseName, bool copy) => _ids.Contains(id) || (copy && _names.Contains(baseName));
+
+        internal void Clear()
+        {
+            _ids.Clear();
+            _names.Clear();
+        }
+
+    }
+
+    internal static class Names
+    {
+        private const string InstanceSuffix = " (Instance)";
+        private const string CloneSuffix = "(Clone)";
+        private const string JotunnMockPrefix = "JVLmock_";
+
+        /// <summary>
+        /// Strips repeated suffixes and reports whether any was found. E.g. "Iron (Instance)
+        /// (Instance)" gives "Iron", and "Iron (Clone)" leaves "Iron " before TrimEnd gives "Iron";
+        /// both set copy.
+        /// </summary>
+        internal static string MaterialBase(string name, out bool copy)
+        {
+            copy = false;
+            // null becomes "" with copy false, and "" stays ""
+            if (string.IsNullOrEmpty(name)) return name ?? "";
+            var s = name;
+            while (true)
+            {
+                if (s.EndsWith(InstanceSuffix, StringComparison.Ordinal))
+                {
+                    s = s.Substring(0, s.Length - InstanceSuffix.Length);
+                    copy = true;
+                }
+                else if (s.EndsWith(CloneSuffix, StringComparison.Ordinal))
+                {
+                    s = s.Substring(0, s.Length - CloneSuffix.Length).TrimEnd();
+                    copy = true;
+                }
+                else
+                {
+                    return s;
+                }
+            }
+        }
+
+        // a mock-built shader carries the JVLmock_ prefix on its own instance name, while the authored name
+        // is what everything else speaks
+        internal static string Shader(string name)
+        {
+            // null and "" pass through unchanged
+            if (string.IsNullOrEmpty(name)) return name;
+            return name.StartsWith(JotunnMockPrefix, StringComparison.Ordinal)
+                ? name.Substring(JotunnMockPrefix.Length)
+                : name;
+        }
+
+        internal static bool IsMock(string shaderName) => shaderName != null && shaderName.StartsWith(JotunnMockPrefix, StringComparison.Ordinal);
+    }
+}

@@ -1,0 +1,11 @@
+namespace ShaderHelperForMac;
+
+/// <summary>
+/// Possible shader replacement actions for a material.
+/// </summary>
+internal enum ShaderAction {
+    Transparent,
+    Fallback,
+    Original,
+    UseShader
+}
