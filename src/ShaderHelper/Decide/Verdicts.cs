@@ -11,7 +11,7 @@ internal static class Verdicts
             || v == Verdict.MeshRebind
             || v == Verdict.EquipmentPieceToCreature || v == Verdict.MeshFallbackCreature || v == Verdict.MeshFallbackPiece
             || v == Verdict.ParticleRebind || v == Verdict.ParticlePairRebind || v == Verdict.ParticleDefault
-            || v == Verdict.SameNameRebind || v == Verdict.PropertyMatchRebind || v == Verdict.VanillaCopy
+            || v == Verdict.SameNameRebind || v == Verdict.AuthoredNameRebind || v == Verdict.PropertyMatchRebind || v == Verdict.VanillaCopy
             || v == Verdict.ArmorToPlayer || v == Verdict.VanillaPairRebind
             || v == Verdict.ImageEffectPassThrough;
     }
@@ -21,7 +21,7 @@ internal static class Verdicts
     {
         // A subset of WouldWrite: the target name differs from the authored name.
         return v == Verdict.EquipmentPieceToCreature || v == Verdict.MeshFallbackCreature || v == Verdict.MeshFallbackPiece
-            || v == Verdict.ParticlePairRebind || v == Verdict.ParticleDefault || v == Verdict.PropertyMatchRebind || v == Verdict.ArmorToPlayer
+            || v == Verdict.ParticlePairRebind || v == Verdict.ParticleDefault || v == Verdict.AuthoredNameRebind || v == Verdict.PropertyMatchRebind || v == Verdict.ArmorToPlayer
             || v == Verdict.VanillaPairRebind;
     }
 

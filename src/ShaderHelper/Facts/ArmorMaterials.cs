@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using BepInEx.Bootstrap;
 using HarmonyLib;
-using ShaderHelperForMac;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 

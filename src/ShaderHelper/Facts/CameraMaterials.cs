@@ -143,7 +143,7 @@ namespace ShaderHelper.Facts
                 && (VanillaShaders.IsHarvested(sid) || ValheimPrefabShaders.IsProven(sid));
             ShaderHelperPlugin.Log.LogInfo(
                 $"[Eval]   camera-held: camera='{camName}' component='{c.GetType().Name}' enabled={enabled} blits={YesNo(blits)} field='{field}' "
-                + $"mat='{m.name}'#{m.GetInstanceID()} kind={Diagnostics.RendererKinds.Get(m.GetInstanceID())} shader='{shaderName}'#{sid} "
+                + $"mat='{m.name}'#{m.GetInstanceID()} kind={RendererKinds.Get(m.GetInstanceID())} shader='{shaderName}'#{sid} "
                 + "placeholder=" + YesNo(ShaderStructure.IsPlaceholder(s))
                 + " cacheMaterial=" + YesNo(VanillaBaseline.IsVanillaMaterial(baseName))
                 + " shippedShader=" + YesNo(VanillaBaseline.ShaderNames.Contains(shaderBase)

@@ -4,6 +4,12 @@ using UnityEngine;
 
 namespace ShaderHelper.Facts
 {
+    /// <summary>
+    /// A set of materials described by two standards at once: exact identity (instance id)
+    /// and the base name (the name without Unity's instance suffixes). Identity alone misses
+    /// every copy, so copy names are also matched by base name. Base-name compares are
+    /// ordinal, never culture rules.
+    /// </summary>
     // instance-id membership plus suffix-stripped name membership, reusable by the equipment and piece facts.
     // AddFrom takes every renderer under the root, inactive ones included
     internal sealed class MaterialSet
@@ -60,55 +66,5 @@ namespace ShaderHelper.Facts
             _names.Clear();
         }
 
-    }
-
-    internal static class Names
-    {
-        private const string InstanceSuffix = " (Instance)";
-        private const string CloneSuffix = "(Clone)";
-        private const string JotunnMockPrefix = "JVLmock_";
-
-        /// <summary>
-        /// Strips repeated suffixes and reports whether any was found. E.g. "Iron (Instance)
-        /// (Instance)" gives "Iron", and "Iron (Clone)" leaves "Iron " before TrimEnd gives "Iron";
-        /// both set copy.
-        /// </summary>
-        internal static string MaterialBase(string name, out bool copy)
-        {
-            copy = false;
-            // null becomes "" with copy false, and "" stays ""
-            if (string.IsNullOrEmpty(name)) return name ?? "";
-            var s = name;
-            while (true)
-            {
-                if (s.EndsWith(InstanceSuffix, StringComparison.Ordinal))
-                {
-                    s = s.Substring(0, s.Length - InstanceSuffix.Length);
-                    copy = true;
-                }
-                else if (s.EndsWith(CloneSuffix, StringComparison.Ordinal))
-                {
-                    s = s.Substring(0, s.Length - CloneSuffix.Length).TrimEnd();
-                    copy = true;
-                }
-                else
-                {
-                    return s;
-                }
-            }
-        }
-
-        // a mock-built shader carries the JVLmock_ prefix on its own instance name, while the authored name
-        // is what everything else speaks
-        internal static string Shader(string name)
-        {
-            // null and "" pass through unchanged
-            if (string.IsNullOrEmpty(name)) return name;
-            return name.StartsWith(JotunnMockPrefix, StringComparison.Ordinal)
-                ? name.Substring(JotunnMockPrefix.Length)
-                : name;
-        }
-
-        internal static bool IsMock(string shaderName) => shaderName != null && shaderName.StartsWith(JotunnMockPrefix, StringComparison.Ordinal);
     }
 }

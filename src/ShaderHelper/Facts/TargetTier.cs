@@ -1,5 +1,9 @@
 namespace ShaderHelper.Facts
 {
+    // The tier a target shader resolved from, best first: a shader living
+    // in a real bundle, an engine builtin by its own file id, a bundle's
+    // structural placeholder, a shader with a source file but no bin
+    // payload (load-race only), or a prefab-proven one.
     internal enum TargetTier
     {
         /// <summary>

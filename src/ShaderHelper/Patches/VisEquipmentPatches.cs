@@ -94,6 +94,9 @@ internal static class PatchZNetSceneOnDestroy
         // Coverage runs in the prefix, before the scene tears down the state it reads.
         try { ShaderHelper.Scan.Coverage.AtWorldClose(); }
         catch (Exception ex) { ShaderHelperPlugin.Log.LogDebug("[Coverage] failed (Valheim unaffected): " + ex.GetType().Name + ": " + ex.Message); }
+
+        try { ShaderHelper.Scan.LateShaders.WorldClosed(); }
+        catch (Exception ex) { ShaderHelperPlugin.Log.LogDebug("[Eval] late shader totals failed (Valheim unaffected): " + ex.GetType().Name + ": " + ex.Message); }
     }
 
     private static void Postfix()

@@ -44,7 +44,7 @@ namespace ShaderHelper.Scan
         }
 
         // a placeholder-shaped shader that is neither vanilla, prefab-proven nor a target
-        static bool IsPinkModInstance(Shader sh, int sid)
+        internal static bool IsPinkModInstance(Shader sh, int sid)
         {
             string name = sh.name;
             // Unnamed shaders and the error shader itself are not counted.

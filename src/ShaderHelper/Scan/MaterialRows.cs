@@ -103,6 +103,11 @@ namespace ShaderHelper.Scan
                 try { CopySource.Judge(row.Id, row.Base, d.Verdict.ToString()); }
                 catch (Exception) { /* a fact, never the swap */ }
             }
+            if (d.Verdict == Verdict.ParticleDefault)
+            {
+                try { ParticleBlend.Note(row.Mat, row.Bound, row.BoundName, d.Source, VanillaBaseline.IsVanillaMaterial(row.Base)); }
+                catch (Exception) { }
+            }
 
             return d;
         }

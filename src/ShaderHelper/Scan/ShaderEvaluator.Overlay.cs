@@ -3,7 +3,6 @@ using ShaderHelper.Apply;
 using ShaderHelper.Decide;
 using ShaderHelper.Diagnostics;
 using ShaderHelper.Facts;
-using ShaderHelperForMac;
 using UnityEngine;
 
 namespace ShaderHelper.Scan
