@@ -142,6 +142,9 @@ namespace Host
                 Directory.CreateDirectory(dir);
                 File.Copy(built, Path.Combine(dir, name + ".dll"), true);
             }
+            // Jotunn, where the world includes it (a folder BepInEx/plugins/Jotunn holding its bundle).
+            var jotunn = Path.Combine(Paths.PluginPath, "Jotunn");
+            if (Directory.Exists(jotunn)) File.Copy(Path.Combine(AppContext.BaseDirectory, "Jotunn.dll"), Path.Combine(jotunn, "Jotunn.dll"), true);
         }
 
         /// <summary>As BepInEx's loader: every assembly under BepInEx/plugins, each [BepInPlugin] class on the manager object, by GUID.</summary>
@@ -242,6 +245,7 @@ namespace Host
                     case "setshader": SetShader(line.Substring(w[0].Length).Trim()); Frames(1); return;
                     case "leave": Leave(); return;
                     case "join": EnterWorld(); Frames(60); return;
+                    case "map": OpenMap(); return;
                 }
                 if (!_terminal.TryRunCommand(line)) Emit("Unknown command or verb: " + w[0] + " (try 'help')");
                 else Frames(1);
@@ -255,7 +259,7 @@ namespace Host
         public const string HelpText =
             "Host verbs: frames N | seconds S | hitch MS | spawn <Prefab> [x y z] | move x y z | equip <Item>\n" +
             "  | loadbundle <file under BepInEx/plugins> [file|memory|stream|async] | setshader <Material> = <Shader>\n" +
-            "  | leave | join | quit. Any other line goes to the game's console (e.g. 'shaderhelper status').";
+            "  | map | leave | join | quit. Any other line goes to the game's console (e.g. 'shaderhelper status').";
 
         /// <summary>The local player's VisEquipment attaches the item: armour through AttachArmor, the rest through AttachItem.</summary>
         void Equip(string itemName)
@@ -314,6 +318,18 @@ namespace Host
             if (mats.Count == 0) throw new ArgumentException("no material '" + matName + "'");
             foreach (var m in mats) m.shader = shader;
             Emit("host: " + mats.Count + " material(s) '" + matName + "' now use '" + shaderName + "'");
+        }
+
+        /// <summary>The player opens the map: with Jotunn in the world, its minimap manager sets up its overlays (once) and redraws them.</summary>
+        void OpenMap()
+        {
+            var jotunn = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == "Jotunn");
+            var composed = (Texture2D)jotunn?.GetType("Jotunn.Managers.MinimapManager").GetMethod("OpenMap").Invoke(null, null);
+            Frames(1);
+            if (composed == null) { Emit("host: map opened (no Jotunn: no overlays)"); return; }
+            var px = composed.GetPixels32();
+            Emit("host: map opened: overlays drawn into '" + composed.name + "' (" + composed.width + "x" + composed.height + "), "
+                + px.Count(p => p.r == 255 && p.g == 0 && p.b == 255 && p.a == 255) + " of " + px.Length + " pixel(s) pink");
         }
 
         /// <summary>Leaves the world: the world's objects and the game's scene objects are destroyed.</summary>
