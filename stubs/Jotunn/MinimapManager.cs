@@ -18,7 +18,6 @@ namespace Jotunn.Managers
         /// <summary>One map overlay: the texture mods paint into (RGBA32, no mips, CPU-readable).</summary>
         public class MapOverlay
         {
-            public string Name;
             public Texture2D OverlayTex;
         }
 
@@ -45,7 +44,7 @@ namespace Jotunn.Managers
             var bundle = AssetBundle.LoadFromFile(Path.Combine(Paths.PluginPath, "Jotunn", "jotunn_minimap"));
             ComposeOverlayMaterial = bundle.LoadAllAssets<Material>().First();
             foreach (var tex in bundle.LoadAllAssets<Texture2D>())
-                Overlays[tex.name] = new MapOverlay { Name = tex.name, OverlayTex = tex };
+                Overlays[tex.name] = new MapOverlay { OverlayTex = tex };
             var first = Overlays.Values.First().OverlayTex;
             _composed = new Texture2D(first.width, first.height, TextureFormat.RGBA32, false) { name = "MapOverlays" };
         }
