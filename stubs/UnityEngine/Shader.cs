@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine: Shader, Material, Texture, Texture2D, the rendering enums and keyword types.
 // A Shader holds its name, properties (name, type, default), passes per sub-shader, keywords, queue and
-// isSupported (false = what the Mac renderer can't draw: pink). A Material holds its shader and per-property
+// isSupported (false = what the Mac renderer can't draw: pink; such a shader has the error shader's sub-shaders
+// and passes). A Material holds its shader and per-property
 // values; HasProperty and the getters follow the current shader.
 using System;
 using System.Collections.Generic;
@@ -36,9 +37,11 @@ namespace UnityEngine
 
         public bool isSupported => Supported;
         public int renderQueue => Queue;
-        public int subshaderCount => Passes.Length;
-        public int passCount => Passes.Length == 0 ? 0 : Passes[0];
-        public int GetPassCountInSubshader(int subshaderIndex) => Passes[subshaderIndex];
+        /// <summary>An unsupported shader runs as Unity's error shader: its compiled sub-shaders are the error shader's.</summary>
+        int[] Compiled => Supported ? Passes : (Find("Hidden/InternalErrorShader")?.Passes ?? Passes);
+        public int subshaderCount => Compiled.Length;
+        public int passCount => Compiled.Length == 0 ? 0 : Compiled[0];
+        public int GetPassCountInSubshader(int subshaderIndex) => Compiled[subshaderIndex];
         public LocalKeywordSpace keywordSpace => new LocalKeywordSpace(Keywords.ToArray());
 
         public int GetPropertyCount() => Properties.Count;

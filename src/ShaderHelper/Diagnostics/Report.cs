@@ -76,6 +76,8 @@ internal sealed class Report
 		log.LogInfo(ShaderWriter.Summary());
 		log.LogInfo(PropertyCarry.Summary());
 		log.LogInfo(CutoffReset.Summary());
+		log.LogInfo(VertexWarpReset.Summary());
+		log.LogInfo($"[Eval] {ParticleBlend.Summary()}");
 		log.LogInfo($"[Eval] {VanillaCopyTest.Summary()}");
 		log.LogInfo($"[Eval] {Targets.Summary()}");
 		log.LogInfo($"[Eval] {ValheimPrefabShaders.Summary()}");

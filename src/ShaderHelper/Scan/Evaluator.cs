@@ -111,6 +111,7 @@ namespace ShaderHelper.Scan
 
                 // Runs after both prefab walks, once every prefab-proven shader has been added.
                 Targets.AddPrefabProven();
+                LateShaders.ResetPass();
 
                 RendererKinds.Begin();
                 foreach (var r in FindAll<Renderer>())
@@ -128,6 +129,7 @@ namespace ShaderHelper.Scan
                 var report = new Report();
                 Coverage.BeginPass();
                 CopySource.BeginPass();
+                ParticleBlend.BeginPass();
                 foreach (var m in materials)
                 {
                     if (slicer.Due(64)) { slicer.Pause(); yield return null; slicer.Resume(); }
