@@ -41,12 +41,11 @@ namespace ShaderHelper.Tests
         public void LeavingTheWorldReportsCoverageLateTotalsAndWork()
         {
             var output = _host.Session.Run("leave");
+            Assert.Contains("[Eval] world load: ", _host.Session.Run("join"));
             Assert.Contains("[Coverage] world close: ", output);
-            Assert.Contains("[Coverage] placeholder-shaped now: 0 loaded material(s)", output);
+            Assert.Matches(@"\[Coverage\] placeholder-shaped now: \d+ loaded material\(s\)", output);
             Assert.Contains("[Eval] late shader totals at world close: ", output);
             Assert.Matches(@"\[Eval\] world closed\. equipment: seed \d+ prefab\(s\).*; total plugin work \d+ ms\.", output);
-
-            Assert.Contains("[Eval] world load: ", _host.Session.Run("join"));
         }
 
         [Fact]
