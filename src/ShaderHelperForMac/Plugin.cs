@@ -26,7 +26,7 @@ public class Plugin : BaseUnityPlugin
     public const string PluginName    = "ShaderHelperForMac";
     public const string PluginVersion = "3.2.4";
 
-    internal static new ManualLogSource Log { get; private set; } = null!;
+    internal static ManualLogSource Log { get; private set; } = null!;
     internal static Plugin? Instance { get; private set; } = null;
     private static Plugin? _instance;
 
@@ -1161,7 +1161,7 @@ public class Plugin : BaseUnityPlugin
     internal static string AppendPatchBatch(string dllFile, Dictionary<string, List<string>> rulesBySection, string batchId)
         => PatchBatch.AppendPatchBatch(dllFile, rulesBySection, batchId);
 
-    internal static List<(string, string, string, string, List<string>)> EnumeratePatchBatches()
+    internal static List<(string path, string dll, string id, string timestamp, List<string> lines)> EnumeratePatchBatches()
         => PatchBatch.EnumeratePatchBatches();
 
     internal static bool RemovePatchBatch(string filePath, string batchId)

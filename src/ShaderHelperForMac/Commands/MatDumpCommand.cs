@@ -4,7 +4,6 @@ using System.IO;
 using System.Text;
 using ShaderHelperForMac.Diagnostics;
 using UnityEngine;
-using Terminal = global::Terminal;
 
 namespace ShaderHelperForMac.Commands
 {

@@ -54,7 +54,7 @@ namespace ShaderHelperForMac.Replacement
         /// <summary>
         /// Returns null when the material has none of the names, and callers skip that group.
         /// </summary>
-        internal static string FirstProperty(Material mat, string[] names)
+        internal static string FirstProperty(Material mat, params string[] names)
         {
             foreach (var n in names) if (mat.HasProperty(n)) return n;
             return null;
