@@ -7,6 +7,7 @@ using System.Reflection.PortableExecutable;
 using AssetsTools.NET;
 using AssetsTools.NET.Extra;
 using BepInEx.Logging;
+using ShaderHelperForMac.Provenance;
 
 namespace ShaderHelperForMac
 {
@@ -30,7 +31,8 @@ namespace ShaderHelperForMac
         };
 
         /// <summary>
-        /// Records shaderName → DLL base name for every shader found. The first DLL to ship a name
+        /// Records shaderName → DLL base name for every shader found, except the game's own names
+        /// (a mod's copy of one does not make the name the mod's). The first DLL to ship a name
         /// keeps it. Returns how many names were recorded.
         /// </summary>
         internal static int ScanPlugins(string pluginPath, Dictionary<string, string> modShaderDlls, ManualLogSource log)
@@ -67,7 +69,7 @@ namespace ShaderHelperForMac
                     List<string>? shaders = ReadShaderNames(manager, open(), source);
                     if (shaders == null) continue;
                     foreach (string shader in shaders)
-                        if (modShaderDlls.TryAdd(shader, dll)) recorded++;
+                        if (!BundleAttribution.IsVanillaShaderName(shader) && modShaderDlls.TryAdd(shader, dll)) recorded++;
                     log.LogDebug($"[Scan] '{dll}': bundle '{source}' ships {shaders.Count} shader(s){(shaders.Count > 0 ? ": " + string.Join(", ", shaders) : "")}.");
                 }
             }

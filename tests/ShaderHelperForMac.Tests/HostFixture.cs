@@ -1,4 +1,8 @@
+using System.IO;
+using System.Linq;
+using System.Threading;
 using Host;
+using UnityEngine;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -18,6 +22,25 @@ namespace ShaderHelperForMac.Tests
 
         /// <summary>What the plugin printed from its Awake through the world load.</summary>
         public string StartOutput { get; }
+
+        /// <summary>The plugin's rule file of that name in the session's game folder.</summary>
+        public string RuleFile(string name) => Path.Combine(Session.GameRoot, "BepInEx", "config", "ShaderHelperForMac", name);
+
+        /// <summary>Writes a rule file, then gives the plugin's file watcher (another thread) time to reload first.</summary>
+        public void WriteRules(string file, string text)
+        {
+            File.WriteAllText(file, text);
+            Thread.Sleep(300);
+        }
+
+        /// <summary>The console sweep (it reloads the rule files first), run to its end.</summary>
+        public string Sweep() => Session.Run("shaderhelper sweep") + Session.Run("frames 3");
+
+        /// <summary>The shaders of the renderer materials named so (instances included).</summary>
+        public static Shader[] ShadersOn(string material) =>
+            Resources.FindObjectsOfTypeAll<Renderer>().SelectMany(r => r.sharedMaterials)
+                .Where(m => m != null && (m.name == material || m.name == material + " (Instance)"))
+                .Select(m => m.shader).Distinct().ToArray();
     }
 
     [CollectionDefinition("host")]

@@ -121,7 +121,7 @@ namespace ShaderHelperForMac.Provenance
             Plugin._bundleToDll.TryGetValue(bundle.name, out string? dll);
             bool probes = Plugin.DiagnosticProbes;
             if (probes)
-                Plugin.Log.LogInfo($"[BindProbe-OnLoadAsset] bundle='{bundle.name}' dll='{dll ?? "unknown"}' asset='{result.name}' type={result.GetType().Name}");
+                Plugin.Log.LogInfo($"[BindProbe-OnLoadAsset] bundle='{bundle.name}' dll='{dll ?? (Plugin._vanillaBundleNames.Contains(bundle.name) ? "<vanilla>" : "unknown")}' asset='{result.name}' type={result.GetType().Name}");
 
             switch (result)
             {

@@ -536,6 +536,14 @@ internal static class ReplacementCore
 				return 1;
 			}
 		}
+		// Original keeps the material on its own shader.
+		if (shaderAction == ShaderAction.Original)
+		{
+			_processedMaterialIds.Add(matId);
+			_cachedShaderIdByMat[matId] = mat.shader.GetInstanceID();
+			_cacheEpochByMat[matId] = _admissionEpoch;
+			return 0;
+		}
 		Material fallback = ((shaderAction == ShaderAction.Fallback) ? Plugin._fallbackMat : Plugin._transparentMat);
 		// The chosen substitute was never built, so nothing can be done for this material yet.
 		if (fallback == null)
