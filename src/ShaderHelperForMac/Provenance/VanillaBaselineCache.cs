@@ -15,7 +15,7 @@ namespace ShaderHelperForMac.Provenance
     /// </summary>
     internal static class VanillaBaselineCache
     {
-        internal const string FileName = "vanilla_baseline.cache";
+        private const string FileName = "vanilla_baseline.cache";
         private const string ResourceName = "ShaderHelperForMac.vanilla_baseline.cache";
 
         /// <summary>
