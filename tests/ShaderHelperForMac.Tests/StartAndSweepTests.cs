@@ -22,7 +22,7 @@ namespace ShaderHelperForMac.Tests
             Assert.True(File.Exists(Path.Combine(_host.Session.GameRoot, "BepInEx", "config", "aaa.jalvalix.shaderhelperformac.cfg")));
             Assert.Contains("[VanillaCache] fresh install: extracted the embedded vanilla baseline", o);
             Assert.Contains("loaded as authoritative baseline: 10 material name(s), 17 shader name(s), 2 bundle name(s)", o);
-            Assert.Contains("Scanned plugins: 5 mod shader(s) recorded across 1 DLL(s).", o);
+            Assert.Contains("Scanned plugins: 9 mod shader(s) recorded across 2 DLL(s).", o);
             Assert.True(File.Exists(_host.RuleFile("usefallbackshader.txt")));
             Assert.Contains("Config loaded: 0 transparent, 1 fallback, 0 original DLL(s); 1 transparent mat rule(s)", o);
             Assert.Contains("Using fallback shader (supported): 'Custom/Creature'", o);
