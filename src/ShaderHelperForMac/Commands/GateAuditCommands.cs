@@ -86,9 +86,12 @@ namespace ShaderHelperForMac.Commands
                     if (mat == null || mat.shader == null) continue;
                     if (mat == Plugin._transparentMat || mat == Plugin._fallbackMat) continue;
                     if (!seen.Add(mat.GetInstanceID())) continue;
-                    string? owner = PatchBatch.OwnerDll(ReplacementCore._replacedMats.TryGetValue(mat.GetInstanceID(), out var prev) ? prev.Item1 : mat.shader.name, parentName);
+                    string shaderName = PatchBatch.IsStillSwapped(mat, out var prev) ? prev.shaderName : mat.shader.name;
                     string key = Plugin.StripInstance(mat.name);
-                    if (modOnly && owner == null && Plugin._baselineMatNames.Contains(key)) continue;
+                    // The option-3 test: a baseline name on a vanilla shader is the game's own.
+                    bool vanilla = Plugin._baselineMatNames.Contains(key) && ShaderVanillaByName(shaderName);
+                    string? owner = vanilla ? null : PatchBatch.OwnerDll(shaderName, parentName);
+                    if (modOnly && vanilla) continue;
                     if (dllFilter != null && !dllFilter.Equals(owner, StringComparison.OrdinalIgnoreCase)) continue;
                     // patch=yes exactly when `patch` (with this DllName, if given) would write a rule.
                     var rule = PatchBatch.ProposeMatRule(mat, dist, parentName);
@@ -97,7 +100,7 @@ namespace ShaderHelperForMac.Commands
                         && !PatchBatch.FileAlreadyHasMatRule(Path.Combine(Plugin.ConfigDir, target + ".txt"), key);
                     if (wouldPatch) patchable++;
                     Plugin.Log.LogInfo($"[Nearby] dist={dist:F1}m  parent='{parentName}'  mat='{mat.name}'  shader='{mat.shader.name}'" +
-                        $"  supported={mat.shader.isSupported}  action={Plugin.GetAction(mat)}  dll='{owner ?? "unknown"}'" +
+                        $"  supported={mat.shader.isSupported}  action={Plugin.GetAction(mat)}  dll='{owner ?? (vanilla ? "vanilla" : "unknown")}'" +
                         $"  patch={(wouldPatch ? "yes" : "no")}" + (rule != null ? $" [{rule.Value.section}]" : string.Empty));
                     listed++;
                 }

@@ -219,7 +219,7 @@ namespace ShaderHelperForMac.Config
         {
             if (mat == null || mat.shader == null) return null;
             string key = Plugin.StripInstance(mat.name ?? string.Empty);
-            bool swapped = ReplacementCore._replacedMats.TryGetValue(mat.GetInstanceID(), out var previous);
+            bool swapped = IsStillSwapped(mat, out var previous);
             string shaderName = swapped ? previous.Item1 : mat.shader.name;
             bool canonical = !swapped && Plugin.CanonicalShaderIds.Contains(mat.shader.GetInstanceID());
             // Option-3 gate: a vanilla-named material on a vanilla shader is the game's own.
@@ -235,6 +235,17 @@ namespace ShaderHelperForMac.Config
             string section = particleLike ? "transparent" : "fallback";
             string bareName = $"mat:{key}    # shader='{shaderName}'  parent='{parentName}'  dist={distance:F1}m";
             return (section, key, bareName, OwnerDll(shaderName, parentName));
+        }
+
+        /// <summary>
+        /// True while the material is on the shader the sweep swapped it to; <paramref name="previous"/>
+        /// is then the shader it came with and the action taken. A later reassignment ends it.
+        /// </summary>
+        internal static bool IsStillSwapped(Material mat, out (string shaderName, ShaderAction action) previous)
+        {
+            int id = mat.GetInstanceID();
+            return ReplacementCore._replacedMats.TryGetValue(id, out previous)
+                && ReplacementCore._cachedShaderIdByMat.TryGetValue(id, out int cached) && cached == mat.shader.GetInstanceID();
         }
 
         /// <summary>
