@@ -42,9 +42,8 @@ namespace ShaderHelperForMac.Commands
                 bool pink = Plugin.IsErrorPink(mat) || !mat.shader.isSupported
                     || mat.shader.name == "Hidden/InternalErrorShader";
                 if (!pink) continue;
-                // Handled: a rule or the shader name gives it an action, or a sweep processed it.
+                // Handled: a rule or the shader name gives it an action the sweep will take.
                 if (Plugin.GetAction(mat) != ShaderAction.Original) continue;
-                if (Plugin.IsMaterialProcessedPublic(mat)) continue;
                 Plugin.ModShaderDlls.TryGetValue(mat.shader.name, out string? dll);
                 Plugin.Log.LogInfo($"[Pink] mat='{mat.name}'  shader='{mat.shader.name}'  supported={mat.shader.isSupported}" +
                     $"  errorPink={Plugin.IsErrorPink(mat)}  dll='{dll ?? "unknown"}'");
