@@ -211,7 +211,7 @@ namespace ShaderHelperForMac.Tests
         public void PatchBatchesAreReadAsRulesAndRemovedWithoutTouchingTheRest()
         {
             string file = _host.RuleFile("AuthorTest.txt");
-            const string own = "[fallback]\nmat:Own_mat\n[useshader]\nmat:\"Used mat\" Custom/Creature\n";
+            const string own = "[fallback]\nmat:Own_mat\n[forcefallback]\nsuffix:_author\n[useshader]\nmat:\"Used mat\" Custom/Creature\n";
             try
             {
                 _host.WriteRules(file, own);
@@ -228,6 +228,9 @@ namespace ShaderHelperForMac.Tests
                 Run("shaderhelper reload");
                 Assert.Contains("Batch_fx", Plugin._transparentMatNames);
                 Assert.Contains("Batch_mat", Plugin._fallbackMatNames);
+                string rules = Run("shaderhelper checkvanilla Batch_fx Hat_AUTHOR");
+                Assert.Contains("'Batch_fx': rule [transparent] mat:Batch_fx → Transparent", rules);
+                Assert.Contains("'Hat_AUTHOR': rule [forcefallback] suffix:_author → Fallback", rules);
                 Assert.True(PatchBatch.FileAlreadyHasMatRule(file, "batch_MAT"));
                 Assert.True(PatchBatch.FileAlreadyHasMatRule(file, "Used mat"));
                 Assert.False(PatchBatch.FileAlreadyHasMatRule(file, "Batch"));

@@ -129,7 +129,7 @@ namespace ShaderHelperForMac.Commands
                 if (Plugin._bundleToDll.TryGetValue(name, out string? bundleDll)) sets.Add($"bundle→dll '{bundleDll}'");
                 if (Plugin._prefabRootToDll.TryGetValue(name, out string? prefabDll)) sets.Add($"prefab→dll '{prefabDll}'");
                 if (Plugin._modPrefabRootNames.Contains(name)) sets.Add("[prefab] root");
-                if (Plugin.CheckMatNameRules(name, out ShaderAction action, out string? reason)) sets.Add($"rule {reason}{name} → {action}");
+                if (Plugin.CheckMatNameRules(name, out ShaderAction action, out string? reason)) sets.Add($"rule {reason} → {action}");
                 string line = $"[CheckVanilla] '{name}': " + (sets.Count == 0 ? "in no set (not vanilla, not attributed, no rule)" : string.Join(", ", sets));
                 Plugin.Log.LogInfo(line);
                 args.Context.AddString(line);

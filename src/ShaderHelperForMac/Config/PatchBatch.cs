@@ -48,11 +48,13 @@ namespace ShaderHelperForMac.Config
             return !Plugin._baselineMatNames.Contains(name) || Plugin._prefabScopedModMatIds.Contains(mat.GetInstanceID());
         }
 
-        private static bool EndsWithAny(string name, List<string> suffixes)
+        private static bool EndsWithAny(string name, List<string> suffixes) => MatchedSuffix(name, suffixes) != null;
+
+        private static string? MatchedSuffix(string name, List<string> suffixes)
         {
             foreach (string s in suffixes)
-                if (name.EndsWith(s, StringComparison.OrdinalIgnoreCase)) return true;
-            return false;
+                if (name.EndsWith(s, StringComparison.OrdinalIgnoreCase)) return "suffix:" + s;
+            return null;
         }
 
         /// <summary>
@@ -77,25 +79,25 @@ namespace ShaderHelperForMac.Config
         internal static bool CheckMatNameRules(string matName, out ShaderAction action, out string? reason)
         {
             string name = Plugin.StripInstance(matName ?? string.Empty);
-            (bool hit, ShaderAction act, string why)[] rules =
+            (string? match, ShaderAction act, string section)[] rules =
             {
                 // TryReplaceMaterial applies a [useshader] rule before it asks the resolver.
-                (Plugin._matShaderOverrides.ContainsKey(name), ShaderAction.UseShader, "[useshader] mat:"),
-                (Plugin._forceTransparentMatNames.Contains(name), ShaderAction.Transparent, "[forcetransparent] mat:"),
-                (Plugin._forceFallbackMatNames.Contains(name), ShaderAction.Fallback, "[forcefallback] mat:"),
-                (EndsWithAny(name, Plugin._forceTransparentMatSuffixes), ShaderAction.Transparent, "[forcetransparent] suffix:"),
-                (EndsWithAny(name, Plugin._forceFallbackMatSuffixes), ShaderAction.Fallback, "[forcefallback] suffix:"),
-                (Plugin._originalMatNames.Contains(name), ShaderAction.Original, "[original] mat:"),
-                (Plugin._transparentMatNames.Contains(name), ShaderAction.Transparent, "[transparent] mat:"),
-                (Plugin._fallbackMatNames.Contains(name), ShaderAction.Fallback, "[fallback] mat:"),
-                (EndsWithAny(name, Plugin._fallbackMatSuffixes), ShaderAction.Fallback, "[fallback] suffix:"),
-                (EndsWithAny(name, Plugin._transparentMatSuffixes), ShaderAction.Transparent, "[transparent] suffix:"),
+                (Plugin._matShaderOverrides.ContainsKey(name) ? "mat:" + name : null, ShaderAction.UseShader, "[useshader]"),
+                (Plugin._forceTransparentMatNames.Contains(name) ? "mat:" + name : null, ShaderAction.Transparent, "[forcetransparent]"),
+                (Plugin._forceFallbackMatNames.Contains(name) ? "mat:" + name : null, ShaderAction.Fallback, "[forcefallback]"),
+                (MatchedSuffix(name, Plugin._forceTransparentMatSuffixes), ShaderAction.Transparent, "[forcetransparent]"),
+                (MatchedSuffix(name, Plugin._forceFallbackMatSuffixes), ShaderAction.Fallback, "[forcefallback]"),
+                (Plugin._originalMatNames.Contains(name) ? "mat:" + name : null, ShaderAction.Original, "[original]"),
+                (Plugin._transparentMatNames.Contains(name) ? "mat:" + name : null, ShaderAction.Transparent, "[transparent]"),
+                (Plugin._fallbackMatNames.Contains(name) ? "mat:" + name : null, ShaderAction.Fallback, "[fallback]"),
+                (MatchedSuffix(name, Plugin._fallbackMatSuffixes), ShaderAction.Fallback, "[fallback]"),
+                (MatchedSuffix(name, Plugin._transparentMatSuffixes), ShaderAction.Transparent, "[transparent]"),
             };
-            foreach (var (hit, act, why) in rules)
+            foreach (var (match, act, section) in rules)
             {
-                if (!hit) continue;
+                if (match == null) continue;
                 action = act;
-                reason = why;
+                reason = section + " " + match;
                 return true;
             }
             action = ShaderAction.Original;
