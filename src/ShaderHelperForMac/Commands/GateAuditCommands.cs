@@ -90,8 +90,9 @@ namespace ShaderHelperForMac.Commands
                     // The option-3 test: a baseline name on a vanilla shader is the game's own.
                     bool vanilla = Plugin._baselineMatNames.Contains(key) && ShaderVanillaByName(shaderName);
                     string? owner = vanilla ? null : PatchBatch.OwnerDll(shaderName, parentName);
-                    if (modOnly && vanilla) continue;
-                    if (dllFilter != null && !dllFilter.Equals(owner, StringComparison.OrdinalIgnoreCase)) continue;
+                    if ((modOnly || dllFilter != null) && vanilla) continue;
+                    // As patch files them: an unattributed material goes under the DllName given.
+                    if (dllFilter != null && owner != null && !dllFilter.Equals(owner, StringComparison.OrdinalIgnoreCase)) continue;
                     // patch=yes exactly when `patch` (with this DllName, if given) would write a rule.
                     var rule = PatchBatch.ProposeMatRule(mat, dist, parentName);
                     string? target = rule?.bundledDll ?? dllFilter;
