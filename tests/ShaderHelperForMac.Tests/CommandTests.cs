@@ -145,7 +145,9 @@ namespace ShaderHelperForMac.Tests
                 Assert.Contains("[Pink] mat='PinkStone_mat'  shader='PinkMod/Stone'", Run("shaderhelper pink"));
                 Assert.Contains("mat='PinkStone_mat'  shader='PinkMod/Stone'  supported=False  action=Original  dll='PinkMod'  patch=yes [fallback]",
                     Run("shaderhelper nearby 5"));
-                Assert.Contains("0 material(s) within 5m (filter 'NoSuchMod')", Run("shaderhelper nearby NoSuchMod 5"));
+                string other = Run("shaderhelper nearby NoSuchMod 5");
+                Assert.Contains("within 5m (filter 'NoSuchMod'); 0 with patch=yes", other);
+                Assert.DoesNotContain("PinkStone_mat", other);
                 string patch = Run("shaderhelper patch 5");
                 Assert.Contains("added 1 rule(s) across 1 mod(s)", patch);
                 Assert.Contains("[Patch]   [fallback] mat:PinkStone_mat    # shader='PinkMod/Stone'  parent='PinkRock(Clone)'  dist=1.0m", patch);
