@@ -240,15 +240,12 @@ namespace ShaderHelperForMac.Config
         }
 
         /// <summary>
-        /// True while the material is on the shader the sweep swapped it to; <paramref name="previous"/>
-        /// is then the shader it came with and the action taken. A later reassignment ends it.
+        /// True while the material is on the supported shader the sweep swapped it to;
+        /// <paramref name="previous"/> is then the shader it came with and the action taken. A mod
+        /// setting an unsupported shader again ends it.
         /// </summary>
-        internal static bool IsStillSwapped(Material mat, out (string shaderName, ShaderAction action) previous)
-        {
-            int id = mat.GetInstanceID();
-            return ReplacementCore._replacedMats.TryGetValue(id, out previous)
-                && ReplacementCore._cachedShaderIdByMat.TryGetValue(id, out int cached) && cached == mat.shader.GetInstanceID();
-        }
+        internal static bool IsStillSwapped(Material mat, out (string shaderName, ShaderAction action) previous) =>
+            ReplacementCore._replacedMats.TryGetValue(mat.GetInstanceID(), out previous) && mat.shader.isSupported;
 
         /// <summary>
         /// The mod that owns a material: its shader's DLL from the plugin scan, else the DLL its
