@@ -42,7 +42,7 @@ namespace ShaderHelperForMac.Tests
         [Fact]
         public void ModCommandsTakeTheModsNameAndSayWhatTheyDoNotKnow()
         {
-            Assert.Contains("5 shader(s) recorded for 'ExampleMod'", Run("shaderhelper dumpmod ExampleMod"));
+            Assert.Contains("8 shader(s) recorded for 'ExampleMod'", Run("shaderhelper dumpmod ExampleMod"));
             Assert.Contains("Usage: shaderhelper dumpmod <DllName>", Run("shaderhelper dumpmod"));
             Assert.Contains("[Scan] mat='CoolGlow_mat'", Run("shaderhelper scan exampleMOD"));
             Assert.Contains("Usage: shaderhelper scan <DllName>", Run("shaderhelper scan"));
@@ -62,8 +62,8 @@ namespace ShaderHelperForMac.Tests
             string file = _host.RuleFile("ExampleMod.txt"), before = File.ReadAllText(file);
             try
             {
-                Assert.Contains("appended 5 [prefab] line(s)", Run("shaderhelper suggest ExampleMod write"));
-                Assert.Contains("already-present: 5", Run("shaderhelper suggest ExampleMod"));
+                Assert.Contains("appended 8 [prefab] line(s)", Run("shaderhelper suggest ExampleMod write"));
+                Assert.Contains("already-present: 8", Run("shaderhelper suggest ExampleMod"));
             }
             finally
             {
@@ -193,7 +193,7 @@ namespace ShaderHelperForMac.Tests
             try
             {
                 string o = Run("shaderhelper capturevanilla");
-                Assert.Contains("WARNING — 5 mod shader(s) were found", o);
+                Assert.Contains("WARNING — 9 mod shader(s) were found", o);
                 Assert.Contains("Valheim '0.219.16' → " + cache, o);
                 var mats = new HashSet<string>();
                 var bundles = new HashSet<string>();
