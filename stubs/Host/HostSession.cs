@@ -26,7 +26,8 @@ namespace Host
         GameObject _gameMain;
         readonly List<GameObject> _worldObjects = new List<GameObject>();
         readonly List<string> _pluginsToInstall;
-        readonly List<AssetBundle> _vanilla = new List<AssetBundle>();
+        readonly List<GameObject> _vanillaPrefabs = new List<GameObject>();
+        readonly List<GameObject> _loadedPrefabs = new List<GameObject>();
 
         /// <summary>The copied game folder this session runs on.</summary>
         public string GameRoot { get; }
@@ -113,9 +114,9 @@ namespace Host
 
             // The game's own content: Unity's built-ins, then the vanilla bundles with all their assets.
             Engine.LoadBuiltins(Path.Combine(DataPath, "Resources", "unity_builtin_extra"));
-            foreach (var file in Directory.GetFiles(Path.Combine(DataPath, "bundles")).OrderBy(f => f, StringComparer.Ordinal))
-                _vanilla.Add(AssetBundle.LoadFromFile(file));
-            foreach (var bundle in _vanilla) bundle.LoadAllAssets();
+            var vanilla = Directory.GetFiles(Path.Combine(DataPath, "bundles")).OrderBy(f => f, StringComparer.Ordinal)
+                .Select(AssetBundle.LoadFromFile).ToList();
+            foreach (var bundle in vanilla) _vanillaPrefabs.AddRange(bundle.LoadAllAssets().OfType<GameObject>());
             _terminal = new GameObject("Console").AddComponent<Terminal>();
 
             InstallPlugins();
@@ -175,15 +176,15 @@ namespace Host
             catch (FileNotFoundException) { return Assembly.LoadFrom(path); }
         }
 
-        /// <summary>A prefab of that name from the vanilla bundles, else from any loaded bundle.</summary>
+        /// <summary>A prefab of that name: the game's, one a mod registered in ZNetScene, or one from a bundle the host loaded.</summary>
         GameObject Prefab(string name) =>
-            _vanilla.Concat(AssetBundle.GetAllLoadedAssetBundles()).Where(b => b)
-                .SelectMany(b => b.LoadAllAssets<GameObject>()).FirstOrDefault(g => g.name == name);
+            _vanillaPrefabs.Concat(ZNetScene.instance != null ? ZNetScene.instance.m_prefabs : new List<GameObject>())
+                .Concat(_loadedPrefabs).FirstOrDefault(g => g != null && g.name == name);
 
         /// <summary>The world: ObjectDB, ZNetScene, the console, the local player, the world's objects and locations.</summary>
         public void EnterWorld()
         {
-            var prefabs = _vanilla.SelectMany(b => b.LoadAllAssets<GameObject>()).ToList();
+            var prefabs = _vanillaPrefabs.ToList();
             _gameMain = new GameObject("_GameMain");
             _gameMain.SetActive(false);
             var db = _gameMain.AddComponent<ObjectDB>();
@@ -295,14 +296,14 @@ namespace Host
                 case "stream": using (var s = File.OpenRead(path)) bundle = AssetBundle.LoadFromStream(s); break;
                 case "async":
                     var req = AssetBundle.LoadFromFileAsync(path);
-                    req.completed += _ => req.assetBundle?.LoadAllAssets();
+                    req.completed += _ => { if (req.assetBundle != null) _loadedPrefabs.AddRange(req.assetBundle.LoadAllAssets().OfType<GameObject>()); };
                     Frames(2);
                     bundle = req.assetBundle;
                     break;
                 default: throw new ArgumentException("how: file, memory, stream or async");
             }
             if (bundle == null) { Emit("host: bundle not loaded"); return; }
-            if (how != "async") bundle.LoadAllAssets();
+            if (how != "async") _loadedPrefabs.AddRange(bundle.LoadAllAssets().OfType<GameObject>());
             Emit("host: loaded bundle '" + bundle.name + "' (" + bundle.GetAllAssetNames().Length + " assets)");
             Frames(1);
         }
