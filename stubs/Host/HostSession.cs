@@ -112,20 +112,20 @@ namespace Host
             var versionFile = Path.Combine(DataPath, "version.txt");
             if (File.Exists(versionFile)) Version.Current = File.ReadAllText(versionFile).Trim();
 
-            // The game's own content: Unity's built-ins, then the vanilla bundles with all their assets.
+            // Unity's built-ins are there from the start; the game's own bundles load with the main scene.
             Engine.LoadBuiltins(Path.Combine(DataPath, "Resources", "unity_builtin_extra"));
-            var vanilla = Directory.GetFiles(Path.Combine(DataPath, "bundles")).OrderBy(f => f, StringComparer.Ordinal)
-                .Select(AssetBundle.LoadFromFile).ToList();
-            foreach (var bundle in vanilla) _vanillaPrefabs.AddRange(bundle.LoadAllAssets().OfType<GameObject>());
             _terminal = new GameObject("Console").AddComponent<Terminal>();
 
             InstallPlugins();
             LoadPlugins();
 
-            // The first scene, then the world.
+            // The first scene, then the main scene with the vanilla bundles and all their assets, then the world.
             Engine.LoadScene("start");
             Engine.RunFrame();
             Engine.RunFrame();
+            var vanilla = Directory.GetFiles(Path.Combine(DataPath, "bundles")).OrderBy(f => f, StringComparer.Ordinal)
+                .Select(AssetBundle.LoadFromFile).ToList();
+            foreach (var bundle in vanilla) _vanillaPrefabs.AddRange(bundle.LoadAllAssets().OfType<GameObject>());
             Engine.LoadScene("main");
             Engine.RunFrame();
             EnterWorld();
@@ -308,13 +308,14 @@ namespace Host
             Frames(1);
         }
 
-        /// <summary>A mod assigning a shader late: every live material of that name gets the shader.</summary>
+        /// <summary>A mod assigning a shader late: every live material of that name gets the shader (the mod's own
+        /// unsupported copy where the name has one).</summary>
         void SetShader(string args)
         {
             int eq = args.IndexOf('=');
             if (eq < 0) throw new ArgumentException("usage: setshader <Material> = <Shader>");
             string matName = args.Substring(0, eq).Trim(), shaderName = args.Substring(eq + 1).Trim();
-            var shader = Resources.FindObjectsOfTypeAll<Shader>().LastOrDefault(s => s.name == shaderName) ?? throw new ArgumentException("no shader '" + shaderName + "'");
+            var shader = Resources.FindObjectsOfTypeAll<Shader>().Where(s => s.name == shaderName).OrderBy(s => s.isSupported).FirstOrDefault() ?? throw new ArgumentException("no shader '" + shaderName + "'");
             var mats = Resources.FindObjectsOfTypeAll<Material>().Where(m => m.name == matName || m.name == matName + " (Instance)").ToList();
             if (mats.Count == 0) throw new ArgumentException("no material '" + matName + "'");
             foreach (var m in mats) m.shader = shader;

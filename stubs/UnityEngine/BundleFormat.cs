@@ -4,6 +4,7 @@
 //
 //   bundle <name>                      (optional, first; else the file name)
 //   root <path prefix>                 (optional; asset paths are "<root>/<name>.<ext>", lower case; default "assets/<bundle>")
+//   depends <bundle> ...               (optional; the bundles whose assets this one refers to by name)
 //   shader <name>                      unsupported | queue N | passes N [N ...] (per sub-shader) | keywords K ...
 //                                      | property <name> Color|Vector|Float|Range|Int|Texture [default: numbers or a texture name]
 //   texture <name>                     size W H | format RGBA32 | mips N | unreadable | fill r g b a | pixel x y r g b a
@@ -59,6 +60,7 @@ namespace UnityEngine
         public sealed class Contents
         {
             public string BundleName;
+            public readonly List<string> Depends = new List<string>();
             public readonly List<Asset> Assets = new List<Asset>();
             internal AssetBundle Bundle;
 
@@ -102,6 +104,7 @@ namespace UnityEngine
                 {
                     case "bundle": contents.BundleName = line.Rest; break;
                     case "root": root = line.Rest.TrimEnd('/'); break;
+                    case "depends": contents.Depends.AddRange(line.Args); break;
                     default:
                         if (!Kinds.TryGetValue(line.Word, out var kind)) throw new FormatException("line " + line.Number + ": unknown block '" + line.Word + "'");
                         if (line.Rest.Length == 0) throw new FormatException("line " + line.Number + ": " + line.Word + " without a name");
@@ -121,13 +124,13 @@ namespace UnityEngine
         static Vector4 V(string[] a, int from) => new Vector4(Get(a, from), Get(a, from + 1), Get(a, from + 2), Get(a, from + 3));
         static float Get(string[] a, int i) => i < a.Length ? F(a[i]) : 0f;
 
-        /// <summary>An asset referred to by name: from the same bundle first, then from the other loaded bundles
-        /// (a dependency), else any live object of that name (a built-in).</summary>
+        /// <summary>An asset referred to by name: from the same bundle first, then from the loaded bundles it depends
+        /// on, else any live object of that name (a built-in).</summary>
         static T Ref<T>(Contents c, string name) where T : Object
         {
             var a = c.Find(name, typeof(T));
             if (a != null) return (T)a.Get(c);
-            foreach (var other in AssetBundle.GetAllLoadedAssetBundles())
+            foreach (var other in AssetBundle.GetAllLoadedAssetBundles().Where(b => c.Depends.Contains(b.name)))
             {
                 var dep = other.Contents.Find(name, typeof(T));
                 if (dep != null && dep.Name == name) return (T)dep.Get(other.Contents);

@@ -21,7 +21,7 @@ namespace ShaderHelper.Tests
             Assert.Contains("[Eval] particle blend: 2 particle-default material(s) read on their authored shader;", _host.StartOutput);
 
             // Vanilla materials stay on the game's own shader instance.
-            var vanillaCreature = Resources.FindObjectsOfTypeAll<Shader>().First(s => s.name == "Custom/Creature");
+            var vanillaCreature = Resources.FindObjectsOfTypeAll<Shader>().First(s => s.name == "Custom/Creature" && s.isSupported);
             Assert.Same(vanillaCreature, HostFixture.Material("SwordIron_mat").shader);
 
             // Maps and colour under other names land in the target's slots; a stale cutoff and warp are reset.

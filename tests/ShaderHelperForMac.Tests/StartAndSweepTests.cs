@@ -25,7 +25,8 @@ namespace ShaderHelperForMac.Tests
             Assert.Contains("Scanned plugins: 9 mod shader(s) recorded across 2 DLL(s).", o);
             Assert.True(File.Exists(_host.RuleFile("usefallbackshader.txt")));
             Assert.Contains("Config loaded: 0 transparent, 1 fallback, 0 original DLL(s); 1 transparent mat rule(s)", o);
-            Assert.Contains("Using fallback shader (supported): 'Custom/Creature'", o);
+            // The first scene holds only the mod's unsupported copy of the game's shader.
+            Assert.Contains("Using fallback shader (unsupported, last resort): 'Custom/Creature'", o);
             Assert.Contains("Harmony patches installed.", o);
             Assert.Contains("Console command 'shaderhelper' registered.", o);
             Assert.DoesNotContain("version drift", o);
@@ -44,7 +45,7 @@ namespace ShaderHelperForMac.Tests
             foreach (string mod in new[] { "CoolSword_mat", "CoolGlow_mat", "CoolChest_mat", "CoolWall_mat", "CoolLantern_mat" })
                 Assert.All(HostFixture.ShadersOn(mod), s => Assert.True(s.isSupported && s.name == "Custom/Creature", mod + ": " + s.name));
             foreach (string vanilla in new[] { "SwordIron_mat", "WoodWall_mat", "PlayerBody_mat", "Runestone_mat" })
-                Assert.All(HostFixture.ShadersOn(vanilla), s => Assert.Same(Shader.Find(s.name), s));
+                Assert.All(HostFixture.ShadersOn(vanilla), s => Assert.True(s.isSupported, vanilla));
             Assert.DoesNotContain("on mat 'SwordIron_mat", o);
         }
 
