@@ -28,6 +28,7 @@ namespace Host
         readonly List<string> _pluginsToInstall;
         readonly List<GameObject> _vanillaPrefabs = new List<GameObject>();
         readonly List<GameObject> _loadedPrefabs = new List<GameObject>();
+        GameObject _inHand;
 
         /// <summary>The copied game folder this session runs on.</summary>
         public string GameRoot { get; }
@@ -119,16 +120,15 @@ namespace Host
             InstallPlugins();
             LoadPlugins();
 
-            // The first scene, then the main scene with the vanilla bundles and all their assets, then the world.
+            // The first scene (the menu, for half a second), then the main scene: the vanilla bundles with all their
+            // assets, the world's objects awake, then the scene-loaded event.
             Engine.LoadScene("start");
-            Engine.RunFrame();
-            Engine.RunFrame();
+            Frames(30);
             var vanilla = Directory.GetFiles(Path.Combine(DataPath, "bundles")).OrderBy(f => f, StringComparer.Ordinal)
                 .Select(AssetBundle.LoadFromFile).ToList();
             foreach (var bundle in vanilla) _vanillaPrefabs.AddRange(bundle.LoadAllAssets().OfType<GameObject>());
-            Engine.LoadScene("main");
-            Engine.RunFrame();
             EnterWorld();
+            Engine.LoadScene("main");
             Frames(60);
         }
 
@@ -242,7 +242,8 @@ namespace Host
                     case "spawn": Spawn(w[1], w.Length >= 5 ? new Vector3(F(w[2]), F(w[3]), F(w[4])) : Player.m_localPlayer.transform.position); Frames(1); return;
                     case "move": Player.m_localPlayer.transform.position = new Vector3(F(w[1]), F(w[2]), F(w[3])); Frames(1); return;
                     case "equip": Equip(w[1]); Frames(1); return;
-                    case "loadbundle": LoadBundle(w[1], w.Length > 2 ? w[2] : "file"); return;
+                    case "swing": Swing(); Frames(1); return;
+                    case "loadbundle": LoadBundle(w[1], w.Length > 2 ? w[2] : "file", w.Length > 3 ? w[3] : "all"); return;
                     case "setshader": SetShader(line.Substring(w[0].Length).Trim()); Frames(1); return;
                     case "leave": Leave(); return;
                     case "join": EnterWorld(); Frames(60); return;
@@ -258,8 +259,9 @@ namespace Host
         }
 
         public const string HelpText =
-            "Host verbs: frames N | seconds S | hitch MS | spawn <Prefab> [x y z] | move x y z | equip <Item>\n" +
-            "  | loadbundle <file under BepInEx/plugins> [file|memory|stream|async] | setshader <Material> = <Shader>\n" +
+            "Host verbs: frames N | seconds S | hitch MS | spawn <Prefab> [x y z] | move x y z | equip <Item> | swing\n" +
+            "  | loadbundle <file under BepInEx/plugins> [file|memory|stream|fileasync|memoryasync|streamasync]\n" +
+            "    [all|allasync|prefabs|prefabsasync] | setshader <Material> = <Shader>\n" +
             "  | map | leave | join | quit. Any other line goes to the game's console (e.g. 'shaderhelper status').";
 
         /// <summary>The local player's VisEquipment attaches the item: armour through AttachArmor, the rest through AttachItem.</summary>
@@ -280,32 +282,62 @@ namespace Host
             else
             {
                 var go = vis.AttachItem(hash, 0, player.transform);
+                _inHand = prefab;
                 Emit("host: equipped " + itemName + " (" + type + ")" + (go == null ? ": nothing attached" : ""));
             }
         }
 
-        /// <summary>Loads a bundle as another mod would, then loads all its assets.</summary>
-        void LoadBundle(string file, string how)
+        /// <summary>The local player swings the item in hand: a copy of its attack triggers (Attack.OnAttackTrigger,
+        /// DoMeleeAttack, its trigger effects through EffectList.Create).</summary>
+        void Swing()
+        {
+            if (_inHand == null) throw new InvalidOperationException("nothing in hand: equip a weapon first");
+            var attack = _inHand.GetComponent<ItemDrop>().m_itemData.m_shared.m_attack.Clone();
+            attack.m_owner = Player.m_localPlayer.transform;
+            attack.OnAttackTrigger();
+            Emit("host: swung " + _inHand.name);
+        }
+
+        /// <summary>Loads a bundle as another mod would, one of the six ways, then its assets (all of them, or its
+        /// prefabs one by one), and adds its items and prefabs to the game's registries as mods do.</summary>
+        void LoadBundle(string file, string how, string assets)
         {
             var path = Path.Combine(Paths.PluginPath, file);
-            AssetBundle bundle = null;
+            AssetBundle bundle;
             switch (how)
             {
                 case "file": bundle = AssetBundle.LoadFromFile(path); break;
                 case "memory": bundle = AssetBundle.LoadFromMemory(File.ReadAllBytes(path)); break;
                 case "stream": using (var s = File.OpenRead(path)) bundle = AssetBundle.LoadFromStream(s); break;
-                case "async":
-                    var req = AssetBundle.LoadFromFileAsync(path);
-                    req.completed += _ => { if (req.assetBundle != null) _loadedPrefabs.AddRange(req.assetBundle.LoadAllAssets().OfType<GameObject>()); };
-                    Frames(2);
-                    bundle = req.assetBundle;
-                    break;
-                default: throw new ArgumentException("how: file, memory, stream or async");
+                case "fileasync": bundle = Await(AssetBundle.LoadFromFileAsync(path)).assetBundle; break;
+                case "memoryasync": bundle = Await(AssetBundle.LoadFromMemoryAsync(File.ReadAllBytes(path))).assetBundle; break;
+                case "streamasync": using (var s = File.OpenRead(path)) bundle = Await(AssetBundle.LoadFromStreamAsync(s)).assetBundle; break;
+                default: throw new ArgumentException("how: file, memory, stream, fileasync, memoryasync or streamasync");
             }
             if (bundle == null) { Emit("host: bundle not loaded"); return; }
-            if (how != "async") _loadedPrefabs.AddRange(bundle.LoadAllAssets().OfType<GameObject>());
+            var prefabs = bundle.GetAllAssetNames().Where(n => n.EndsWith(".prefab")).ToList();
+            IEnumerable<Object> loaded;
+            switch (assets)
+            {
+                case "all": loaded = bundle.LoadAllAssets(); break;
+                case "allasync": loaded = Await(bundle.LoadAllAssetsAsync()).allAssets; break;
+                case "prefabs": loaded = prefabs.Select(bundle.LoadAsset).ToList(); break;
+                case "prefabsasync": loaded = prefabs.Select(n => Await(bundle.LoadAssetAsync(n)).asset).ToList(); break;
+                default: throw new ArgumentException("assets: all, allasync, prefabs or prefabsasync");
+            }
+            var gos = loaded.OfType<GameObject>().ToList();
+            _loadedPrefabs.AddRange(gos);
+            ObjectDB.instance?.m_items.AddRange(gos.Where(g => g.GetComponent<ItemDrop>() != null));
+            ZNetScene.instance?.m_prefabs.AddRange(gos);
             Emit("host: loaded bundle '" + bundle.name + "' (" + bundle.GetAllAssetNames().Length + " assets)");
             Frames(1);
+        }
+
+        /// <summary>Runs frames until the operation completes, as a mod's coroutine waits on it.</summary>
+        static T Await<T>(T operation) where T : AsyncOperation
+        {
+            while (!operation.isDone) Engine.RunFrame();
+            return operation;
         }
 
         /// <summary>A mod assigning a shader late: every live material of that name gets the shader (the mod's own

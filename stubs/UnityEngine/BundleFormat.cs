@@ -12,7 +12,7 @@
 //                                      | scale|offset <prop> x y | keywords K ... | queue N
 //   prefab <name>                      an object body:
 //     renderer <Type> [Mat | Mat ...]  a renderer on this object (UnityEngine type name)
-//     component <Type> [f.g=v; ...]    a component (UnityEngine or game type), with fields set by path
+//     component <Type> [f.g=v; ...]    a component (UnityEngine or game type), with fields set by path (f.N.g: element N)
 //     inactive | tag <tag> | position x y z
 //     child <name>                     a child object; its body is indented below it
 using System;
@@ -272,6 +272,7 @@ namespace UnityEngine
 
         const BindingFlags Fields = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
 
+        /// <summary>Sets a field by its path; "arrayField.N.field" reaches element N, the array grown to hold it.</summary>
         static void SetPath(object target, string path, string value, Contents c)
         {
             var parts = path.Split('.');
@@ -280,7 +281,17 @@ namespace UnityEngine
                 var f = target.GetType().GetField(parts[i], Fields) ?? throw new FormatException("no field '" + parts[i] + "' on " + target.GetType().Name);
                 if (i == parts.Length - 1) { f.SetValue(target, Convert(f.FieldType, value, c)); return; }
                 var next = f.GetValue(target);
-                if (next == null) { next = Activator.CreateInstance(f.FieldType, true); f.SetValue(target, next); }
+                if (f.FieldType.IsArray)
+                {
+                    var element = f.FieldType.GetElementType();
+                    int n = I(parts[++i]);
+                    var array = (Array)next ?? Array.CreateInstance(element, 0);
+                    if (array.Length <= n) { var grown = Array.CreateInstance(element, n + 1); array.CopyTo(grown, 0); array = grown; }
+                    f.SetValue(target, array);
+                    next = array.GetValue(n) ?? Activator.CreateInstance(element, true);
+                    array.SetValue(next, n);
+                }
+                else if (next == null) { next = Activator.CreateInstance(f.FieldType, true); f.SetValue(target, next); }
                 target = next;
             }
         }

@@ -32,6 +32,7 @@ namespace UnityEngine
         internal Shader(string name) { this.name = name; }
 
         /// <summary>The first live shader of that name, in load order.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static Shader Find(string name) =>
             Resources.FindObjectsOfTypeAll<Shader>().FirstOrDefault(s => s.name == name);
 

@@ -69,6 +69,7 @@ public class ItemDrop : MonoBehaviour
             public string m_name = "";
             public ItemType m_itemType;
             public Material m_armorMaterial;
+            public Attack m_attack = new Attack();
         }
     }
 }
@@ -156,10 +157,14 @@ public class EffectList
     }
 }
 
+[Serializable]
 public class Attack
 {
     public EffectList m_triggerEffect = new EffectList();
     public Transform m_owner;
+
+    /// <summary>The attack a swing runs: a copy of the item's, with its own owner.</summary>
+    public Attack Clone() => (Attack)MemberwiseClone();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnAttackTrigger() => DoMeleeAttack();

@@ -227,9 +227,9 @@ namespace ShaderHelperForMac.Config
             // Option-3 gate: a vanilla-named material on a vanilla shader is the game's own.
             if (Plugin._baselineMatNames.Contains(key) && (GateAuditCommands.ShaderVanillaByName(shaderName) || canonical)) return null;
             if (canonical || ShaderScanner.IsLikelySafeShader(shaderName)) return null;
-            // Swapped to Fallback or a named shader, or never swapped and drawn as it is.
+            // Swapped to anything but Transparent (kept, Fallback or a named shader), or never swapped and drawn as it is.
             bool renders = swapped
-                ? previous.Item2 == ShaderAction.Fallback || previous.Item2 == ShaderAction.UseShader
+                ? previous.Item2 != ShaderAction.Transparent
                 : mat.shader.isSupported && !Plugin.IsErrorPink(mat);
             if (renders) return null;
             bool particleLike = Plugin.IsErrorPink(mat) || Plugin.IsHdrEmission(mat) || Plugin.IsParticleLikeShaderName(shaderName)
