@@ -14,6 +14,7 @@ namespace ShaderHelperForMac
     /// Diagnostic probe on EffectList.Create: logs every material in the spawned
     /// instances whose shader is the internal error shader.
     /// </summary>
+    [HarmonyPatch]
     internal static class PatchEffectListCreateSwingProbe
     {
         /// <summary>
@@ -88,6 +89,7 @@ namespace ShaderHelperForMac
     ///   (3) a bounded per-frame window scan of error-pink and trail/line/particle renderers.
     /// Bounded: heartbeat &lt;= 8, scene scan &lt;= 4, window &lt;= 2 per process.
     /// </summary>
+    [HarmonyPatch]
     internal static class PatchAttackSwingProbe2
     {
         private const int HeartbeatCap = 8;
@@ -511,6 +513,7 @@ namespace ShaderHelperForMac
     /// Diagnostic postfix on shader lookup: for each vanilla shader name returned, logs
     /// once per process if other shader instances with the same name exist.
     /// </summary>
+    [HarmonyPatch(typeof(Shader), nameof(Shader.Find))]
     internal static class PatchShaderFindBindProbe
     {
         // Vanilla shader names already logged in this process.

@@ -33,13 +33,14 @@ namespace UnityEngine
 
         /// <summary>The first live shader of that name, in load order.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static Shader Find(string name) =>
-            Resources.FindObjectsOfTypeAll<Shader>().FirstOrDefault(s => s.name == name);
+        public static Shader Find(string name) => Named(name);
+
+        static Shader Named(string name) => Resources.FindObjectsOfTypeAll<Shader>().FirstOrDefault(s => s.name == name);
 
         public bool isSupported => Supported;
         public int renderQueue => Queue;
         /// <summary>An unsupported shader runs as Unity's error shader: its compiled sub-shaders are the error shader's.</summary>
-        int[] Compiled => Supported ? Passes : (Find("Hidden/InternalErrorShader")?.Passes ?? Passes);
+        int[] Compiled => Supported ? Passes : (Named("Hidden/InternalErrorShader")?.Passes ?? Passes);
         public int subshaderCount => Compiled.Length;
         public int passCount => Compiled.Length == 0 ? 0 : Compiled[0];
         public int GetPassCountInSubshader(int subshaderIndex) => Compiled[subshaderIndex];
@@ -53,7 +54,7 @@ namespace UnityEngine
         public string GetPropertyTextureDefaultName(int index) => Properties[index].TextureDefault;
         public int FindPropertyIndex(string propertyName) => Properties.FindIndex(p => p.Name == propertyName);
 
-        internal Property Find(string property, params ShaderPropertyType[] types) =>
+        internal Property FindProperty(string property, params ShaderPropertyType[] types) =>
             Properties.FirstOrDefault(p => p.Name == property && (types.Length == 0 || types.Contains(p.Type)));
     }
 
@@ -107,15 +108,15 @@ namespace UnityEngine
         public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
         public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
 
-        public bool HasProperty(string property) => _shader != null && _shader.Find(property) != null;
-        public bool HasFloat(string property) => _shader?.Find(property, ShaderPropertyType.Float, ShaderPropertyType.Range) != null;
-        public bool HasColor(string property) => _shader?.Find(property, ShaderPropertyType.Color) != null;
-        public bool HasTexture(string property) => _shader?.Find(property, ShaderPropertyType.Texture) != null;
+        public bool HasProperty(string property) => _shader != null && _shader.FindProperty(property) != null;
+        public bool HasFloat(string property) => _shader?.FindProperty(property, ShaderPropertyType.Float, ShaderPropertyType.Range) != null;
+        public bool HasColor(string property) => _shader?.FindProperty(property, ShaderPropertyType.Color) != null;
+        public bool HasTexture(string property) => _shader?.FindProperty(property, ShaderPropertyType.Texture) != null;
 
         Vector4 Value(string property)
         {
             if (_vectors.TryGetValue(property, out var v)) return v;
-            var p = _shader?.Find(property);
+            var p = _shader?.FindProperty(property);
             return p != null ? p.Default : Vector4.zero;
         }
 
