@@ -1,8 +1,6 @@
 using System;
-using System.Diagnostics;
-using System.IO;
 using System.Linq;
-using Host;
+using Host.Tests;
 using ShaderHelper.Apply;
 using UnityEngine;
 using Xunit;
@@ -35,22 +33,7 @@ namespace ShaderHelper.Tests
         [Fact]
         public void WithoutJotunnTheOverlaysAreLeftAlone()
         {
-            var world = HostSession.FindWorld();
-            var copy = Path.Combine(Path.GetTempPath(), "shaderhelper-nojotunn-" + Guid.NewGuid().ToString("N").Substring(0, 8));
-            foreach (var file in Directory.GetFiles(world, "*", SearchOption.AllDirectories).Where(f => !f.Contains("Jotunn")))
-            {
-                var to = Path.Combine(copy, Path.GetRelativePath(world, file));
-                Directory.CreateDirectory(Path.GetDirectoryName(to));
-                File.Copy(file, to);
-            }
-            var start = new ProcessStartInfo("dotnet", new[] { Path.Combine(AppContext.BaseDirectory, "Host.dll"), "--world", copy })
-                { RedirectStandardInput = true, RedirectStandardOutput = true };
-            using var host = Process.Start(start);
-            host.StandardInput.Write("map\nquit\n");
-            host.StandardInput.Close();
-            var output = host.StandardOutput.ReadToEnd();
-            host.WaitForExit();
-            Directory.Delete(copy, true);
+            var output = ChildHost.Run(new string[0], f => f.Contains("Jotunn"), _ => { }, "map\nquit\n");
 
             Assert.Contains("[Overlay] Jotunn not loaded: map-overlay compose left alone.", output);
             Assert.Contains("host: map opened (no Jotunn: no overlays)", output);

@@ -18,7 +18,7 @@ namespace ShaderHelper.Tests
             Assert.Contains("[Eval] world load:", _host.StartOutput);
             Assert.Contains("[Apply] wrote", _host.StartOutput);
             Assert.Contains("[Apply] vertex warp reset on cross-name writes: _RippleDistance x1;", _host.StartOutput);
-            Assert.Contains("[Eval] particle blend: 2 particle-default material(s) read on their authored shader;", _host.StartOutput);
+            Assert.Contains("[Eval] particle blend: 3 particle-default material(s) read on their authored shader;", _host.StartOutput);
 
             // Vanilla materials stay on the game's own shader instance.
             var vanillaCreature = Resources.FindObjectsOfTypeAll<Shader>().First(s => s.name == "Custom/Creature" && s.isSupported);

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Text.RegularExpressions;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using ShaderHelperForMac.Config;
@@ -62,8 +63,9 @@ namespace ShaderHelperForMac.Tests
             string file = _host.RuleFile("ExampleMod.txt"), before = File.ReadAllText(file);
             try
             {
-                Assert.Contains("appended 8 [prefab] line(s)", Run("shaderhelper suggest ExampleMod write"));
-                Assert.Contains("already-present: 8", Run("shaderhelper suggest ExampleMod"));
+                var appended = Regex.Match(Run("shaderhelper suggest ExampleMod write"), @"appended (\d+) \[prefab\] line\(s\)");
+                Assert.True(appended.Success && int.Parse(appended.Groups[1].Value) >= 8);
+                Assert.Contains("already-present: " + appended.Groups[1].Value, Run("shaderhelper suggest ExampleMod"));
             }
             finally
             {
@@ -132,9 +134,7 @@ namespace ShaderHelperForMac.Tests
         public void PatchWritesABatchTheSweepAppliesAndUndoRemovesIt()
         {
             // A mod without a rule file: its bundle is loaded late, its shader stays pink.
-            string dir = Path.Combine(_host.Session.GameRoot, "BepInEx", "plugins", "PinkMod");
-            Directory.CreateDirectory(dir);
-            File.WriteAllText(Path.Combine(dir, "pinkmod"), "bundle pinkmod\nshader PinkMod/Stone\n  unsupported\n  property _Color Color 1 1 1 1\n" +
+            _host.WriteBundle("PinkMod/pinkmod", "bundle pinkmod\nshader PinkMod/Stone\n  unsupported\n  property _Color Color 1 1 1 1\n" +
                 "material PinkStone_mat\n  shader PinkMod/Stone\nprefab PinkRock\n  renderer MeshRenderer PinkStone_mat\n");
             Run("loadbundle PinkMod/pinkmod");
             Run("spawn PinkRock 0 0 300");

@@ -33,6 +33,30 @@ namespace ShaderHelperForMac.Tests
             Thread.Sleep(300);
         }
 
+        /// <summary>Writes a bundle file under BepInEx/plugins, as a mod ships one.</summary>
+        public void WriteBundle(string path, string text)
+        {
+            string file = Path.Combine(Session.GameRoot, "BepInEx", "plugins", path);
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllText(file, text);
+        }
+
+        /// <summary>Runs the test with a rule file of that name holding the text, then removes the file and reloads.</summary>
+        public void WithRules(string name, string text, System.Action test)
+        {
+            string file = RuleFile(name);
+            try
+            {
+                WriteRules(file, text);
+                test();
+            }
+            finally
+            {
+                File.Delete(file);
+                Session.Run("shaderhelper reload");
+            }
+        }
+
         /// <summary>The console sweep (it reloads the rule files first), run to its end.</summary>
         public string Sweep() => Session.Run("shaderhelper sweep") + Session.Run("frames 3");
 

@@ -71,28 +71,19 @@ namespace ShaderHelperForMac.Tests
         [Fact]
         public void VanillaMaterialStaysUnderAHardRule()
         {
-            string file = _host.RuleFile("VetoTest.txt");
-            try
+            _host.WithRules("VetoTest.txt", "[forcefallback]\nmat:torch_flame\n", () =>
             {
-                _host.WriteRules(file, "[forcefallback]\nmat:torch_flame\n");
                 Assert.Contains("[Vetoed-hard]  mat:torch_flame", _host.Sweep());
                 Assert.Equal("Particles/Standard Unlit2", HostFixture.ShadersOn("torch_flame").Single().name);
-            }
-            finally
-            {
-                File.Delete(file);
-                _host.Session.Run("shaderhelper reload");
-            }
+            });
         }
 
         [Fact]
         public void HardAndSoftRulesFollowTheRuleSections()
         {
-            string file = _host.RuleFile("RuleTest.txt");
-            try
+            _host.WithRules("RuleTest.txt", "[ForceTransparent]\nsuffix:_hardfx   # a comment\n[useshader]\nmat:\"Used mat\" Custom/Creature\n" +
+                "[fallback]\nmat:Soft#1\nmat:WoodWall_mat\n[transparent]\nsuffix:_softfx\n[original]\nmat:Kept_mat\n[prefab]\npiece_woodwall\n", () =>
             {
-                _host.WriteRules(file, "[ForceTransparent]\nsuffix:_hardfx   # a comment\n[useshader]\nmat:\"Used mat\" Custom/Creature\n" +
-                    "[fallback]\nmat:Soft#1\nmat:WoodWall_mat\n[transparent]\nsuffix:_softfx\n[original]\nmat:Kept_mat\n[prefab]\npiece_woodwall\n");
                 _host.Sweep();
                 Material M(string name) => new Material(Shader.Find("Standard")) { name = name };
                 Assert.True(PatchBatch.IsHardMatRule(M("Spark_HardFX (Instance)")));
@@ -106,20 +97,13 @@ namespace ShaderHelperForMac.Tests
                 Assert.False(PatchBatch.IsSoftMatRule(M("WoodWall_mat")));
                 Renderer wall = Resources.FindObjectsOfTypeAll<Renderer>().First(r => r.transform.root.name.StartsWith("piece_woodwall"));
                 Assert.True(PatchBatch.IsSoftMatRule(wall.sharedMaterial));
-            }
-            finally
-            {
-                File.Delete(file);
-                _host.Session.Run("shaderhelper reload");
-            }
+            });
         }
 
         [Fact]
         public void AutoDefaultsRebindModParticleAndHunFXMaterialsAndNoRuleKeepsTheShader()
         {
-            string dir = Path.Combine(_host.Session.GameRoot, "BepInEx", "plugins", "TestFX");
-            Directory.CreateDirectory(dir);
-            File.WriteAllText(Path.Combine(dir, "testfx"),
+            _host.WriteBundle("TestFX/testfx",
                 "bundle testfx\nshader HunFX/SH_test\n  unsupported\n  property _MainTex Texture white\n" +
                 "shader TestFX/Plain\n  unsupported\n" +
                 "material Test_hunfx\n  shader HunFX/SH_test\nmaterial Test_spark\n  shader Custom/Creature\nmaterial Test_plain\n  shader TestFX/Plain\n" +
