@@ -20,9 +20,13 @@ namespace ShaderHelperForMac.Tests
         static Material[] Materials(string name) => Resources.FindObjectsOfTypeAll<Material>().Where(m => m.name == name).ToArray();
 
         /// <summary>A mesh renderer's material the sweep made transparent keeps its shader and draws nothing.</summary>
-        static void AssertInvisible(string material) =>
-            Assert.All(Resources.FindObjectsOfTypeAll<Renderer>().SelectMany(r => r.sharedMaterials)
-                .Where(m => m != null && m.name.StartsWith(material, StringComparison.Ordinal)), m => Assert.Equal(0f, m.color.a));
+        static void AssertInvisible(string material)
+        {
+            var mats = Resources.FindObjectsOfTypeAll<Renderer>().SelectMany(r => r.sharedMaterials)
+                .Where(m => m != null && m.name.StartsWith(material, StringComparison.Ordinal)).ToList();
+            Assert.NotEmpty(mats);
+            Assert.All(mats, m => Assert.Equal(0f, m.color.a));
+        }
 
         [Fact]
         public void WorldLoadAttributesUpgradesRefreshesChecksTheVersionAndSweeps()
