@@ -157,7 +157,6 @@ public class EffectList
     }
 }
 
-[Serializable]
 public class Attack
 {
     public EffectList m_triggerEffect = new EffectList();

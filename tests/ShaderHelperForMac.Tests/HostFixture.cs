@@ -60,11 +60,13 @@ namespace ShaderHelperForMac.Tests
         /// <summary>The console sweep (it reloads the rule files first), run to its end.</summary>
         public string Sweep() => Session.Run("shaderhelper sweep") + Session.Run("frames 3");
 
-        /// <summary>The shaders of the renderer materials named so (instances included).</summary>
-        public static Shader[] ShadersOn(string material) =>
+        /// <summary>The renderer materials named so (instances included).</summary>
+        public static Material[] MaterialsOn(string material) =>
             Resources.FindObjectsOfTypeAll<Renderer>().SelectMany(r => r.sharedMaterials)
-                .Where(m => m != null && (m.name == material || m.name == material + " (Instance)"))
-                .Select(m => m.shader).Distinct().ToArray();
+                .Where(m => m != null && (m.name == material || m.name == material + " (Instance)")).Distinct().ToArray();
+
+        /// <summary>The shaders of the renderer materials named so (instances included).</summary>
+        public static Shader[] ShadersOn(string material) => MaterialsOn(material).Select(m => m.shader).Distinct().ToArray();
     }
 
     [CollectionDefinition("host")]

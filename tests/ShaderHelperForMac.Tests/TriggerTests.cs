@@ -22,8 +22,7 @@ namespace ShaderHelperForMac.Tests
         /// <summary>A mesh renderer's material the sweep made transparent keeps its shader and draws nothing.</summary>
         static void AssertInvisible(string material)
         {
-            var mats = Resources.FindObjectsOfTypeAll<Renderer>().SelectMany(r => r.sharedMaterials)
-                .Where(m => m != null && m.name.StartsWith(material, StringComparison.Ordinal)).ToList();
+            var mats = HostFixture.MaterialsOn(material);
             Assert.NotEmpty(mats);
             Assert.All(mats, m => Assert.Equal(0f, m.color.a));
         }
