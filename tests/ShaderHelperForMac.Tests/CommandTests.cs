@@ -186,6 +186,23 @@ namespace ShaderHelperForMac.Tests
         }
 
         [Fact]
+        public void PinkListsAMaterialTheVanillaGateLeavesPink()
+        {
+            // A cache captured with a mod installed holds the mod's material name; on its copy of a
+            // game shader the sweep vetoes it, though a rule would give it an action.
+            _host.WriteBundle("VetoMod/vetomod", "bundle vetomod\nshader Custom/StaticRock\n  unsupported\n" +
+                "material VetoRock_mat\n  shader Custom/StaticRock\n");
+            Plugin._baselineMatNames.Add("VetoRock_mat");
+            try
+            {
+                Run("loadbundle VetoMod/vetomod");
+                Assert.Contains("[Pink] mat='VetoRock_mat'  shader='Custom/StaticRock'  supported=False  errorPink=False  dll='unknown'  vetoed",
+                    Run("shaderhelper pink"));
+            }
+            finally { Plugin._baselineMatNames.Remove("VetoRock_mat"); }
+        }
+
+        [Fact]
         public void CaptureVanillaWritesTheCacheTheNextStartLoads()
         {
             string cache = _host.RuleFile("vanilla_baseline.cache");

@@ -122,6 +122,9 @@ namespace ShaderHelperForMac.Tests
             var log = new ManualLogSource("test");
             string dir = Path.Combine(_host.Session.GameRoot, "capture-test");
             Assert.False(VanillaBaselineCache.TryLoad(dir, log, new HashSet<string>(), new HashSet<string>(), new HashSet<string>(), out _));
+            // A cache with bundle names alone can't tell vanilla materials from mod ones.
+            VanillaBaselineCache.Save(dir, new string[0], new[] { "bundle_a" }, new string[0], "1.2.3");
+            Assert.False(VanillaBaselineCache.TryLoad(dir, log, new HashSet<string>(), new HashSet<string>(), new HashSet<string>(), out _));
             VanillaBaselineCache.Save(dir, new[] { "Mat A" }, new[] { "bundle_a" }, new[] { "Shader/A" }, "1.2.3");
             Assert.False(VanillaBaselineCache.TryExtractEmbeddedBaseline(dir, log));
             var mats = new HashSet<string>();

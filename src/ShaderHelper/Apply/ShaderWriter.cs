@@ -14,6 +14,8 @@ namespace ShaderHelper.Apply
     /// Every write re-checks its guards at write time, assigns the target shader, and then
     /// applies the post-swap corrections (carried values, cutoff, vertex warp, queue).
     /// Only Material state is written.
+    /// The driver owns the lifecycle (BeginPass, then Consider for every candidate in load
+    /// order, then Summary); everything that relies on call order lives here.
     internal static class ShaderWriter
     {
         /// How many written materials get a readback line in the log.
@@ -223,6 +225,8 @@ namespace ShaderHelper.Apply
                 // Vertex-warp reset: cross-name writes other than pairs, read before the write.
                 int warp = Verdicts.ChangesShaderName(d.Verdict) && !pair
                     ? VertexWarpReset.Read(now, target) : 0;
+                // Everything above must run first: the carry and cutoff reads depend on the old
+                // shader still being bound.
                 mat.shader = target;
                 if (copy)
                 {

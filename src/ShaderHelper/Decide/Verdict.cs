@@ -1,17 +1,17 @@
 namespace ShaderHelper.Decide
 {
     /// <summary>
-    /// What a material's named shader means this session.
+    /// One verdict per material instance.
     /// </summary>
     internal enum Verdict : int
     {
         // ---------------- No rebind: the engine keeps this material as its
         // prefab authored it. Each is tallied, nothing written.
-        Valheim,                    // developer/void lineage; the game was right
         /// <summary>
-        /// Declaration order sets the ordinals, and Summary lists verdicts in this order, so adding
-        /// a member in the middle changes both.
+        /// Summary lists in-scope verdicts in this declaration order. ShaderWriter tests
+        /// VanillaNameRebind, VanillaCopy and VanillaPairRebind by member.
         /// </summary>
+        Valheim,                    // developer/void lineage; the game was right
         VanillaAltered,             // this session created this shader's bytes
         CaseAllowed,                // case allow-list ('standard'), options on
         VanillaNameRebind,          // parity rule, shapes 1/2: case then authored tier; options off

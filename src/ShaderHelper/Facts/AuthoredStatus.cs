@@ -7,7 +7,7 @@ namespace ShaderHelper.Facts
     internal enum AuthoredStatus : int
     {
         /// <summary>
-        /// Stored as int: 0 unknown, 1 known, 2 ambiguous, matching the summary.
+        /// Unknown is the default value of an unset field.
         /// </summary>
         Unknown,
         Known,

@@ -54,6 +54,11 @@ namespace ShaderHelper.Facts
             SeedDone = false;
         }
 
+        /// <summary>
+        /// Seed from one prefab of ObjectDB's table: equipment types only, one pass, and the
+        /// walk is the same probe the hooks use. Anything unreadable is skipped -- the seed is
+        /// observation, one bad prefab must not spend the rest of the pass.
+        /// </summary>
         internal static void SeedFrom(GameObject prefab)
         {
             try
@@ -167,6 +172,10 @@ namespace ShaderHelper.Facts
             _seenIds.Clear();
         }
 
+        /// <summary>
+        /// This scratch list is shared by RecordEquip and LogEquip, which must run in that order
+        /// and on one thread.
+        /// </summary>
         private static readonly List<Material> _seen = new List<Material>();
         private static readonly HashSet<int> _seenIds = new HashSet<int>();
 

@@ -39,6 +39,7 @@ namespace ShaderHelper.Facts
             {
                 if (r == null) continue;
                 _materials.Clear();
+                // the .materials accessor instantiates copies
                 r.GetSharedMaterials(_materials);
                 foreach (var m in _materials)
                 {
@@ -54,6 +55,8 @@ namespace ShaderHelper.Facts
             return added;
         }
 
+        // Non-copy names match by id only, so two distinct originals that share a name are
+        // never merged.
         /// <summary>
         /// The name fallback applies only when the queried material is a copy. An original whose id
         /// is unknown never matches by name, even if a copy of it is held.

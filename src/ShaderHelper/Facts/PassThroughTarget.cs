@@ -31,6 +31,8 @@ namespace ShaderHelper.Facts
             // placeholder, so no target is taken
             if (found == null || !ShaderStructure.PlaceholderKnown) return;
             var shape = ShaderStructure.Read(found);
+            // A shader that matches the placeholder's structure would only be the placeholder
+            // itself, so it is not adopted.
             if (!ShaderStructure.IsReadable(shape) || ShaderStructure.Equal(shape, ShaderStructure.Placeholder)) return;
             _target = new Target(found, found.GetInstanceID(), TargetTier.Engine, 1);
         }

@@ -31,6 +31,8 @@ namespace ShaderHelper.Facts
                 // only prefabs carrying a Piece are added and counted
                 if (prefab == null || prefab.GetComponent<Piece>() == null) return;
                 _set.AddFrom(prefab);
+                // Counted only after AddFrom succeeds, so a prefab that throws is skipped and not
+                // counted.
                 ++_prefabs;
             }
             catch (Exception ex)

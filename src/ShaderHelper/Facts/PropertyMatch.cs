@@ -38,6 +38,8 @@ namespace ShaderHelper.Facts
         /// </summary>
         private static readonly Dictionary<int, string> _signatureById = new Dictionary<int, string>();
 
+        // _signatureById keys on instance id, and ids are recycled across bundle generations, so the
+        // cache is dropped with every pass.
         internal static void BeginPass()
         {
             _valheimBySignature.Clear();
@@ -106,6 +108,8 @@ namespace ShaderHelper.Facts
             foreach (string name in VanillaBaseline.ShaderNames)
             {
                 if (IsNeverCandidate(name)) continue;
+                // Names with no resolved target are skipped, so Targets.Build must run earlier in
+                // the pass or the index stays empty.
                 if (!Targets.TryGet(name, out var target)) continue;
                 var sh = target.Shader;
                 if (sh == null) continue;
@@ -118,6 +122,7 @@ namespace ShaderHelper.Facts
                 // case-insensitive dedupe keeps the first spelling seen
                 if (!names.Exists(n => string.Equals(n, name, StringComparison.OrdinalIgnoreCase))) names.Add(name);
             }
+            // Deterministic tie-order; the singleton case needs no order at all.
             foreach (var names in _valheimBySignature.Values)
             {
                 names.Sort(StringComparer.Ordinal);

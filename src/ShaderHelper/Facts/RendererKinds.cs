@@ -27,6 +27,8 @@ namespace ShaderHelper.Facts
             _renderersBuf.Clear();
             try
             {
+                // The true argument includes inactive children; the buffer is reused and cleared
+                // in finally so no references outlive the call.
                 root.GetComponentsInChildren(true, _renderersBuf);
                 // Record catches its own failures; this catch covers the child lookup
                 foreach (var r in _renderersBuf) Record(r);

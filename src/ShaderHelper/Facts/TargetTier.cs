@@ -9,6 +9,7 @@ namespace ShaderHelper.Facts
         /// <summary>
         /// None is the default. Structural is accepted over a bound shader only when that shader is
         /// a placeholder.
+        /// Ordered best first after None; code comparing tiers relies on this order.
         /// </summary>
         None,
         Bundle,

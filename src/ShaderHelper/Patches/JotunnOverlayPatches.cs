@@ -127,8 +127,10 @@ namespace ShaderHelper.Patches
             OverlayCompose.BeginPass();
         }
 
+        // The whole pass is applied in one upload rather than flushed mid-redraw.
         private static void RedrawEnd()
         {
+            // Drops whatever a pass gathered so nothing is uploaded once the path is off.
             if (_disabled) { OverlayCompose.Abort(); return; }
             try
             {
@@ -141,6 +143,7 @@ namespace ShaderHelper.Patches
         /// <summary>
         /// The finalizer runs whether or not MoveNext threw, so a half-built compose is never left
         /// behind.
+        /// Runs after RedrawEnd as well, so Abort must be harmless on a pass that was already flushed.
         /// </summary>
         private static void RedrawFinally() => OverlayCompose.Abort();
 

@@ -16,6 +16,7 @@ namespace ShaderHelper.Patches
         /// </summary>
         internal static void ApplyAll(global::HarmonyLib.Harmony harmony, global::System.Reflection.Assembly assembly, global::BepInEx.Logging.ManualLogSource log)
         {
+            // A null log is allowed; only the Harmony instance and assembly are required.
             if (harmony == null || assembly == null) return;
 
             int applied = 0, skipped = 0;

@@ -10,6 +10,8 @@ namespace ShaderHelper.Patches;
 // one of them, and each postfix hands the built objects to the equipment ledger.
 
 // Route 1, single item. The slot is the first parameter.
+// The parameter type list must match the AttachItem overload exactly, or Harmony finds no
+// target.
 [HarmonyPatch(typeof(VisEquipment), "AttachItem", new[] { typeof(int), typeof(int), typeof(Transform), typeof(bool), typeof(bool), typeof(int) })]
 internal static class PatchVisEquipmentAttachItem
 {
@@ -62,6 +64,8 @@ internal static class PatchVisEquipmentAttachArmor
 [HarmonyPatch(typeof(ZNetScene), "Awake")]
 internal static class PatchZNetSceneAwake
 {
+    // Order matters here. Without the baseline nothing is decided. Vanilla shaders are
+    // harvested and the overlay hooks are armed before the world-load pass is requested.
     private static void Postfix()
     {
         try
@@ -95,6 +99,7 @@ internal static class PatchZNetSceneOnDestroy
         try { ShaderHelper.Scan.Coverage.AtWorldClose(); }
         catch (Exception ex) { ShaderHelperPlugin.Log.LogDebug("[Coverage] failed (Valheim unaffected): " + ex.GetType().Name + ": " + ex.Message); }
 
+        // Each step has its own try, so a failure in coverage still lets the late shader totals run.
         try { ShaderHelper.Scan.LateShaders.WorldClosed(); }
         catch (Exception ex) { ShaderHelperPlugin.Log.LogDebug("[Eval] late shader totals failed (Valheim unaffected): " + ex.GetType().Name + ": " + ex.Message); }
     }

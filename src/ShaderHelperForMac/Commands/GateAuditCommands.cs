@@ -42,11 +42,15 @@ namespace ShaderHelperForMac.Commands
                 bool pink = Plugin.IsErrorPink(mat) || !mat.shader.isSupported
                     || mat.shader.name == "Hidden/InternalErrorShader";
                 if (!pink) continue;
-                // Handled: a rule or the shader name gives it an action the sweep will take.
-                if (Plugin.GetAction(mat) != ShaderAction.Original) continue;
+                // Handled: a rule or the shader name gives it an action the sweep will take, unless
+                // TryReplaceMaterial's option-3 gate vetoes it (a baseline name on a vanilla shader).
+                bool vetoed = Plugin._baselineMatNames.Contains(Plugin.StripInstance(mat.name))
+                    && (ShaderVanillaByName(mat.shader.name) || Plugin.CanonicalShaderIds.Contains(mat.shader.GetInstanceID()))
+                    && !Plugin._prefabScopedModMatIds.Contains(mat.GetInstanceID());
+                if (!vetoed && Plugin.GetAction(mat) != ShaderAction.Original) continue;
                 Plugin.ModShaderDlls.TryGetValue(mat.shader.name, out string? dll);
                 Plugin.Log.LogInfo($"[Pink] mat='{mat.name}'  shader='{mat.shader.name}'  supported={mat.shader.isSupported}" +
-                    $"  errorPink={Plugin.IsErrorPink(mat)}  dll='{dll ?? "unknown"}'");
+                    $"  errorPink={Plugin.IsErrorPink(mat)}  dll='{dll ?? "unknown"}'" + (vetoed ? "  vetoed (vanilla name on a vanilla shader)" : string.Empty));
                 count++;
             }
             args.Context.AddString($"ShaderHelperForMac: {count} unhandled pink/unsupported material(s). Check BepInEx/LogOutput.log for [Pink] lines.");

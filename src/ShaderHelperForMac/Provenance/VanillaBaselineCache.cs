@@ -70,7 +70,8 @@ namespace ShaderHelperForMac.Provenance
 
         /// <summary>
         /// Adds the cache file's names to the caller's sets. False when the file is missing or
-        /// can't be read; the sets are then left as they were.
+        /// can't be read (the sets are then left as they were), or holds no material and no
+        /// shader names: such a baseline can't tell vanilla from mod materials.
         /// </summary>
         internal static bool TryLoad(string configDir, ManualLogSource log, HashSet<string> matNames, HashSet<string> bundleNames,
             HashSet<string> shaderNames, out string? valheimVersion)
@@ -86,6 +87,7 @@ namespace ShaderHelperForMac.Provenance
                 return false;
             }
 
+            int matsBefore = matNames.Count, shadersBefore = shaderNames.Count;
             HashSet<string>? target = null;
             foreach (string line in lines)
             {
@@ -101,6 +103,11 @@ namespace ShaderHelperForMac.Provenance
                 target?.Add(line);
             }
             if (valheimVersion?.Length == 0) valheimVersion = null;
+            if (matNames.Count == matsBefore && shaderNames.Count == shadersBefore)
+            {
+                log.LogWarning($"[VanillaCache] '{path}' holds no material and no shader names.");
+                return false;
+            }
             log.LogDebug($"[VanillaCache] read '{path}' (captured for Valheim '{valheimVersion ?? "unknown"}').");
             return true;
         }
