@@ -28,6 +28,15 @@ namespace ShaderHelperForMac.Commands
             || Plugin.ValheimShaderNameSet.Contains(shaderName)
             || Plugin.UnityBuiltInShaderNameSet.Contains(shaderName);
 
+        /// <summary>
+        /// TryReplaceMaterial's option-3 veto: a baseline material name on a vanilla-named or
+        /// canonical shader, not scoped to a mod prefab, is the game's own and left as it is.
+        /// </summary>
+        internal static bool VetoedAsVanilla(Material mat) =>
+            Plugin._baselineMatNames.Contains(Plugin.StripInstance(mat.name))
+            && (ShaderVanillaByName(mat.shader.name) || Plugin.CanonicalShaderIds.Contains(mat.shader.GetInstanceID()))
+            && !Plugin._prefabScopedModMatIds.Contains(mat.GetInstanceID());
+
         // Every live material but the plugin's own two replacement materials.
         private static IEnumerable<Material> LiveMaterials() =>
             Resources.FindObjectsOfTypeAll<Material>().Where(m =>
@@ -44,9 +53,7 @@ namespace ShaderHelperForMac.Commands
                 if (!pink) continue;
                 // Handled: a rule or the shader name gives it an action the sweep will take, unless
                 // TryReplaceMaterial's option-3 gate vetoes it (a baseline name on a vanilla shader).
-                bool vetoed = Plugin._baselineMatNames.Contains(Plugin.StripInstance(mat.name))
-                    && (ShaderVanillaByName(mat.shader.name) || Plugin.CanonicalShaderIds.Contains(mat.shader.GetInstanceID()))
-                    && !Plugin._prefabScopedModMatIds.Contains(mat.GetInstanceID());
+                bool vetoed = VetoedAsVanilla(mat);
                 if (!vetoed && Plugin.GetAction(mat) != ShaderAction.Original) continue;
                 Plugin.ModShaderDlls.TryGetValue(mat.shader.name, out string? dll);
                 Plugin.Log.LogInfo($"[Pink] mat='{mat.name}'  shader='{mat.shader.name}'  supported={mat.shader.isSupported}" +
@@ -167,7 +174,7 @@ namespace ShaderHelperForMac.Commands
                 bool scoped = Plugin._prefabScopedModMatIds.Contains(id);
                 Emit($"mat='{mat.name}' id={id}  shader='{mat.shader.name}' (id={mat.shader.GetInstanceID()}, supported={mat.shader.isSupported})");
                 Emit($"  gate: nameInBaseline={isBaseline}  shaderVanillaByName={vanillaByName}  shaderCanonicalById={canonical}" +
-                     $"  prefabScopeOverride={scoped}  → {(isBaseline && (vanillaByName || canonical) && !scoped ? "VETOED (vanilla, left as is)" : "admitted")}");
+                     $"  prefabScopeOverride={scoped}  → {(VetoedAsVanilla(mat) ? "VETOED (vanilla, left as is)" : "admitted")}");
                 Emit($"  rules: hard={Plugin.IsHardMatRule(mat)}  soft={PatchBatch.IsSoftMatRule(mat)}  explicit={PatchBatch.IsExplicitMatRule(mat)}" +
                      $"  forcedByShaderName={Plugin.IsForceTransparent(mat.shader.name) || Plugin.IsForceFallback(mat.shader.name)}" +
                      $"  aggressivelySwappable={Plugin.IsAggressivelySwappable(mat.shader.name)}");
