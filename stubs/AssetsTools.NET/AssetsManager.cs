@@ -67,9 +67,6 @@ namespace AssetsTools.NET.Extra
             return bundle;
         }
 
-        public BundleFileInstance LoadBundleFile(string path, bool unpackIfPacked = true) =>
-            LoadBundleFile(File.OpenRead(path), path, unpackIfPacked);
-
         public AssetsFileInstance LoadAssetsFileFromBundle(BundleFileInstance bunInst, int index, bool loadDeps = false)
         {
             if (index != 0) throw new ArgumentOutOfRangeException(nameof(index), "stand-in bundles hold one assets file");

@@ -18,7 +18,6 @@ namespace ExampleMod
 
         void Awake()
         {
-            var dir = Path.GetDirectoryName(typeof(ExampleModPlugin).Assembly.Location);
             var fromFile = AssetBundle.LoadFromFile(Path.Combine(Paths.PluginPath, "ExampleMod", "coolmod_assets"));
             AssetBundle embedded;
             using (var s = typeof(ExampleModPlugin).Assembly.GetManifestResourceStream("ExampleMod.coolmod_embedded"))

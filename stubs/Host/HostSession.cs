@@ -35,9 +35,6 @@ namespace Host
         public bool Echo { get; set; } = true;
         public bool Quit { get; private set; }
 
-        /// <summary>The plugin assemblies BepInEx's loader found, and the plugin objects it created.</summary>
-        public readonly List<BaseUnityPlugin> Plugins = new List<BaseUnityPlugin>();
-
         HostSession(string world, IEnumerable<string> plugins)
         {
             GameRoot = Path.Combine(Path.GetTempPath(), "shaderhelper-host-" + Guid.NewGuid().ToString("N").Substring(0, 8));
@@ -90,6 +87,14 @@ namespace Host
                 _captured.Clear();
                 return s;
             }
+        }
+
+        /// <summary>When the host ends: stops logging and deletes the copied game folder.</summary>
+        public void End()
+        {
+            ManualLogSource.Listeners.Remove(Log);
+            lock (_gate) { _logFile?.Dispose(); _logFile = null; }
+            Directory.Delete(GameRoot, true);
         }
 
         void Log(string line)
@@ -162,7 +167,7 @@ namespace Host
             foreach (var (meta, type) in found.OrderBy(p => p.meta.GUID, StringComparer.Ordinal))
             {
                 Emit("[Info   :   BepInEx] Loading [" + meta.Name + " " + meta.Version + "]");
-                Plugins.Add((BaseUnityPlugin)manager.AddComponent(type));
+                manager.AddComponent(type);
             }
         }
 
@@ -234,8 +239,7 @@ namespace Host
             {
                 switch (w[0].ToLowerInvariant())
                 {
-                    case "help": Emit(HelpText); return;
-                    case "quit": case "exit": Quit = true; return;
+                    case "quit": Quit = true; return;
                     case "frames": Frames(w.Length > 1 ? int.Parse(w[1]) : 1); return;
                     case "seconds": Engine.RunSeconds(w.Length > 1 ? F(w[1]) : 1f); return;
                     case "hitch": Engine.SlowNextFrameMs = w.Length > 1 ? int.Parse(w[1]) : 200; Frames(2); return;
@@ -249,7 +253,7 @@ namespace Host
                     case "join": EnterWorld(); Frames(60); return;
                     case "map": OpenMap(); return;
                 }
-                if (!_terminal.TryRunCommand(line)) Emit("Unknown command or verb: " + w[0] + " (try 'help')");
+                if (!_terminal.TryRunCommand(line)) Emit("Unknown command or verb: " + w[0]);
                 else Frames(1);
             }
             catch (Exception e) when (!(e is OutOfMemoryException))

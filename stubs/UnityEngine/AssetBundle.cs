@@ -158,19 +158,11 @@ namespace UnityEngine.SceneManagement
     public struct Scene
     {
         public string name { get; internal set; }
-        public bool isLoaded => name != null;
     }
 
     public static class SceneManager
     {
         public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
-        static Scene _active;
-        public static Scene GetActiveScene() => _active;
-
-        internal static void Raise(string name)
-        {
-            _active = new Scene { name = name };
-            sceneLoaded?.Invoke(_active, LoadSceneMode.Single);
-        }
+        internal static void Raise(string name) => sceneLoaded?.Invoke(new Scene { name = name }, LoadSceneMode.Single);
     }
 }

@@ -36,18 +36,13 @@ namespace UnityEngine
         public static float unscaledDeltaTime => deltaTime;
         /// <summary>Game time at the start of this frame: the sum of the frames' durations.</summary>
         public static float time { get; internal set; }
-        public static float unscaledTime => time;
-        public static float timeScale { get; set; } = 1f;
         /// <summary>Real time: each frame counts at least 1/60 s, time between frames counts as it passes.</summary>
         public static float realtimeSinceStartup => StandIn.Engine.RealBase + (float)StandIn.Engine.FrameWatch.Elapsed.TotalSeconds;
-        public static float realtimeSinceStartupAsDouble => realtimeSinceStartup;
     }
 
     public static class Application
     {
         public static string dataPath { get; set; } = "";
-        public static string version { get; set; } = "0.0";
-        public static bool isBatchMode => true;
     }
 }
 
@@ -110,7 +105,6 @@ namespace UnityEngine.StandIn
 
         internal static void Stop(Coroutine co) { if (co != null) co.Done = true; }
         internal static void Stop(MonoBehaviour owner, IEnumerator routine) { foreach (var c in _coroutines.Where(c => c.Owner == owner && c.Root == routine)) c.Done = true; }
-        internal static void StopAll(MonoBehaviour owner) { foreach (var c in _coroutines.Where(c => c.Owner == owner)) c.Done = true; }
 
         internal static void Track(AsyncOperation op) => _pending.Add(op);
 

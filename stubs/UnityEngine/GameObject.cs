@@ -30,7 +30,6 @@ namespace UnityEngine
 
         public Transform transform => (Transform)Components[0];
         public GameObject gameObject => this;
-        public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => _activeSelf && !IsAsset && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public string tag { get; set; } = "Untagged";
         public int layer { get; set; }
@@ -157,8 +156,6 @@ namespace UnityEngine
         Transform _parent;
 
         public Vector3 localPosition { get; set; }
-        public Quaternion rotation { get; set; } = Quaternion.identity;
-        public Vector3 localScale { get; set; } = Vector3.one;
 
         public Vector3 position
         {
@@ -168,8 +165,6 @@ namespace UnityEngine
 
         public Transform parent { get => _parent; set => SetParent(value); }
         public Transform root => _parent == null ? this : _parent.root;
-        public int childCount => Children.Count;
-        public Transform GetChild(int index) => Children[index];
 
         public void SetParent(Transform p) => SetParent(p, true);
 
@@ -200,7 +195,6 @@ namespace UnityEngine
         public Coroutine StartCoroutine(IEnumerator routine) => StandIn.Engine.Start(this, routine);
         public void StopCoroutine(Coroutine routine) => StandIn.Engine.Stop(routine);
         public void StopCoroutine(IEnumerator routine) => StandIn.Engine.Stop(this, routine);
-        public void StopAllCoroutines() => StandIn.Engine.StopAll(this);
 
         internal override void OnDestroyStandIn() => StandIn.Engine.Destroyed(this);
     }

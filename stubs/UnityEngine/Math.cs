@@ -113,7 +113,6 @@ namespace UnityEngine
         public static float Clamp01(float v) => v < 0 ? 0 : v > 1 ? 1 : v;
         public static float Clamp(float v, float lo, float hi) => v < lo ? lo : v > hi ? hi : v;
         public static float Abs(float v) => Math.Abs(v);
-        public static bool Approximately(float a, float b) => Math.Abs(a - b) < Math.Max(1e-6f * Math.Max(Math.Abs(a), Math.Abs(b)), 1e-45f * 8);
 
         /// <summary>sRGB to linear, per channel.</summary>
         public static float GammaToLinearSpace(float v) =>

@@ -42,10 +42,6 @@ namespace UnityEngine
             }
         }
 
-        public static void DestroyImmediate(Object obj) => Destroy(obj);
-
-        public static void DontDestroyOnLoad(Object target) { }
-
         internal virtual void OnDestroyStandIn() { }
 
         /// <summary>Clones an object: a GameObject with its hierarchy, or a Material.</summary>

@@ -10,10 +10,8 @@ namespace UnityEngine
     {
         Material[] _shared = new Material[0];
         HashSet<Material> _owned = new HashSet<Material>();
-        MaterialPropertyBlock _block;
 
         public bool enabled { get; set; } = true;
-        public bool isVisible => enabled && gameObject.activeInHierarchy;
 
         public Material[] sharedMaterials
         {
@@ -51,13 +49,12 @@ namespace UnityEngine
         }
 
         public void GetSharedMaterials(List<Material> m) { m.Clear(); m.AddRange(_shared); }
-        public void GetMaterials(List<Material> m) { m.Clear(); m.AddRange(materials); }
 
         public Bounds bounds => new Bounds(transform.position, Vector3.one);
 
-        public bool HasPropertyBlock() => _block != null && !_block.isEmpty;
-        public void GetPropertyBlock(MaterialPropertyBlock properties) { properties.Clear(); if (_block != null) properties.CopyFrom(_block); }
-        public void SetPropertyBlock(MaterialPropertyBlock properties) { _block = new MaterialPropertyBlock(); if (properties != null) _block.CopyFrom(properties); }
+        /// <summary>Nothing sets a block on a stand-in renderer, so it never has one.</summary>
+        public bool HasPropertyBlock() => false;
+        public void GetPropertyBlock(MaterialPropertyBlock properties) => properties.Clear();
 
         internal override void AfterClone() { _shared = (Material[])_shared.Clone(); _owned = new HashSet<Material>(); }
     }
@@ -86,12 +83,10 @@ namespace UnityEngine
     public sealed class MaterialPropertyBlock
     {
         readonly Dictionary<string, Color> _colors = new Dictionary<string, Color>();
-        public bool isEmpty => _colors.Count == 0;
         public void Clear() => _colors.Clear();
         public void SetColor(string name, Color value) => _colors[name] = value;
         /// <summary>Colour.clear when unset.</summary>
         public Color GetColor(string name) => _colors.TryGetValue(name, out var c) ? c : Color.clear;
-        internal void CopyFrom(MaterialPropertyBlock o) { foreach (var p in o._colors) _colors[p.Key] = p.Value; }
     }
 
     public struct GradientColorKey

@@ -92,7 +92,6 @@ namespace UnityEngine
         }
 
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
 
         public string[] shaderKeywords
         {
@@ -109,9 +108,6 @@ namespace UnityEngine
         public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
 
         public bool HasProperty(string property) => _shader != null && _shader.FindProperty(property) != null;
-        public bool HasFloat(string property) => _shader?.FindProperty(property, ShaderPropertyType.Float, ShaderPropertyType.Range) != null;
-        public bool HasColor(string property) => _shader?.FindProperty(property, ShaderPropertyType.Color) != null;
-        public bool HasTexture(string property) => _shader?.FindProperty(property, ShaderPropertyType.Texture) != null;
 
         Vector4 Value(string property)
         {
@@ -121,7 +117,6 @@ namespace UnityEngine
         }
 
         public float GetFloat(string property) => Value(property).x;
-        public int GetInt(string property) => (int)Value(property).x;
         public Color GetColor(string property) => Value(property);
         public Vector4 GetVector(string property) => Value(property);
         public void SetFloat(string property, float value) => _vectors[property] = new Vector4(value, 0, 0, 0);
@@ -172,12 +167,8 @@ namespace UnityEngine
         public virtual int height { get; set; }
         public bool isReadable { get; internal set; } = true;
         public virtual GraphicsFormat graphicsFormat => GraphicsFormat.R8G8B8A8_SRGB;
-        public FilterMode filterMode { get; set; }
-        public TextureWrapMode wrapMode { get; set; }
     }
 
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
     public enum TextureFormat
     {
         Alpha8 = 1, ARGB4444, RGB24, RGBA32, ARGB32, RGB565, R16, DXT1, DXT5, RGBA4444, BGRA32, RHalf, RGHalf, RFloat, RGFloat,
@@ -188,7 +179,6 @@ namespace UnityEngine
     public sealed class Texture2D : Texture
     {
         internal Color32[] Pixels;
-        int _uploads;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
 
@@ -204,9 +194,6 @@ namespace UnityEngine
         public TextureFormat format { get; }
         public int mipmapCount { get; internal set; }
 
-        /// <summary>How many times Apply uploaded the CPU copy.</summary>
-        public int uploadCount => _uploads;
-
         /// <summary>A live view of the CPU copy: writes go straight into the texture.</summary>
         public NativeArray<T> GetRawTextureData<T>() where T : struct
         {
@@ -217,14 +204,11 @@ namespace UnityEngine
 
         public Color32[] GetPixels32() { if (!isReadable) throw new InvalidOperationException("Texture '" + name + "' is not readable."); return (Color32[])Pixels.Clone(); }
         public void SetPixels32(Color32[] colors) => Array.Copy(colors, Pixels, Pixels.Length);
-        public Color GetPixel(int x, int y) => Pixels[y * width + x];
-        public void SetPixel(int x, int y, Color c) => Pixels[y * width + x] = c;
 
         public void Apply() => Apply(true, false);
         public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
         {
-            _uploads++;
             if (makeNoLongerReadable) isReadable = false;
         }
     }
@@ -246,7 +230,6 @@ namespace UnityEngine.Rendering
         readonly string[] _names;
         internal LocalKeywordSpace(string[] names) { _names = names; }
         public string[] keywordNames => (string[])(_names ?? new string[0]).Clone();
-        public uint keywordCount => (uint)(_names?.Length ?? 0);
     }
 
     public class CommandBuffer { }

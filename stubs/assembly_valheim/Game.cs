@@ -30,8 +30,6 @@ public class ZNetScene : MonoBehaviour
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnDestroy() { if (instance == this) instance = null; }
-
-    public GameObject GetPrefab(string name) => m_prefabs.FirstOrDefault(p => p != null && p.name == name);
 }
 
 public class ObjectDB : MonoBehaviour

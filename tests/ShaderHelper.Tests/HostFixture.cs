@@ -8,7 +8,7 @@ using Xunit;
 namespace ShaderHelper.Tests
 {
     /// <summary>One host session for the whole run: Harmony patches and the engine's registry are process-wide.</summary>
-    public sealed class HostFixture
+    public sealed class HostFixture : System.IDisposable
     {
         public HostFixture()
         {
@@ -17,6 +17,8 @@ namespace ShaderHelper.Tests
         }
 
         public HostSession Session { get; }
+
+        public void Dispose() => Session.End();
 
         /// <summary>What the plugin printed from its Awake through the world load.</summary>
         public string StartOutput { get; }

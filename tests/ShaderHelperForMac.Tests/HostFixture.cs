@@ -10,7 +10,7 @@ using Xunit;
 namespace ShaderHelperForMac.Tests
 {
     /// <summary>One host session for the whole run: Harmony patches and the engine's registry are process-wide.</summary>
-    public sealed class HostFixture
+    public sealed class HostFixture : System.IDisposable
     {
         public HostFixture()
         {
@@ -19,6 +19,8 @@ namespace ShaderHelperForMac.Tests
         }
 
         public HostSession Session { get; }
+
+        public void Dispose() => Session.End();
 
         /// <summary>What the plugin printed from its Awake through the world load.</summary>
         public string StartOutput { get; }
