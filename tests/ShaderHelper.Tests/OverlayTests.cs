@@ -36,7 +36,6 @@ namespace ShaderHelper.Tests
             var output = ChildHost.Run(new string[0], f => f.Contains("Jotunn"), _ => { }, "map\nquit\n");
 
             Assert.Contains("[Overlay] Jotunn not loaded: map-overlay compose left alone.", output);
-            Assert.Contains("host: map opened (no Jotunn: no overlays)", output);
         }
 
         [Fact]

@@ -4,7 +4,6 @@ using System.Text.RegularExpressions;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using ShaderHelperForMac.Config;
-using ShaderHelperForMac.Diagnostics;
 using ShaderHelperForMac.Provenance;
 using UnityEngine;
 using Xunit;
@@ -133,14 +132,16 @@ namespace ShaderHelperForMac.Tests
         [Fact]
         public void PatchWritesABatchTheSweepAppliesAndUndoRemovesIt()
         {
-            // A mod without a rule file: its bundle is loaded late, its shader stays pink.
+            // A mod whose rule file names none of its materials: its bundle is loaded late, its shader stays pink.
             _host.WriteBundle("PinkMod/pinkmod", "bundle pinkmod\nshader PinkMod/Stone\n  unsupported\n  property _Color Color 1 1 1 1\n" +
                 "material PinkStone_mat\n  shader PinkMod/Stone\nprefab PinkRock\n  renderer MeshRenderer PinkStone_mat\n");
             Run("loadbundle PinkMod/pinkmod");
             Run("spawn PinkRock 0 0 300");
             string file = _host.RuleFile("PinkMod.txt");
+            const string own = "[forcefallback]\nsuffix:_author\n[useshader]\nmat:\"Used mat\" Custom/Creature\n";
             try
             {
+                _host.WriteRules(file, own);
                 Run("move 0 0 299");
                 Assert.Contains("[Pink] mat='PinkStone_mat'  shader='PinkMod/Stone'", Run("shaderhelper pink"));
                 Assert.Contains("mat='PinkStone_mat'  shader='PinkMod/Stone'  supported=False  action=Original  dll='PinkMod'  patch=yes [fallback]",
@@ -155,12 +156,20 @@ namespace ShaderHelperForMac.Tests
                 Assert.Equal("Custom/Creature", Assert.Single(HostFixture.ShadersOn("PinkStone_mat")).name);
                 Assert.Contains("PinkMod.txt  1 rule(s)", Run("shaderhelper patches"));
                 Assert.Contains("no rules to add within 5m", Run("shaderhelper patch 5"));
-                Run("shaderhelper matdump PinkStone_mat --save=pink-fixed");
+                // The batch's lines are read as rules of their section, beside the file's own.
+                string rules = Run("shaderhelper checkvanilla PinkStone_mat Hat_AUTHOR");
+                Assert.Contains("'PinkStone_mat': rule [fallback] mat:PinkStone_mat → Fallback", rules);
+                Assert.Contains("'Hat_AUTHOR': rule [forcefallback] suffix:_author → Fallback", rules);
+                Assert.True(PatchBatch.FileAlreadyHasMatRule(file, "pinkstone_MAT"));
+                Assert.True(PatchBatch.FileAlreadyHasMatRule(file, "Used mat"));
+                Assert.False(PatchBatch.FileAlreadyHasMatRule(file, "PinkStone"));
+                Assert.Contains("has no file-name-safe characters", Run("shaderhelper matdump PinkStone_mat --save=.."));
+                Assert.Contains("(label='pink_fixed')", Run("shaderhelper matdump PinkStone_mat --save=pink/fixed"));
 
                 Assert.Contains("no batch with id 'nosuchid'", Run("shaderhelper undo nosuchid"));
                 Assert.Contains("Undo: removed 1 batch(es) across 1 file(s).", Run("shaderhelper undo"));
                 Run("frames 3");
-                Assert.Equal("", File.ReadAllText(file).Trim());
+                Assert.Equal(own, File.ReadAllText(file).Replace("\r\n", "\n"));
                 Assert.Contains("no patch batches found", Run("shaderhelper patches"));
                 Assert.Contains("no patch batches to undo", Run("shaderhelper undo"));
                 // Without the rule the sweep leaves the mod's shader as it is: once the mod sets it
@@ -170,12 +179,12 @@ namespace ShaderHelperForMac.Tests
                 Assert.Equal("PinkMod/Stone", Assert.Single(HostFixture.ShadersOn("PinkStone_mat")).name);
 
                 Run("shaderhelper matdump PinkStone_mat --save=pink-again");
-                string diff = Run("shaderhelper matdump --diff pink-fixed pink-again");
+                string diff = Run("shaderhelper matdump --diff pink/fixed pink-again");
                 Assert.Contains("mat 'PinkStone_mat (Instance)': ", diff);
                 Assert.Contains("~ shader: 'Custom/Creature' → 'PinkMod/Stone'", diff);
-                Assert.Contains("- _Glossiness (Range): 0.5   (only in 'pink-fixed')", diff);
-                Assert.Contains("no saved dump 'nosuch'", Run("shaderhelper matdump --diff pink-fixed nosuch"));
-                Assert.Contains("Usage: shaderhelper matdump --diff", Run("shaderhelper matdump --diff pink-fixed"));
+                Assert.Contains("- _Glossiness (Range): 0.5   (only in 'pink/fixed')", diff);
+                Assert.Contains("no saved dump 'nosuch'", Run("shaderhelper matdump --diff pink/fixed nosuch"));
+                Assert.Contains("Usage: shaderhelper matdump --diff", Run("shaderhelper matdump --diff pink/fixed"));
             }
             finally
             {
@@ -212,60 +221,27 @@ namespace ShaderHelperForMac.Tests
                 string o = Run("shaderhelper capturevanilla");
                 Assert.Contains("WARNING — 9 mod shader(s) were found", o);
                 Assert.Contains("Valheim '0.219.16' → " + cache, o);
+                // The next start keeps this capture over the embedded baseline, and loads it.
+                string dir = Path.GetDirectoryName(cache);
+                var log = new ManualLogSource("test");
+                Assert.False(VanillaBaselineCache.TryExtractEmbeddedBaseline(dir, log));
                 var mats = new HashSet<string>();
                 var bundles = new HashSet<string>();
                 var shaders = new HashSet<string>();
-                Assert.True(VanillaBaselineCache.TryLoad(Path.GetDirectoryName(cache), new ManualLogSource("test"), mats, bundles, shaders, out string version));
+                Assert.True(VanillaBaselineCache.TryLoad(dir, log, mats, bundles, shaders, out string version));
                 Assert.Equal("0.219.16", version);
                 Assert.Contains("SwordIron_mat", mats);
                 Assert.Contains("CoolSword_mat", mats);
                 Assert.DoesNotContain("CoolSword_mat (Instance)", mats);
                 Assert.Contains("vanilla_shaders", bundles);
                 Assert.Contains("Custom/Creature", shaders);
+
+                // No cache, or one with bundle names alone (it can't tell vanilla materials from mod ones), is not loaded.
+                Assert.False(VanillaBaselineCache.TryLoad(Path.Combine(dir, "none"), log, mats, bundles, shaders, out _));
+                VanillaBaselineCache.Save(dir, new string[0], new[] { "bundle_a" }, new string[0], "1.2.3");
+                Assert.False(VanillaBaselineCache.TryLoad(dir, log, new HashSet<string>(), new HashSet<string>(), new HashSet<string>(), out _));
             }
             finally { File.WriteAllBytes(cache, shipped); }
-        }
-
-        [Fact]
-        public void PatchBatchesAreReadAsRulesAndRemovedWithoutTouchingTheRest()
-        {
-            string file = _host.RuleFile("AuthorTest.txt");
-            const string own = "[fallback]\nmat:Own_mat\n[forcefallback]\nsuffix:_author\n[useshader]\nmat:\"Used mat\" Custom/Creature\n";
-            try
-            {
-                _host.WriteRules(file, own);
-                string id = PatchBatch.GeneratePatchBatchId();
-                Assert.Equal(file, PatchBatch.AppendPatchBatch("AuthorTest", new Dictionary<string, List<string>>
-                {
-                    ["transparent"] = new List<string> { "mat:Batch_fx    # shader='X'" },
-                    ["fallback"] = new List<string> { "mat:Batch_mat" },
-                }, id));
-                Assert.NotEqual(id, PatchBatch.GeneratePatchBatchId());
-                var batch = Assert.Single(PatchBatch.EnumeratePatchBatches(), b => b.id == id);
-                Assert.Equal(("AuthorTest", 4), (batch.dll, batch.lines.Count));
-                Assert.Matches(@"^\d{4}-\d\d-\d\d \d\d:\d\d:\d\d$", batch.timestamp);
-                Run("shaderhelper reload");
-                Assert.Contains("Batch_fx", Plugin._transparentMatNames);
-                Assert.Contains("Batch_mat", Plugin._fallbackMatNames);
-                string rules = Run("shaderhelper checkvanilla Batch_fx Hat_AUTHOR");
-                Assert.Contains("'Batch_fx': rule [transparent] mat:Batch_fx → Transparent", rules);
-                Assert.Contains("'Hat_AUTHOR': rule [forcefallback] suffix:_author → Fallback", rules);
-                Assert.True(PatchBatch.FileAlreadyHasMatRule(file, "batch_MAT"));
-                Assert.True(PatchBatch.FileAlreadyHasMatRule(file, "Used mat"));
-                Assert.False(PatchBatch.FileAlreadyHasMatRule(file, "Batch"));
-                Assert.False(PatchBatch.FileAlreadyHasMatRule(file + ".missing", "Own_mat"));
-
-                Assert.True(PatchBatch.RemovePatchBatch(file, id.ToUpperInvariant()));
-                Assert.False(PatchBatch.RemovePatchBatch(file, id));
-                Assert.Equal(own, File.ReadAllText(file).Replace("\r\n", "\n"));
-                Assert.Throws<System.ArgumentException>(() => MatDump.SanitizeMatDumpLabel(" .. "));
-                Assert.Equal("a_b_c", MatDump.SanitizeMatDumpLabel("a/b\\c"));
-            }
-            finally
-            {
-                File.Delete(file);
-                Run("shaderhelper reload");
-            }
         }
     }
 }

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -28,11 +29,18 @@ namespace ShaderHelperForMac.Tests
         /// <summary>The plugin's rule file of that name in the session's game folder.</summary>
         public string RuleFile(string name) => Path.Combine(Session.GameRoot, "BepInEx", "config", "ShaderHelperForMac", name);
 
-        /// <summary>Writes a rule file, then gives the plugin's file watcher (another thread) time to reload first.</summary>
+        /// <summary>Writes a rule file, then waits (at most 10 s) until the plugin's file watcher, on another thread, has
+        /// reloaded the rules.</summary>
         public void WriteRules(string file, string text)
         {
+            Session.TakeOutput();
             File.WriteAllText(file, text);
-            Thread.Sleep(300);
+            var watch = Stopwatch.StartNew();
+            while (!Session.TakeOutput().Contains("Config loaded:"))
+            {
+                Assert.True(watch.Elapsed.TotalSeconds < 10, "the rule files were not reloaded after " + file + " was written");
+                Thread.Sleep(10);
+            }
         }
 
         /// <summary>Writes a bundle file under BepInEx/plugins, as a mod ships one.</summary>

@@ -1,9 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using BepInEx.Logging;
 using ShaderHelperForMac.Config;
-using ShaderHelperForMac.Provenance;
 using UnityEngine;
 using Xunit;
 
@@ -85,18 +83,23 @@ namespace ShaderHelperForMac.Tests
                 "[fallback]\nmat:Soft#1\nmat:WoodWall_mat\n[transparent]\nsuffix:_softfx\n[original]\nmat:Kept_mat\n[prefab]\npiece_woodwall\n", () =>
             {
                 _host.Sweep();
-                Material M(string name) => new Material(Shader.Find("Standard")) { name = name };
-                Assert.True(PatchBatch.IsHardMatRule(M("Spark_HardFX (Instance)")));
-                Assert.True(PatchBatch.IsHardMatRule(M("Used mat")));
-                Assert.False(PatchBatch.IsHardMatRule(M("Soft#1")));
-                Assert.True(PatchBatch.IsSoftMatRule(M("Soft#1")));
-                Assert.True(PatchBatch.IsSoftMatRule(M("Smoke_softfx")));
-                Assert.True(PatchBatch.IsSoftMatRule(M("Kept_mat")));
-                Assert.False(PatchBatch.IsSoftMatRule(M("Spark_hardfx")));
-                // A soft rule on a vanilla name counts only for materials under a [prefab] root.
-                Assert.False(PatchBatch.IsSoftMatRule(M("WoodWall_mat")));
-                Renderer wall = Resources.FindObjectsOfTypeAll<Renderer>().First(r => r.transform.root.name.StartsWith("piece_woodwall"));
-                Assert.True(PatchBatch.IsSoftMatRule(wall.sharedMaterial));
+                var made = new List<Material>();
+                Material M(string name) { var m = new Material(Shader.Find("Standard")) { name = name }; made.Add(m); return m; }
+                try
+                {
+                    Assert.True(PatchBatch.IsHardMatRule(M("Spark_HardFX (Instance)")));
+                    Assert.True(PatchBatch.IsHardMatRule(M("Used mat")));
+                    Assert.False(PatchBatch.IsHardMatRule(M("Soft#1")));
+                    Assert.True(PatchBatch.IsSoftMatRule(M("Soft#1")));
+                    Assert.True(PatchBatch.IsSoftMatRule(M("Smoke_softfx")));
+                    Assert.True(PatchBatch.IsSoftMatRule(M("Kept_mat")));
+                    Assert.False(PatchBatch.IsSoftMatRule(M("Spark_hardfx")));
+                    // A soft rule on a vanilla name counts only for materials under a [prefab] root.
+                    Assert.False(PatchBatch.IsSoftMatRule(M("WoodWall_mat")));
+                    Renderer wall = Resources.FindObjectsOfTypeAll<Renderer>().First(r => r.transform.root.name.StartsWith("piece_woodwall"));
+                    Assert.True(PatchBatch.IsSoftMatRule(wall.sharedMaterial));
+                }
+                finally { made.ForEach(Object.Destroy); }
             });
         }
 
@@ -114,24 +117,6 @@ namespace ShaderHelperForMac.Tests
             Assert.Equal("Legacy Shaders/Particles/Additive", HostFixture.ShadersOn("Test_hunfx").Single().name);
             Assert.Equal("Legacy Shaders/Particles/Alpha Blended", HostFixture.ShadersOn("Test_spark").Single().name);
             Assert.Equal("TestFX/Plain", HostFixture.ShadersOn("Test_plain").Single().name);
-        }
-
-        [Fact]
-        public void UserCaptureIsKeptOverTheEmbeddedBaseline()
-        {
-            var log = new ManualLogSource("test");
-            string dir = Path.Combine(_host.Session.GameRoot, "capture-test");
-            Assert.False(VanillaBaselineCache.TryLoad(dir, log, new HashSet<string>(), new HashSet<string>(), new HashSet<string>(), out _));
-            // A cache with bundle names alone can't tell vanilla materials from mod ones.
-            VanillaBaselineCache.Save(dir, new string[0], new[] { "bundle_a" }, new string[0], "1.2.3");
-            Assert.False(VanillaBaselineCache.TryLoad(dir, log, new HashSet<string>(), new HashSet<string>(), new HashSet<string>(), out _));
-            VanillaBaselineCache.Save(dir, new[] { "Mat A" }, new[] { "bundle_a" }, new[] { "Shader/A" }, "1.2.3");
-            Assert.False(VanillaBaselineCache.TryExtractEmbeddedBaseline(dir, log));
-            var mats = new HashSet<string>();
-            var bundles = new HashSet<string>();
-            var shaders = new HashSet<string>();
-            Assert.True(VanillaBaselineCache.TryLoad(dir, log, mats, bundles, shaders, out string version));
-            Assert.Equal(("Mat A", "bundle_a", "Shader/A", "1.2.3"), (mats.Single(), bundles.Single(), shaders.Single(), version));
         }
     }
 }

@@ -38,11 +38,16 @@ namespace ShaderHelperForMac.Tests
             Assert.Contains("[BindProbe-ShaderFind] requestedName='Custom/Creature'", o);
 
             // A baseline captured for another game version is reported at the next world load.
+            string cached = Plugin._cachedValheimVersionForDriftCheck;
             Plugin._cachedValheimVersionForDriftCheck = "0.1.0";
-            Run("leave");
-            string join = Run("join");
-            Assert.Contains("version drift: cache was produced for Valheim '0.1.0' but this install reports '0.219.16'", join);
-            Assert.Contains("[SweepStart] trigger='ZNetScene.Awake'", join);
+            try
+            {
+                Run("leave");
+                string join = Run("join");
+                Assert.Contains("version drift: cache was produced for Valheim '0.1.0' but this install reports '0.219.16'", join);
+                Assert.Contains("[SweepStart] trigger='ZNetScene.Awake'", join);
+            }
+            finally { Plugin._cachedValheimVersionForDriftCheck = cached; }
         }
 
         [Fact]
@@ -165,10 +170,10 @@ namespace ShaderHelperForMac.Tests
                 File.AppendAllText(Path.Combine(copy, "BepInEx", "config", "ShaderHelperForMac", "ExampleMod.txt"), "\n[prefab]\nCoolLantern\n[hiderenderer]\nmat:CoolLanternGlow_mat\n");
             }, "quit\n");
 
+            int noFallback = output.IndexOf("No fallback shader found — transparent-only sweep running", StringComparison.Ordinal);
             int hidden = output.IndexOf("[HideRenderer] 'glow'", StringComparison.Ordinal);
             int rescued = output.IndexOf("[StartupRescue] Detached KeepRendererDisabled from 2 ParticleSystemRenderer(s)", StringComparison.Ordinal);
-            Assert.True(output.IndexOf("No fallback shader found — transparent-only sweep running", StringComparison.Ordinal) < hidden, output);
-            Assert.True(hidden >= 0 && rescued > hidden, output);
+            Assert.True(noFallback >= 0 && hidden > noFallback && rescued > hidden, output);
         }
     }
 }
