@@ -23,19 +23,13 @@ namespace Host.Tests
             change(copy);
             var start = new ProcessStartInfo("dotnet", new[] { Path.Combine(AppContext.BaseDirectory, "Host.dll"), "--world", copy }.Concat(args))
                 { RedirectStandardInput = true, RedirectStandardOutput = true };
-            try
-            {
-                using var host = Process.Start(start);
-                host.StandardInput.Write(input);
-                host.StandardInput.Close();
-                var output = host.StandardOutput.ReadToEnd();
-                host.WaitForExit();
-                return output;
-            }
-            finally
-            {
-                Directory.Delete(copy, true);
-            }
+            using var host = Process.Start(start);
+            host.StandardInput.Write(input);
+            host.StandardInput.Close();
+            var output = host.StandardOutput.ReadToEnd();
+            host.WaitForExit();
+            Directory.Delete(copy, true);
+            return output;
         }
     }
 }
