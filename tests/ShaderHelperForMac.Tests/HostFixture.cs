@@ -2,7 +2,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using Host;
+using Host.Tests;
 using UnityEngine;
 using Xunit;
 
@@ -10,21 +10,9 @@ using Xunit;
 
 namespace ShaderHelperForMac.Tests
 {
-    /// <summary>One host session for the whole run: Harmony patches and the engine's registry are process-wide.</summary>
-    public sealed class HostFixture : System.IDisposable
+    public sealed class HostFixture : PluginHostFixture
     {
-        public HostFixture()
-        {
-            Session = HostSession.Start("ShaderHelperForMac", echo: false);
-            StartOutput = Session.TakeOutput();
-        }
-
-        public HostSession Session { get; }
-
-        public void Dispose() => Session.End();
-
-        /// <summary>What the plugin printed from its Awake through the world load.</summary>
-        public string StartOutput { get; }
+        public HostFixture() : base("ShaderHelperForMac") { }
 
         /// <summary>The plugin's rule file of that name in the session's game folder.</summary>
         public string RuleFile(string name) => Path.Combine(Session.GameRoot, "BepInEx", "config", "ShaderHelperForMac", name);
