@@ -29,6 +29,16 @@ namespace UnityEngine
 
     public sealed class WaitForEndOfFrame : YieldInstruction { }
 
+    /// <summary>Waits real time, which the game's time scale does not slow; runs as a nested routine.</summary>
+    public sealed class WaitForSecondsRealtime : IEnumerator
+    {
+        readonly float _until;
+        public WaitForSecondsRealtime(float seconds) { _until = Time.realtimeSinceStartup + seconds; }
+        public object Current => null;
+        public bool MoveNext() => Time.realtimeSinceStartup < _until;
+        public void Reset() { }
+    }
+
     public static class Time
     {
         public static int frameCount { get; internal set; }

@@ -1,7 +1,9 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using HarmonyLib;
 using ShaderHelperForMac.Config;
+using ShaderHelperForMac.Replacement;
 using UnityEngine;
 using Xunit;
 
@@ -65,6 +67,19 @@ namespace ShaderHelperForMac.Tests
                 _host.Session.Run("shaderhelper reload");
             }
         }
+
+        [Fact]
+        public void ASweepThatThrowsLeavesTheNextSweepFree()
+        {
+            var harmony = new Harmony("tests.sweep-throws");
+            harmony.Patch(AccessTools.Method(typeof(ReplacementCore), nameof(ReplacementCore.TryReplaceMaterial)),
+                prefix: new HarmonyMethod(typeof(StartAndSweepTests), nameof(Throw)));
+            try { Assert.Contains("a renderer failed", _host.Sweep()); }
+            finally { harmony.UnpatchAll(harmony.Id); }
+            Assert.Contains("[SweepEnd]   trigger='console-sweep'", _host.Sweep());
+        }
+
+        static void Throw() => throw new System.InvalidOperationException("a renderer failed");
 
         [Fact]
         public void VanillaMaterialStaysUnderAHardRule()

@@ -197,11 +197,13 @@ namespace ShaderHelper.Facts
                 + (SeedDone ? notSeeded.ToString() + " not in the world-load seed" : "seed not built yet")
                 + "; " + MaterialLine.PrefabCheck(item, names));
 
-            int n = 0;
+            int n = 0, at = 0;
             foreach (var m in _seen)
             {
-                // e.g. 12 describable materials give 8 described lines, then "... 4 more"
-                if (n >= NamesPerLine) { log.LogInfo(string.Format("[Equip]   ... {0} more", _seen.Count - n)); break; }
+                // e.g. 12 describable materials give 8 described lines, then "... 4 more"; the rest
+                // is counted from the list position, so dropped descriptions are not counted again
+                if (n >= NamesPerLine) { log.LogInfo(string.Format("[Equip]   ... {0} more", _seen.Count - at)); break; }
+                at++;
                 string line;
                 try { line = MaterialLine.Describe(m); }
                 catch (Exception ex) { line = "'" + m.name + "' not describable: " + ex.GetType().Name; }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using UnityEngine;
@@ -34,7 +35,7 @@ namespace ShaderHelperForMac.Commands
             // last one wins.
             for (int i = 2; i < args.Length; i++)
             {
-                if (float.TryParse(args[i], out float r)) radius = r;
+                if (float.TryParse(args[i], NumberStyles.Float, CultureInfo.InvariantCulture, out float r)) radius = r;
                 else forceDll = args[i];
             }
             // If the user passed a DLL that matches a known mod shader DLL case-insensitively,
@@ -80,7 +81,7 @@ namespace ShaderHelperForMac.Commands
                     {
                         Plugin.Log.LogInfo($"[Patch] unattributed — paste into the owning mod's .txt under [{section}]:");
                         Plugin.Log.LogInfo($"[Patch]   mat:{materialKey}    # shader='{mat.shader.name}'  parent='{parentName}'  dist={dist:F1}m");
-                        Plugin.Log.LogInfo($"[Patch]   (or re-run: shaderhelper patch {radius} <DllName>  to auto-write to that file)");
+                        Plugin.Log.LogInfo($"[Patch]   (or re-run: shaderhelper patch {radius.ToString(CultureInfo.InvariantCulture)} <DllName>  to auto-write to that file)");
                         skippedUnattributed++;
                         continue;
                     }

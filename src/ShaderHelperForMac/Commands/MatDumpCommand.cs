@@ -103,6 +103,8 @@ namespace ShaderHelperForMac.Commands
                     // here so the file handle is not held after the command returns.
                     writer?.Dispose();
                     writer = null;
+                    // The dump now goes to the log alone, so the closing message names no file.
+                    savePath = null;
                     // The list is rebuilt rather than trimmed, so no lambda that points at a
                     // disposed writer can remain.
                     emitLines = new List<Action<string>>

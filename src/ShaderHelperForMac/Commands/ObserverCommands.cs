@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using UnityEngine;
 
@@ -23,7 +24,7 @@ namespace ShaderHelperForMac.Commands
             string matName = args[2];
             float duration = 5f;
             // An unparsable seconds value is ignored silently and the 5 s default stays.
-            if (args.Length > 3 && float.TryParse(args[3], out float parsed))
+            if (args.Length > 3 && float.TryParse(args[3], NumberStyles.Float, CultureInfo.InvariantCulture, out float parsed))
             {
                 duration = parsed;
             }
@@ -68,7 +69,7 @@ namespace ShaderHelperForMac.Commands
                 }
                 // Any numeric argument sets the duration and the last one wins; words that are
                 // neither --light nor a number are ignored.
-                if (float.TryParse(args[i], out float parsedDuration))
+                if (float.TryParse(args[i], NumberStyles.Float, CultureInfo.InvariantCulture, out float parsedDuration))
                 {
                     duration = parsedDuration;
                 }
@@ -262,7 +263,7 @@ namespace ShaderHelperForMac.Commands
             // when a sample's signature (go path + sharedMaterial names) is not one
             // already seen this session, emit a single aligned [WatchR-light] line
             // naming the renderer and its sharedMaterial(s) RIGHT THEN. Sampling:
-            // fixed 0.1s real-time cadence via WaitForSeconds(0.1f); no
+            // fixed 0.1s real-time cadence via WaitForSecondsRealtime(0.1f); no
             // overlap/bounds work, no dedup beyond the global seen-signature HashSet.
             if (light)
             {
@@ -308,9 +309,8 @@ namespace ShaderHelperForMac.Commands
                                 $"  enabled={r.enabled}  sharedMats=[{lMatList}]");
                         }
                     }
-                    // WaitForSeconds counts scaled time, while the end check uses real time, so a
-                    // paused or slowed game takes fewer samples.
-                    yield return new WaitForSeconds(0.1f);
+                    // Real time, like the end check, so a paused or slowed game still samples and ends.
+                    yield return new WaitForSecondsRealtime(0.1f);
                 }
                 Plugin.Log.LogInfo(
                     $"[WatchR-light] end    root='{rootCandidateNames.rootName}'  samples={sampleCount}  distinctNewLines={newLineCount}" +

@@ -418,7 +418,9 @@ namespace ShaderHelperForMac.Config
                         // shader-name. `_NAME=value` pushes a tuple onto
                         // MatShaderPropertyOverrides; `_KEYWORD=on|off` pushes a tuple onto
                         // MatShaderKeywordOverrides. A later line for the same mat replaces
-                        // the earlier list.
+                        // the earlier lists, even with no tokens of its own.
+                        snap.MatShaderPropertyOverrides.Remove(matName);
+                        snap.MatShaderKeywordOverrides.Remove(matName);
                         if (tokens.Count > 2)
                         {
                             List<(string name, string value)> entries = new List<(string, string)>();

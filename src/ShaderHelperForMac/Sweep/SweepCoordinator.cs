@@ -37,8 +37,8 @@ namespace ShaderHelperForMac.Sweep
         private static System.DateTime _previousSweepEndTime = System.DateTime.MinValue;
         private static System.Collections.Generic.HashSet<int> _previousSweepReplacedMatIds = new System.Collections.Generic.HashSet<int>();
         /// <summary>
-        /// Admission epoch captured at the end of the last full sweep; periodic and Location.Awake
-        /// sweeps skip while the epoch still equals this.
+        /// Admission epoch the last full sweep walked against (taken at its start); periodic and
+        /// Location.Awake sweeps skip while the epoch still equals this.
         /// </summary>
         private static int _epochAtLastSweepEnd;
         /// <summary>
@@ -262,267 +262,274 @@ namespace ShaderHelperForMac.Sweep
                 ShaderHelperForMac.Plugin.Log.LogInfo($"[SweepRefused] trigger='{trigger}' — _sweepDisabled=true (vanilla truth file empty; see [v3.0] warning at Awake).");
                 yield break;
             }
-            // Every exit after this point must clear _sweepRunning. Otherwise every later sweep is
-            // refused forever.
+            // Every exit after this point clears _sweepRunning, an exception in the walk included
+            // (the finally below). Otherwise every later sweep is refused forever.
             self._sweepRunning = true;
-            // The index is taken before the skip test, so skipped sweeps still consume a number
-            // and full-sweep numbers can jump.
-            _sweepCounter++;
-            int sweepIndex = _sweepCounter;
-            Stopwatch sweepStopwatch = Stopwatch.StartNew();
-            Stopwatch batchStopwatch = Stopwatch.StartNew();
-            int batchIndex = 0;
-
-            // Sweep-start log line: which scene this is and what triggered it.
-            DateTime now = DateTime.UtcNow;
-            // The delta is measured from the end of any previous sweep, skipped ones included;
-            // "0s" before the first.
-            string deltaSinceLast = _previousSweepEndTime == DateTime.MinValue
-                ? "0s"
-                : $"{(now - _previousSweepEndTime).TotalSeconds:F1}s";
-
-            // Skip-when-clean: for periodic/Location.Awake triggers only,
-            // bail fast if the admission epoch hasn't moved since our last
-            // end-of-sweep snapshot. Other triggers always run.
-            if (trigger == "periodic" || trigger == "Location.Awake")
+            try
             {
-                if (_lastSweepSnapshotValid && ReplacementCore._admissionEpoch == _epochAtLastSweepEnd
-                    && !ShaderHelperForMac.Plugin._forceNextPeriodicSweep
-                    && ShaderHelperForMac.Plugin._consecutiveSweepSkips < MaxConsecutivePeriodicSkips)
+                // The index is taken before the skip test, so skipped sweeps still consume a number
+                // and full-sweep numbers can jump.
+                _sweepCounter++;
+                int sweepIndex = _sweepCounter;
+                Stopwatch sweepStopwatch = Stopwatch.StartNew();
+                Stopwatch batchStopwatch = Stopwatch.StartNew();
+                int batchIndex = 0;
+
+                // Sweep-start log line: which scene this is and what triggered it.
+                DateTime now = DateTime.UtcNow;
+                // The delta is measured from the end of any previous sweep, skipped ones included;
+                // "0s" before the first.
+                string deltaSinceLast = _previousSweepEndTime == DateTime.MinValue
+                    ? "0s"
+                    : $"{(now - _previousSweepEndTime).TotalSeconds:F1}s";
+
+                // Skip-when-clean: for periodic/Location.Awake triggers only,
+                // bail fast if the admission epoch hasn't moved since our last
+                // end-of-sweep snapshot. Other triggers always run.
+                if (trigger == "periodic" || trigger == "Location.Awake")
                 {
-                    ShaderHelperForMac.Plugin._consecutiveSweepSkips++;
-                    ShaderHelperForMac.Plugin.Log.LogDebug($"[SweepSkip]  trigger='{trigger}' #{sweepIndex} epoch={ReplacementCore._admissionEpoch} no-change (skips={ShaderHelperForMac.Plugin._consecutiveSweepSkips}/{MaxConsecutivePeriodicSkips})");
-                    // A skip still updates the previous trigger and end time but not the snapshot,
-                    // so the epoch baseline stays at the last full sweep.
-                    _previousSweepTrigger = trigger;
-                    _previousSweepEndTime = DateTime.UtcNow;
-                    self._sweepRunning = false;
-                    yield break;
-                }
-            }
-            // Reached by every non-skipped sweep, including non-periodic triggers, so any full
-            // sweep clears a pending force flag and resets the skip count.
-            ShaderHelperForMac.Plugin._forceNextPeriodicSweep = false;
-            ShaderHelperForMac.Plugin._consecutiveSweepSkips = 0;
-
-            ShaderHelperForMac.Plugin.Log.LogDebug($"[SweepStart] trigger='{trigger}' #{sweepIndex} (previous='{_previousSweepTrigger}', Δ={deltaSinceLast})");
-            // Created before the walk so replacement code can record ids into it during this
-            // sweep.
-            _currentSweepReplacedMatIds = new System.Collections.Generic.HashSet<int>();
-
-            int replaced = 0;
-            int matsProcessed = 0;
-
-            // Scope sets are rebuilt on every walk.
-            ShaderHelperForMac.Plugin._prefabScopedModMatIds.Clear();
-            // Cleared, not replaced, so other code holding these sets sees them emptied and
-            // refilled during the walk.
-            ShaderHelperForMac.Plugin._particleRendererMatIdHints.Clear();
-
-            // Iterate every Renderer so we can rewrite the instance array
-            // via `renderer.materials = mats;`.
-            Renderer[] allRenderers = Resources.FindObjectsOfTypeAll<Renderer>();
-            // Ancestor matching and [hiderenderer] enforcement only happen when at least one
-            // prefab root name is configured.
-            bool lane5Active = ShaderHelperForMac.Plugin._modPrefabRootNames.Count > 0;
-            for (int ri = 0; ri < allRenderers.Length; ri++)
-            {
-                Renderer renderer = allRenderers[ri];
-                // FindObjectsOfTypeAll also returns assets and prefabs. Entries can be destroyed
-                // across the frames yielded below, so the null test is needed.
-                if (renderer == null) continue;
-
-                // Capture particle-attached materials.
-                if (renderer is ParticleSystemRenderer)
-                {
-                    foreach (Material particleMat in renderer.sharedMaterials)
+                    if (_lastSweepSnapshotValid && ReplacementCore._admissionEpoch == _epochAtLastSweepEnd
+                        && !ShaderHelperForMac.Plugin._forceNextPeriodicSweep
+                        && ShaderHelperForMac.Plugin._consecutiveSweepSkips < MaxConsecutivePeriodicSkips)
                     {
-                        if (particleMat == null) continue;
-                        ShaderHelperForMac.Plugin._particleRendererMatIdHints.Add(particleMat.GetInstanceID());
+                        ShaderHelperForMac.Plugin._consecutiveSweepSkips++;
+                        ShaderHelperForMac.Plugin.Log.LogDebug($"[SweepSkip]  trigger='{trigger}' #{sweepIndex} epoch={ReplacementCore._admissionEpoch} no-change (skips={ShaderHelperForMac.Plugin._consecutiveSweepSkips}/{MaxConsecutivePeriodicSkips})");
+                        // A skip still updates the previous trigger and end time but not the snapshot,
+                        // so the epoch baseline stays at the last full sweep.
+                        _previousSweepTrigger = trigger;
+                        _previousSweepEndTime = DateTime.UtcNow;
+                        self._sweepRunning = false;
+                        yield break;
                     }
                 }
+                // Reached by every non-skipped sweep, including non-periodic triggers, so any full
+                // sweep clears a pending force flag and resets the skip count.
+                ShaderHelperForMac.Plugin._forceNextPeriodicSweep = false;
+                ShaderHelperForMac.Plugin._consecutiveSweepSkips = 0;
 
-                // Scope registration: if this renderer or one of its ancestors has a
-                // name in the prefab-scoped sheet, register its materials.
-                bool ancestorMatch = false;
-                if (lane5Active)
+                ShaderHelperForMac.Plugin.Log.LogDebug($"[SweepStart] trigger='{trigger}' #{sweepIndex} (previous='{_previousSweepTrigger}', Δ={deltaSinceLast})");
+                // Taken before the walk: an epoch bump in a frame the walk yields counts as a change.
+                int epochAtSweepStart = ReplacementCore._admissionEpoch;
+                // Created before the walk so replacement code can record ids into it during this
+                // sweep.
+                _currentSweepReplacedMatIds = new System.Collections.Generic.HashSet<int>();
+
+                int replaced = 0;
+                int matsProcessed = 0;
+
+                // Scope sets are rebuilt on every walk.
+                ShaderHelperForMac.Plugin._prefabScopedModMatIds.Clear();
+                // Cleared, not replaced, so other code holding these sets sees them emptied and
+                // refilled during the walk.
+                ShaderHelperForMac.Plugin._particleRendererMatIdHints.Clear();
+
+                // Iterate every Renderer so we can rewrite the instance array
+                // via `renderer.materials = mats;`.
+                Renderer[] allRenderers = Resources.FindObjectsOfTypeAll<Renderer>();
+                // Ancestor matching and [hiderenderer] enforcement only happen when at least one
+                // prefab root name is configured.
+                bool lane5Active = ShaderHelperForMac.Plugin._modPrefabRootNames.Count > 0;
+                for (int ri = 0; ri < allRenderers.Length; ri++)
                 {
-                    Transform t = renderer.transform;
-                    while (t != null)
+                    Renderer renderer = allRenderers[ri];
+                    // FindObjectsOfTypeAll also returns assets and prefabs. Entries can be destroyed
+                    // across the frames yielded below, so the null test is needed.
+                    if (renderer == null) continue;
+
+                    // Capture particle-attached materials.
+                    if (renderer is ParticleSystemRenderer)
                     {
-                        // Names are compared with the clone suffix stripped, so spawned copies
-                        // match the root name of their prefab.
-                        string rootName = ShaderHelperForMac.Plugin.StripCloneSuffix(t.name);
-                        if (ShaderHelperForMac.Plugin._modPrefabRootNames.Contains(rootName))
+                        foreach (Material particleMat in renderer.sharedMaterials)
                         {
-                            ancestorMatch = true;
-                            foreach (Material m in renderer.sharedMaterials)
+                            if (particleMat == null) continue;
+                            ShaderHelperForMac.Plugin._particleRendererMatIdHints.Add(particleMat.GetInstanceID());
+                        }
+                    }
+
+                    // Scope registration: if this renderer or one of its ancestors has a
+                    // name in the prefab-scoped sheet, register its materials.
+                    bool ancestorMatch = false;
+                    if (lane5Active)
+                    {
+                        Transform t = renderer.transform;
+                        while (t != null)
+                        {
+                            // Names are compared with the clone suffix stripped, so spawned copies
+                            // match the root name of their prefab.
+                            string rootName = ShaderHelperForMac.Plugin.StripCloneSuffix(t.name);
+                            if (ShaderHelperForMac.Plugin._modPrefabRootNames.Contains(rootName))
                             {
-                                if (m == null) continue;
-                                ShaderHelperForMac.Plugin._prefabScopedModMatIds.Add(m.GetInstanceID());
+                                ancestorMatch = true;
+                                foreach (Material m in renderer.sharedMaterials)
+                                {
+                                    if (m == null) continue;
+                                    ShaderHelperForMac.Plugin._prefabScopedModMatIds.Add(m.GetInstanceID());
+                                }
+                                // Only the nearest matching ancestor counts. Materials are registered
+                                // once per renderer.
+                                break;
                             }
-                            // Only the nearest matching ancestor counts. Materials are registered
-                            // once per renderer.
-                            break;
+                            t = t.parent;
                         }
-                        t = t.parent;
                     }
-                }
 
-                // [hiderenderer] enforcement for ancestor-matched renderers: disable the
-                // renderer directly and attach KeepRendererDisabled as a backstop.
-                if (ancestorMatch
-                    && (ShaderHelperForMac.Plugin._hideRendererMatNames.Count > 0
-                    || ShaderHelperForMac.Plugin._hideRendererMatSuffixes.Count > 0))
-                {
-                    bool disableThisRenderer = false;
-                    // A renderer is hidden if any one of its materials matches an exact name or a
-                    // case-insensitive suffix.
-                    foreach (Material m in renderer.sharedMaterials)
+                    // [hiderenderer] enforcement for ancestor-matched renderers: disable the
+                    // renderer directly and attach KeepRendererDisabled as a backstop.
+                    if (ancestorMatch
+                        && (ShaderHelperForMac.Plugin._hideRendererMatNames.Count > 0
+                        || ShaderHelperForMac.Plugin._hideRendererMatSuffixes.Count > 0))
                     {
-                        if (m == null) continue;
-                        string stripped = ShaderHelperForMac.Plugin.StripInstance(m.name);
-                        if (ShaderHelperForMac.Plugin._hideRendererMatNames.Contains(stripped))
+                        bool disableThisRenderer = false;
+                        // A renderer is hidden if any one of its materials matches an exact name or a
+                        // case-insensitive suffix.
+                        foreach (Material m in renderer.sharedMaterials)
                         {
-                            disableThisRenderer = true;
-                            break;
-                        }
-                        foreach (string suffix in ShaderHelperForMac.Plugin._hideRendererMatSuffixes)
-                        {
-                            if (stripped.EndsWith(suffix, StringComparison.OrdinalIgnoreCase))
+                            if (m == null) continue;
+                            string stripped = ShaderHelperForMac.Plugin.StripInstance(m.name);
+                            if (ShaderHelperForMac.Plugin._hideRendererMatNames.Contains(stripped))
                             {
                                 disableThisRenderer = true;
                                 break;
                             }
+                            foreach (string suffix in ShaderHelperForMac.Plugin._hideRendererMatSuffixes)
+                            {
+                                if (stripped.EndsWith(suffix, StringComparison.OrdinalIgnoreCase))
+                                {
+                                    disableThisRenderer = true;
+                                    break;
+                                }
+                            }
+                            if (disableThisRenderer) break;
                         }
-                        if (disableThisRenderer) break;
-                    }
-                    if (disableThisRenderer)
-                    {
-                        if (renderer.enabled) renderer.enabled = false;
-                        // Attach KeepRendererDisabled so subsequent OnEnable events get
-                        // re-disabled. Idempotent — only attach if not already present.
-                        if (renderer.gameObject.GetComponent<KeepRendererDisabled>() == null)
+                        if (disableThisRenderer)
                         {
-                            renderer.gameObject.AddComponent<KeepRendererDisabled>();
+                            if (renderer.enabled) renderer.enabled = false;
+                            // Attach KeepRendererDisabled so subsequent OnEnable events get
+                            // re-disabled. Idempotent — only attach if not already present.
+                            if (renderer.gameObject.GetComponent<KeepRendererDisabled>() == null)
+                            {
+                                renderer.gameObject.AddComponent<KeepRendererDisabled>();
+                            }
+                            ShaderHelperForMac.Plugin.Log.LogDebug($"[HideRenderer] '{renderer.gameObject.name}' — ancestor match + [hiderenderer] mat rule → disabled.");
+                            // A hidden renderer skips replacement entirely. It still yields on the
+                            // batch boundary, so hidden renderers do not upset the cadence.
+                            if (ri % SweepBatchSize != 0) continue; // skip material loop, go to next renderer
+                            if (ShaderHelperForMac.Plugin.SweepProgressTrace) { ShaderHelperForMac.Plugin.Log.LogInfo($"[SweepProgress] #{sweepIndex} batch={batchIndex} site=hiderenderer ri={ri} batchMs={batchStopwatch.ElapsedMilliseconds} cumMs={sweepStopwatch.ElapsedMilliseconds} mats={matsProcessed} replaced={replaced}"); }
+                            batchIndex++;
+                            batchStopwatch.Restart();
+                            yield return null;
+                            continue;
                         }
-                        ShaderHelperForMac.Plugin.Log.LogDebug($"[HideRenderer] '{renderer.gameObject.name}' — ancestor match + [hiderenderer] mat rule → disabled.");
-                        // A hidden renderer skips replacement entirely. It still yields on the
-                        // batch boundary, so hidden renderers do not upset the cadence.
-                        if (ri % SweepBatchSize != 0) continue; // skip material loop, go to next renderer
-                        if (ShaderHelperForMac.Plugin.SweepProgressTrace) { ShaderHelperForMac.Plugin.Log.LogInfo($"[SweepProgress] #{sweepIndex} batch={batchIndex} site=hiderenderer ri={ri} batchMs={batchStopwatch.ElapsedMilliseconds} cumMs={sweepStopwatch.ElapsedMilliseconds} mats={matsProcessed} replaced={replaced}"); }
+                    }
+
+                    // Scan for any instance material that the material-sweep will replace.
+                    bool hasReplaceable = false;
+                    foreach (Material m in renderer.sharedMaterials)
+                    {
+                        if (m == null) continue;
+                        if (m.shader == null) continue;
+                        if (m == ShaderHelperForMac.Plugin._transparentMat) continue; // already ours
+                        if (m == ShaderHelperForMac.Plugin._fallbackMat) continue;    // already ours
+                        // Per-material check; hard material rules count as well.
+                        if ((ShaderHelperForMac.Plugin.NeedsReplacement(m) || ShaderHelperForMac.Plugin.IsHardMatRule(m))
+                            && ShaderHelperForMac.Plugin.GetAction(m) != ShaderAction.Original)
+                        {
+                            hasReplaceable = true;
+                            break;
+                        }
+                    }
+
+                    if (hasReplaceable)
+                    {
+                        // Replace missing/unsupported shaders in the instance array
+                        // and write the array back when anything changed.
+                        Material[] arr = renderer.materials;
+                        bool arrChanged = false;
+                        for (int i = 0; i < arr.Length; i++)
+                        {
+                            if (arr[i] == null) continue;
+                            if (arr[i].shader == null) continue;
+                            // Unlike the scan above, this loop checks only NeedsReplacement, so a
+                            // material that qualified only through a hard rule is not handled here.
+                            if (!ShaderHelperForMac.Plugin.NeedsReplacement(arr[i])) continue;
+                            if (ShaderHelperForMac.Plugin.TryReplaceMaterial(arr[i]) > 0)
+                            {
+                                arrChanged = true;
+                                replaced++;
+                            }
+                        }
+                        if (arrChanged)
+                        {
+                            // Written back only on change, because assigning the array is required for
+                            // edits to reach the renderer.
+                            renderer.materials = arr;
+                            ShaderHelperForMac.Plugin.Log.LogDebug($"[InstanceFix] '{renderer.gameObject.name}' — {arr.Length} instance mat(s) updated.");
+                        }
+                    }
+
+                    // The shared materials are read again after any write-back, so this pass also
+                    // covers the new instance materials.
+                    foreach (Material mat in renderer.sharedMaterials)
+                    {
+                        if (mat == null) continue;
+                        replaced += ShaderHelperForMac.Plugin.TryReplaceMaterial(mat);
+                        matsProcessed++;
+                    }
+
+                    // Sweep yield cadence: every SweepBatchSize renderers, yield a
+                    // frame so the main thread breathes.
+                    if (ri % SweepBatchSize == 0)
+                    {
+                        if (ShaderHelperForMac.Plugin.SweepProgressTrace) { ShaderHelperForMac.Plugin.Log.LogInfo($"[SweepProgress] #{sweepIndex} batch={batchIndex} site=loop-end ri={ri} batchMs={batchStopwatch.ElapsedMilliseconds} cumMs={sweepStopwatch.ElapsedMilliseconds} mats={matsProcessed} replaced={replaced}"); }
                         batchIndex++;
                         batchStopwatch.Restart();
                         yield return null;
-                        continue;
                     }
                 }
 
-                // Scan for any instance material that the material-sweep will replace.
-                bool hasReplaceable = false;
-                foreach (Material m in renderer.sharedMaterials)
+                sweepStopwatch.Stop();
+
+                // Sweep-end log line: count of unique materials replaced this sweep,
+                // split into first-time and re-replaced.
+                int totalReplacedThisSweep = _currentSweepReplacedMatIds?.Count ?? 0;
+                int previouslySeenCount = 0;
+                if (_currentSweepReplacedMatIds != null)
                 {
-                    if (m == null) continue;
-                    if (m.shader == null) continue;
-                    if (m == ShaderHelperForMac.Plugin._transparentMat) continue; // already ours
-                    if (m == ShaderHelperForMac.Plugin._fallbackMat) continue;    // already ours
-                    // Per-material check; hard material rules count as well.
-                    if ((ShaderHelperForMac.Plugin.NeedsReplacement(m) || ShaderHelperForMac.Plugin.IsHardMatRule(m))
-                        && ShaderHelperForMac.Plugin.GetAction(m) != ShaderAction.Original)
+                    foreach (int id in _currentSweepReplacedMatIds)
                     {
-                        hasReplaceable = true;
-                        break;
+                        if (_previousSweepReplacedMatIds.Contains(id)) previouslySeenCount++;
                     }
                 }
+                int newlyReplacedCount = totalReplacedThisSweep - previouslySeenCount;
 
-                if (hasReplaceable)
+                if (totalReplacedThisSweep > 0)
                 {
-                    // Replace missing/unsupported shaders in the instance array
-                    // and write the array back when anything changed.
-                    Material[] arr = renderer.materials;
-                    bool arrChanged = false;
-                    for (int i = 0; i < arr.Length; i++)
-                    {
-                        if (arr[i] == null) continue;
-                        if (arr[i].shader == null) continue;
-                        // Unlike the scan above, this loop checks only NeedsReplacement, so a
-                        // material that qualified only through a hard rule is not handled here.
-                        if (!ShaderHelperForMac.Plugin.NeedsReplacement(arr[i])) continue;
-                        if (ShaderHelperForMac.Plugin.TryReplaceMaterial(arr[i]) > 0)
-                        {
-                            arrChanged = true;
-                            replaced++;
-                        }
-                    }
-                    if (arrChanged)
-                    {
-                        // Written back only on change, because assigning the array is required for
-                        // edits to reach the renderer.
-                        renderer.materials = arr;
-                        ShaderHelperForMac.Plugin.Log.LogDebug($"[InstanceFix] '{renderer.gameObject.name}' — {arr.Length} instance mat(s) updated.");
-                    }
+                    ShaderHelperForMac.Plugin.Log.LogInfo($"[SweepEnd]   trigger='{trigger}' #{sweepIndex} replaced={totalReplacedThisSweep} (new={newlyReplacedCount} re-replaced={previouslySeenCount}) duration={sweepStopwatch.ElapsedMilliseconds}ms");
+                }
+                else
+                {
+                    ShaderHelperForMac.Plugin.Log.LogDebug($"[SweepEnd]   trigger='{trigger}' #{sweepIndex} replaced=0 duration={sweepStopwatch.ElapsedMilliseconds}ms");
                 }
 
-                // The shared materials are read again after any write-back, so this pass also
-                // covers the new instance materials.
-                foreach (Material mat in renderer.sharedMaterials)
-                {
-                    if (mat == null) continue;
-                    replaced += ShaderHelperForMac.Plugin.TryReplaceMaterial(mat);
-                    matsProcessed++;
-                }
+                // Roll forward the snapshot + record this sweep for the next one.
+                _previousSweepReplacedMatIds = _currentSweepReplacedMatIds ?? new System.Collections.Generic.HashSet<int>();
+                _currentSweepReplacedMatIds = null;
+                _previousSweepTrigger = trigger;
+                _previousSweepEndTime = DateTime.UtcNow;
+                // Skip-when-clean snapshot: the epoch this sweep walked against,
+                // so the next periodic/Location.Awake entry can fast-exit.
+                _epochAtLastSweepEnd = epochAtSweepStart;
+                _lastSweepSnapshotValid = true;
 
-                // Sweep yield cadence: every SweepBatchSize renderers, yield a
-                // frame so the main thread breathes.
-                if (ri % SweepBatchSize == 0)
+                if (replaced > 0)
                 {
-                    if (ShaderHelperForMac.Plugin.SweepProgressTrace) { ShaderHelperForMac.Plugin.Log.LogInfo($"[SweepProgress] #{sweepIndex} batch={batchIndex} site=loop-end ri={ri} batchMs={batchStopwatch.ElapsedMilliseconds} cumMs={sweepStopwatch.ElapsedMilliseconds} mats={matsProcessed} replaced={replaced}"); }
-                    batchIndex++;
-                    batchStopwatch.Restart();
-                    yield return null;
+                    ShaderHelperForMac.Plugin.Log.LogInfo($"Replaced {replaced} material(s).");
                 }
             }
-
-            sweepStopwatch.Stop();
-
-            // Sweep-end log line: count of unique materials replaced this sweep,
-            // split into first-time and re-replaced.
-            int totalReplacedThisSweep = _currentSweepReplacedMatIds?.Count ?? 0;
-            int previouslySeenCount = 0;
-            if (_currentSweepReplacedMatIds != null)
+            finally
             {
-                foreach (int id in _currentSweepReplacedMatIds)
-                {
-                    if (_previousSweepReplacedMatIds.Contains(id)) previouslySeenCount++;
-                }
+                self._sweepRunning = false;
             }
-            int newlyReplacedCount = totalReplacedThisSweep - previouslySeenCount;
-
-            if (totalReplacedThisSweep > 0)
-            {
-                ShaderHelperForMac.Plugin.Log.LogInfo($"[SweepEnd]   trigger='{trigger}' #{sweepIndex} replaced={totalReplacedThisSweep} (new={newlyReplacedCount} re-replaced={previouslySeenCount}) duration={sweepStopwatch.ElapsedMilliseconds}ms");
-            }
-            else
-            {
-                ShaderHelperForMac.Plugin.Log.LogDebug($"[SweepEnd]   trigger='{trigger}' #{sweepIndex} replaced=0 duration={sweepStopwatch.ElapsedMilliseconds}ms");
-            }
-
-            // Roll forward the snapshot + record this sweep for the next one.
-            _previousSweepReplacedMatIds = _currentSweepReplacedMatIds ?? new System.Collections.Generic.HashSet<int>();
-            _currentSweepReplacedMatIds = null;
-            _previousSweepTrigger = trigger;
-            _previousSweepEndTime = DateTime.UtcNow;
-            // Skip-when-clean snapshot: capture the epoch at end of sweep
-            // so the next periodic/Location.Awake entry can fast-exit.
-            _epochAtLastSweepEnd = ReplacementCore._admissionEpoch;
-            _lastSweepSnapshotValid = true;
-
-            if (replaced > 0)
-            {
-                ShaderHelperForMac.Plugin.Log.LogInfo($"Replaced {replaced} material(s).");
-            }
-
-            self._sweepRunning = false;
         }
     }
 }
