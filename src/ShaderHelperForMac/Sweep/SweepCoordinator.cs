@@ -284,8 +284,8 @@ namespace ShaderHelperForMac.Sweep
                     : $"{(now - _previousSweepEndTime).TotalSeconds:F1}s";
 
                 // Skip-when-clean: for periodic/Location.Awake triggers only,
-                // bail fast if the admission epoch hasn't moved since our last
-                // end-of-sweep snapshot. Other triggers always run.
+                // bail fast if the admission epoch hasn't moved since the last
+                // full sweep's snapshot. Other triggers always run.
                 if (trigger == "periodic" || trigger == "Location.Awake")
                 {
                     if (_lastSweepSnapshotValid && ReplacementCore._admissionEpoch == _epochAtLastSweepEnd
@@ -298,7 +298,6 @@ namespace ShaderHelperForMac.Sweep
                         // so the epoch baseline stays at the last full sweep.
                         _previousSweepTrigger = trigger;
                         _previousSweepEndTime = DateTime.UtcNow;
-                        self._sweepRunning = false;
                         yield break;
                     }
                 }
