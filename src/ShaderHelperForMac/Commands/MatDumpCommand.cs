@@ -92,7 +92,7 @@ namespace ShaderHelperForMac.Commands
                 }
                 catch (Exception ex)
                 {
-                    // D80: when --save=<label> is supplied but the file path is invalid
+                    // When --save=<label> is supplied but the file path is invalid
                     // (path traversal, permission denied, disk full, etc.), log a warning
                     // and fall back to log-only emission. The label has already been
                     // sanitized inside the try; if sanitization itself is what throws
@@ -146,7 +146,7 @@ namespace ShaderHelperForMac.Commands
             // a sharing conflict.
             if (matches == 0)
             {
-                // D79: no matching material — emit a clean zero-match report and clean
+                // No matching material — emit a clean zero-match report and clean
                 // up any pre-created empty dump file rather than writing header-only
                 // noise. Path-cleanup is best-effort.
                 if (savePath != null)
