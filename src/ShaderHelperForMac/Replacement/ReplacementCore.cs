@@ -57,7 +57,7 @@ internal static class ReplacementCore
 				}
 			}
 		}
-		Plugin.Log.LogDebug((object)$"Registered {Plugin.CanonicalShaderIds.Count} canonical shader ID(s) ({valheimCount} Valheim, {builtInCount} Unity built-in; rejected {unsupportedCount} unsupported).");
+		Plugin.Log.LogDebug($"Registered {Plugin.CanonicalShaderIds.Count} canonical shader ID(s) ({valheimCount} Valheim, {builtInCount} Unity built-in; rejected {unsupportedCount} unsupported).");
 	}
 
 	/// <summary>
@@ -96,7 +96,7 @@ internal static class ReplacementCore
 			};
 			Plugin._transparentMat.color = new Color(0f, 0f, 0f, 0f);
 			Plugin._transparentShaderIsParticleCapable = true;
-			Plugin.Log.LogDebug((object)("Transparent material ready (shader='" + chosenName + "', particleCapable=True, color=(0,0,0,0) for true invisibility on swap)."));
+			Plugin.Log.LogDebug("Transparent material ready (shader='" + chosenName + "', particleCapable=True, color=(0,0,0,0) for true invisibility on swap).");
 			return;
 		}
 		Shader standard = Shader.Find("Standard");
@@ -116,7 +116,7 @@ internal static class ReplacementCore
 			Plugin._transparentMat.renderQueue = 3000;
 			Plugin._transparentMat.color = new Color(0f, 0f, 0f, 0f);
 			Plugin._transparentShaderIsParticleCapable = false;
-			Plugin.Log.LogWarning((object)$"Transparent material ready (Standard-Transparent placeholder, alpha=0 true-invisibility — Standard.isSupported={standard.isSupported}; will upgrade to a real particle shader if one becomes available after ZNetScene.Awake).");
+			Plugin.Log.LogWarning($"Transparent material ready (Standard-Transparent placeholder, alpha=0 true-invisibility — Standard.isSupported={standard.isSupported}; will upgrade to a real particle shader if one becomes available after ZNetScene.Awake).");
 			return;
 		}
 		string[] lastResortChain = Plugin.TransparentChain;
@@ -136,11 +136,11 @@ internal static class ReplacementCore
 				};
 				Plugin._transparentMat.color = new Color(0f, 0f, 0f, 0f);
 				Plugin._transparentShaderIsParticleCapable = false;
-				Plugin.Log.LogWarning((object)("Transparent material ready (last-resort shader='" + lastResortName + "' — Standard unavailable; replacements may look desaturated until Valheim bundles load and TryUpgradeTransparentShader runs)."));
+				Plugin.Log.LogWarning("Transparent material ready (last-resort shader='" + lastResortName + "' — Standard unavailable; replacements may look desaturated until Valheim bundles load and TryUpgradeTransparentShader runs).");
 				return;
 			}
 		}
-		Plugin.Log.LogWarning((object)"No transparent shader found — shader replacement will not work.");
+		Plugin.Log.LogWarning("No transparent shader found — shader replacement will not work.");
 	}
 
 	/// <summary>
@@ -168,12 +168,12 @@ internal static class ReplacementCore
 					{
 						break;
 					}
-					Plugin.Log.LogDebug((object)$"[ZNetScene.Awake] Upgraded transparent shader: '{Plugin._transparentMat.shader.name}' (id={instanceID}) → '{shader.name}' (id={shader.GetInstanceID()})");
+					Plugin.Log.LogDebug($"[ZNetScene.Awake] Upgraded transparent shader: '{Plugin._transparentMat.shader.name}' (id={instanceID}) → '{shader.name}' (id={shader.GetInstanceID()})");
 					Plugin._transparentMat.shader = shader;
 					Plugin._transparentShaderIsParticleCapable = Plugin.IsParticleCapableShaderName(shaderName);
 					if (Plugin.CanonicalShaderIds.Remove(instanceID))
 					{
-						Plugin.Log.LogDebug((object)$"[ZNetScene.Awake] Purged stale canonical shader ID: id={instanceID} (was transparent placeholder; replaced by id={shader.GetInstanceID()})");
+						Plugin.Log.LogDebug($"[ZNetScene.Awake] Purged stale canonical shader ID: id={instanceID} (was transparent placeholder; replaced by id={shader.GetInstanceID()})");
 					}
 					Plugin.CanonicalShaderIds.Add(shader.GetInstanceID());
 					BumpAdmissionEpoch("TryUpgradeTransparentShader");
@@ -193,7 +193,7 @@ internal static class ReplacementCore
 				name = "ShaderFix_Fallback"
 			};
 			Plugin._fallbackMat.color = Color.white;
-			Plugin.Log.LogDebug((object)("Fallback material ready (shader='" + Plugin.FallbackShader.name + "')."));
+			Plugin.Log.LogDebug("Fallback material ready (shader='" + Plugin.FallbackShader.name + "').");
 		}
 	}
 
@@ -216,7 +216,7 @@ internal static class ReplacementCore
 					{
 						break;
 					}
-					Plugin.Log.LogDebug((object)$"[ZNetScene.Awake] Upgraded fallback shader: '{Plugin.FallbackShader.name}' (id={instanceID}) → '{shader.name}' (id={shader.GetInstanceID()})");
+					Plugin.Log.LogDebug($"[ZNetScene.Awake] Upgraded fallback shader: '{Plugin.FallbackShader.name}' (id={instanceID}) → '{shader.name}' (id={shader.GetInstanceID()})");
 					Plugin.FallbackShader = shader;
 					if (Plugin._fallbackMat != null)
 					{
@@ -224,7 +224,7 @@ internal static class ReplacementCore
 					}
 					if (Plugin.CanonicalShaderIds.Remove(instanceID))
 					{
-						Plugin.Log.LogDebug((object)$"[ZNetScene.Awake] Purged stale canonical shader ID: id={instanceID} (was unsupported '{shaderName}'; replaced by id={shader.GetInstanceID()})");
+						Plugin.Log.LogDebug($"[ZNetScene.Awake] Purged stale canonical shader ID: id={instanceID} (was unsupported '{shaderName}'; replaced by id={shader.GetInstanceID()})");
 					}
 					Plugin.CanonicalShaderIds.Add(shader.GetInstanceID());
 					BumpAdmissionEpoch("TryUpgradeFallbackShader");
@@ -271,14 +271,14 @@ internal static class ReplacementCore
 			Shader canonical = Plugin.FindShaderByNameInternal(mat.shader.name);
 			if (canonical != null && canonical.GetInstanceID() != mat.shader.GetInstanceID())
 			{
-				Plugin.Log.LogDebug((object)($"[VanillaRebind] '{mat.shader.name}' (id={mat.shader.GetInstanceID()})" + $" → canonical id={canonical.GetInstanceID()} on mat '{mat.name}'"));
+				Plugin.Log.LogDebug($"[VanillaRebind] '{mat.shader.name}' (id={mat.shader.GetInstanceID()})" + $" → canonical id={canonical.GetInstanceID()} on mat '{mat.name}'");
 				string strippedName = Plugin.StripInstance(mat.name ?? string.Empty);
 				if (strippedName.Equals("DraugrFangGlow", StringComparison.OrdinalIgnoreCase) || strippedName.Equals("DraugrFangBow", StringComparison.OrdinalIgnoreCase))
 				{
 					int draugrMatId = mat.GetInstanceID();
 					if (_draugrTraceFiredMatIds.Add(draugrMatId))
 					{
-						Plugin.Log.LogInfo((object)($"[DraugrTrace] VanillaRebind WRITE  mat='{strippedName}'  matId={mat.GetInstanceID()}" + $"  preShader='{mat.shader.name}'(id={mat.shader.GetInstanceID()})" + $"  → canonical(id={canonical.GetInstanceID()})  (the plugin IS about to mat.shader= this material here)"));
+						Plugin.Log.LogInfo($"[DraugrTrace] VanillaRebind WRITE  mat='{strippedName}'  matId={mat.GetInstanceID()}" + $"  preShader='{mat.shader.name}'(id={mat.shader.GetInstanceID()})" + $"  → canonical(id={canonical.GetInstanceID()})  (the plugin IS about to mat.shader= this material here)");
 					}
 				}
 				mat.shader = canonical;
@@ -304,12 +304,12 @@ internal static class ReplacementCore
 			Shader fallbackShader = Plugin._fallbackMat?.shader;
 			if (fallbackShader == null)
 			{
-				Plugin.Log.LogDebug((object)("[PieceMeshAutoDefault] FallbackShader (Custom/Creature) not yet available for mat '" + mat.name + "' (shader 'Custom/Piece') — keeping original; will retry next sweep."));
+				Plugin.Log.LogDebug("[PieceMeshAutoDefault] FallbackShader (Custom/Creature) not yet available for mat '" + mat.name + "' (shader 'Custom/Piece') — keeping original; will retry next sweep.");
 				return 0;
 			}
 			if (fallbackShader.GetInstanceID() != mat.shader.GetInstanceID())
 			{
-				Plugin.Log.LogDebug((object)("[PieceMeshAutoDefault] 'Custom/Piece' → '" + fallbackShader.name + "' on mat '" + mat.name + "'"));
+				Plugin.Log.LogDebug("[PieceMeshAutoDefault] 'Custom/Piece' → '" + fallbackShader.name + "' on mat '" + mat.name + "'");
 				int pieceMatId = mat.GetInstanceID();
 				// The original shader name is recorded before bridging, because bridging changes
 				// mat.shader.
@@ -343,7 +343,7 @@ internal static class ReplacementCore
 			{
 				if (_particleAutoDefaultBadTargets.Add(particleAutoDefaultTarget))
 				{
-					Plugin.Log.LogWarning((object)("[ParticleCreatureAutoDefault] config 'Particle Creature Auto Default Target' = '" + particleAutoDefaultTarget + "' is not one of the two supported values ('Legacy Shaders/Particles/Alpha Blended' or 'Legacy Shaders/Particles/Additive'). Leave it empty to disable, or set one of those two. The auto-default is INERT until corrected; mod particle materials on Custom/Creature are left as-is."));
+					Plugin.Log.LogWarning("[ParticleCreatureAutoDefault] config 'Particle Creature Auto Default Target' = '" + particleAutoDefaultTarget + "' is not one of the two supported values ('Legacy Shaders/Particles/Alpha Blended' or 'Legacy Shaders/Particles/Additive'). Leave it empty to disable, or set one of those two. The auto-default is INERT until corrected; mod particle materials on Custom/Creature are left as-is.");
 				}
 			}
 			else
@@ -351,7 +351,7 @@ internal static class ReplacementCore
 				Shader particleTarget = Plugin.FindShaderByNameInternal(particleAutoDefaultTarget);
 				if (particleTarget == null)
 				{
-					Plugin.Log.LogDebug((object)("[ParticleCreatureAutoDefault] target shader '" + particleAutoDefaultTarget + "' not yet available for mat '" + mat.name + "' (shader 'Custom/Creature') — keeping original; will retry next sweep."));
+					Plugin.Log.LogDebug("[ParticleCreatureAutoDefault] target shader '" + particleAutoDefaultTarget + "' not yet available for mat '" + mat.name + "' (shader 'Custom/Creature') — keeping original; will retry next sweep.");
 					// Nothing is cached here, so the next sweep retries once the target shader has
 					// loaded.
 					return 0;
@@ -359,7 +359,7 @@ internal static class ReplacementCore
 				int particleMatId = mat.GetInstanceID();
 				if (particleTarget.GetInstanceID() != mat.shader.GetInstanceID())
 				{
-					Plugin.Log.LogDebug((object)("[ParticleCreatureAutoDefault] 'Custom/Creature' → '" + particleAutoDefaultTarget + "' on mat '" + mat.name + "'"));
+					Plugin.Log.LogDebug("[ParticleCreatureAutoDefault] 'Custom/Creature' → '" + particleAutoDefaultTarget + "' on mat '" + mat.name + "'");
 					_replacedMats[particleMatId] = (mat.shader.name, ShaderAction.UseShader);
 					MaterialBridge.BridgeMaterialProperties(mat, particleTarget);
 					_processedMaterialIds.Add(particleMatId);
@@ -387,7 +387,7 @@ internal static class ReplacementCore
 				if (bridgeTraceMatNames.Contains(tracedName))
 				{
 					bool inReplacedMats = _replacedMats.TryGetValue(matId, out (string, ShaderAction) previous);
-					Plugin.Log.LogDebug((object)($"[BridgeSkipCacheHit] mat='{tracedName}'  matId={matId}" + $"  cachedShaderId={cachedShaderId}  currentShaderId={mat.shader.GetInstanceID()}" + "  shaderName='" + mat.shader.name + "'" + $"  cachedEpoch={cachedEpoch}  currentEpoch={_admissionEpoch}" + $"  inReplacedMats={inReplacedMats}" + "  prevReplacement='" + (inReplacedMats ? $"{previous.Item1} → {previous.Item2}" : "<absent>") + "'"));
+					Plugin.Log.LogDebug($"[BridgeSkipCacheHit] mat='{tracedName}'  matId={matId}" + $"  cachedShaderId={cachedShaderId}  currentShaderId={mat.shader.GetInstanceID()}" + "  shaderName='" + mat.shader.name + "'" + $"  cachedEpoch={cachedEpoch}  currentEpoch={_admissionEpoch}" + $"  inReplacedMats={inReplacedMats}" + "  prevReplacement='" + (inReplacedMats ? $"{previous.Item1} → {previous.Item2}" : "<absent>") + "'");
 				}
 			}
 			return 0;
@@ -397,7 +397,7 @@ internal static class ReplacementCore
 			string candidateName = Plugin.StripInstance(mat.name ?? string.Empty);
 			if (Plugin.BridgeTraceMatNames.Contains(candidateName))
 			{
-				Plugin.Log.LogDebug((object)($"[BridgeSkip-Candidate] mat='{candidateName}'  matId={matId}" + $"  cachedShaderId={staleShaderId}" + $"  currentShaderId={mat.shader.GetInstanceID()}" + "  shaderName='" + mat.shader.name + "'" + $"  prevReplacement='{previousReplacement.Item1} → {previousReplacement.Item2}'"));
+				Plugin.Log.LogDebug($"[BridgeSkip-Candidate] mat='{candidateName}'  matId={matId}" + $"  cachedShaderId={staleShaderId}" + $"  currentShaderId={mat.shader.GetInstanceID()}" + "  shaderName='" + mat.shader.name + "'" + $"  prevReplacement='{previousReplacement.Item1} → {previousReplacement.Item2}'");
 			}
 		}
 		// Materials forced to Transparent earlier stay that way unless a rule now names them.
@@ -419,14 +419,14 @@ internal static class ReplacementCore
 			Shader additiveShader = Plugin.FindShaderByNameInternal("Legacy Shaders/Particles/Additive");
 			if (additiveShader == null)
 			{
-				Plugin.Log.LogDebug((object)("[HunFXAutoDefault] target shader 'Legacy Shaders/Particles/Additive' not yet available for mat '" + mat.name + "' (shader '" + mat.shader.name + "') — keeping original; will retry next sweep."));
+				Plugin.Log.LogDebug("[HunFXAutoDefault] target shader 'Legacy Shaders/Particles/Additive' not yet available for mat '" + mat.name + "' (shader '" + mat.shader.name + "') — keeping original; will retry next sweep.");
 				return 0;
 			}
 			// The result is cached and counted as replaced even when the material is already on
 			// the additive shader, so 1 can be returned without a swap.
 			if (additiveShader.GetInstanceID() != mat.shader.GetInstanceID())
 			{
-				Plugin.Log.LogDebug((object)("[HunFXAutoDefault] '" + mat.shader.name + "' → 'Legacy Shaders/Particles/Additive' on mat '" + mat.name + "'"));
+				Plugin.Log.LogDebug("[HunFXAutoDefault] '" + mat.shader.name + "' → 'Legacy Shaders/Particles/Additive' on mat '" + mat.name + "'");
 				_replacedMats[mat.GetInstanceID()] = (mat.shader.name, ShaderAction.UseShader);
 				MaterialBridge.BridgeMaterialProperties(mat, additiveShader);
 			}
@@ -455,24 +455,24 @@ internal static class ReplacementCore
 			int propertyOverrideCount = overrideCount;
 			if (firstTrace)
 			{
-				Plugin.Log.LogDebug((object)$"[UseShader] mat:{mat.name} → {targetShaderName}  propertyOverrideCount={propertyOverrideCount}  (gate signals: shaderVanillaByName={shaderVanillaByName}, shaderCanonicalById={shaderCanonicalById}, prefabScopeOverride={prefabScopeOverride})");
+				Plugin.Log.LogDebug($"[UseShader] mat:{mat.name} → {targetShaderName}  propertyOverrideCount={propertyOverrideCount}  (gate signals: shaderVanillaByName={shaderVanillaByName}, shaderCanonicalById={shaderCanonicalById}, prefabScopeOverride={prefabScopeOverride})");
 			}
 			Shader targetShader = Plugin.FindShaderByNameInternal(targetShaderName);
 			if (targetShader == null)
 			{
-				Plugin.Log.LogDebug((object)("[UseShader] shader '" + targetShaderName + "' not yet available for mat '" + mat.name + "' — keeping original shader '" + mat.shader.name + "'; will retry next sweep."));
+				Plugin.Log.LogDebug("[UseShader] shader '" + targetShaderName + "' not yet available for mat '" + mat.name + "' — keeping original shader '" + mat.shader.name + "'; will retry next sweep.");
 				// A missing target is warned about only after the scene's bundles have loaded, and
 				// once per target name. Earlier misses are expected.
 				if (Plugin._zNetSceneAwakeFired && _useShaderUnresolvedWarnedNames.Add(targetShaderName))
 				{
-					Plugin.Log.LogWarning((object)("[UseShader] target shader '" + targetShaderName + "' does not exist on this install (Shader.Find + Resources lookup both returned no supported instance, even after ZNetScene.Awake loaded Valheim's bundle shaders). The rule '[useshader] mat:" + baseName + " " + targetShaderName + "' is INERT — the material keeps its original shader '" + mat.shader.name + "'. Common cause: a near-miss shader name — e.g. 'Particles/Standard' does not exist; did you mean 'Particles/Standard Unlit'? Check the exact name with `shaderhelper resolveshader <name>`. This warning fires once per unresolved target per session."));
+					Plugin.Log.LogWarning("[UseShader] target shader '" + targetShaderName + "' does not exist on this install (Shader.Find + Resources lookup both returned no supported instance, even after ZNetScene.Awake loaded Valheim's bundle shaders). The rule '[useshader] mat:" + baseName + " " + targetShaderName + "' is INERT — the material keeps its original shader '" + mat.shader.name + "'. Common cause: a near-miss shader name — e.g. 'Particles/Standard' does not exist; did you mean 'Particles/Standard Unlit'? Check the exact name with `shaderhelper resolveshader <name>`. This warning fires once per unresolved target per session.");
 				}
 				return 0;
 			}
 			_useShaderTracedMatIds.Add(useShaderMatId);
 			if (targetShader.GetInstanceID() != mat.shader.GetInstanceID())
 			{
-				Plugin.Log.LogDebug((object)("[UseShader] '" + mat.shader.name + "' → '" + targetShaderName + "' on mat '" + mat.name + "'"));
+				Plugin.Log.LogDebug("[UseShader] '" + mat.shader.name + "' → '" + targetShaderName + "' on mat '" + mat.name + "'");
 				MatDump.DumpMatPropertiesIfTargeted(mat, "pre-swap");
 				_replacedMats[mat.GetInstanceID()] = (mat.shader.name, ShaderAction.UseShader);
 				MaterialBridge.BridgeMaterialProperties(mat, targetShader);
@@ -493,7 +493,7 @@ internal static class ReplacementCore
 			ApplyUseShaderKeywordOverrides(mat, baseName, firstTrace);
 			if (firstTrace)
 			{
-				Plugin.Log.LogDebug((object)$"[UseShader] mat:{mat.name} already at target shader '{targetShaderName}'  propertyOverrideCount={propertyOverrideCount}  (already-at-target branch — property overrides applied via ApplyUseShaderPropertyOverrides; v3.0.44 hoist)");
+				Plugin.Log.LogDebug($"[UseShader] mat:{mat.name} already at target shader '{targetShaderName}'  propertyOverrideCount={propertyOverrideCount}  (already-at-target branch — property overrides applied via ApplyUseShaderPropertyOverrides; v3.0.44 hoist)");
 			}
 			_processedMaterialIds.Add(matId);
 			_cachedShaderIdByMat[matId] = mat.shader.GetInstanceID();
@@ -504,7 +504,7 @@ internal static class ReplacementCore
 		// bridged onto the fallback. This is recorded as Original.
 		if (Plugin.PreserveAdditiveParticles && !hasHardRule && IsAdditiveOrAlphaBlendedParticleName(mat.shader.name))
 		{
-			Plugin.Log.LogDebug((object)("[PreserveAdditive] keeping mat '" + mat.name + "' on its own particle shader " + $"'{mat.shader.name}' (id={mat.shader.GetInstanceID()}) — declined aggressive-family " + "Fallback to Custom/Creature so _TintColor/_InvFade survive."));
+			Plugin.Log.LogDebug("[PreserveAdditive] keeping mat '" + mat.name + "' on its own particle shader " + $"'{mat.shader.name}' (id={mat.shader.GetInstanceID()}) — declined aggressive-family " + "Fallback to Custom/Creature so _TintColor/_InvFade survive.");
 			_replacedMats[mat.GetInstanceID()] = (mat.shader.name, ShaderAction.Original);
 			_processedMaterialIds.Add(matId);
 			_cachedShaderIdByMat[matId] = mat.shader.GetInstanceID();
@@ -530,7 +530,7 @@ internal static class ReplacementCore
 			Shader baseShader = Shader.Find(baseShaderName);
 			if (baseShader != null && baseShader.GetInstanceID() != mat.shader.GetInstanceID())
 			{
-				Plugin.Log.LogDebug((object)("[TMP] '" + mat.shader.name + "' → '" + baseShaderName + "' on mat '" + mat.name + "'"));
+				Plugin.Log.LogDebug("[TMP] '" + mat.shader.name + "' → '" + baseShaderName + "' on mat '" + mat.name + "'");
 				_replacedMats[mat.GetInstanceID()] = (mat.shader.name, shaderAction);
 				mat.shader = baseShader;
 				return 1;
@@ -559,7 +559,7 @@ internal static class ReplacementCore
 			if (probeName.Equals("TrailThickRed", StringComparison.OrdinalIgnoreCase) && _redirectProbeFiredMatIds.Add(mat.GetInstanceID()))
 			{
 				bool hasOverride = Plugin._matShaderOverrides.ContainsKey(probeName);
-				Plugin.Log.LogInfo((object)($"[RedirectProbe] mat='{probeName}'  matId={mat.GetInstanceID()}" + $"  shader='{mat.shader.name}'(id={mat.shader.GetInstanceID()})" + $"  action={shaderAction}  hasHardRule={hasHardRule}" + $"  _matShaderOverrides.ContainsKey('{probeName}')={hasOverride}" + $"  overrideMapCount={Plugin._matShaderOverrides.Count}" + $"  admissionEpoch={_admissionEpoch}" + "  (about to redirect Transparent→MeshPath to _fallbackMat=Custom/Creature)"));
+				Plugin.Log.LogInfo($"[RedirectProbe] mat='{probeName}'  matId={mat.GetInstanceID()}" + $"  shader='{mat.shader.name}'(id={mat.shader.GetInstanceID()})" + $"  action={shaderAction}  hasHardRule={hasHardRule}" + $"  _matShaderOverrides.ContainsKey('{probeName}')={hasOverride}" + $"  overrideMapCount={Plugin._matShaderOverrides.Count}" + $"  admissionEpoch={_admissionEpoch}" + "  (about to redirect Transparent→MeshPath to _fallbackMat=Custom/Creature)");
 			}
 			fallback = Plugin._fallbackMat;
 		}
@@ -587,7 +587,7 @@ internal static class ReplacementCore
 		}
 		string colorText = (mat.HasProperty("_Color") ? mat.color.ToString() : "n/a");
 		string label = (useEmissiveFallback ? "Fallback/Emissive" : (redirectToMeshPath ? "Transparent→MeshPath" : shaderAction.ToString()));
-		Plugin.Log.LogDebug((object)("[" + label + "] '" + mat.shader.name + "' → '" + swapTarget.name + "' on mat '" + mat.name + "'  color=" + colorText + "."));
+		Plugin.Log.LogDebug("[" + label + "] '" + mat.shader.name + "' → '" + swapTarget.name + "' on mat '" + mat.name + "'  color=" + colorText + ".");
 		_replacedMats[mat.GetInstanceID()] = (mat.shader.name, shaderAction);
 		if (shaderAction == ShaderAction.Fallback || redirectToMeshPath)
 		{
@@ -600,7 +600,7 @@ internal static class ReplacementCore
 				mat.SetFloat("_MetalGloss", 0.7f);
 				mat.SetFloat("_Glossiness", 0.9f);
 				mat.SetFloat("_Smoothness", 0.9f);
-				Plugin.Log.LogDebug((object)("[AutoPolishMetallic] polished mat='" + mat.name + "'  frame=B-post-bridge" + $"  shader='{mat.shader.name}'  shaderId={mat.shader.GetInstanceID()}" + $"  metallic={mat.GetFloat("_Metallic"):F2}" + "  → _UseGlossmap=1 _MetalGloss=0.7 _Glossiness=0.9 _Smoothness=0.9"));
+				Plugin.Log.LogDebug("[AutoPolishMetallic] polished mat='" + mat.name + "'  frame=B-post-bridge" + $"  shader='{mat.shader.name}'  shaderId={mat.shader.GetInstanceID()}" + $"  metallic={mat.GetFloat("_Metallic"):F2}" + "  → _UseGlossmap=1 _MetalGloss=0.7 _Glossiness=0.9 _Smoothness=0.9");
 			}
 			if (redirectToMeshPath && mat.HasProperty("_Color"))
 			{
@@ -661,7 +661,7 @@ internal static class ReplacementCore
 		_admissionEpoch++;
 		if (Plugin.BridgeTraceMatNames.Count > 0)
 		{
-			Plugin.Log.LogDebug((object)$"[BumpAdmissionEpoch] from='{source}'  newEpoch={_admissionEpoch}");
+			Plugin.Log.LogDebug($"[BumpAdmissionEpoch] from='{source}'  newEpoch={_admissionEpoch}");
 		}
 	}
 
@@ -684,7 +684,7 @@ internal static class ReplacementCore
 				mat.SetColor(propertyName, color);
 				if (useShaderTraceFirstHit)
 				{
-					Plugin.Log.LogDebug((object)$"[UseShader] mat '{mat.name}': set color property '{propertyName}' = {color}");
+					Plugin.Log.LogDebug($"[UseShader] mat '{mat.name}': set color property '{propertyName}' = {color}");
 				}
 			}
 			else if (TryParseFloat(rawValue, out var number))
@@ -692,12 +692,12 @@ internal static class ReplacementCore
 				mat.SetFloat(propertyName, number);
 				if (useShaderTraceFirstHit)
 				{
-					Plugin.Log.LogDebug((object)$"[UseShader] mat '{mat.name}': set float property '{propertyName}' = {number}");
+					Plugin.Log.LogDebug($"[UseShader] mat '{mat.name}': set float property '{propertyName}' = {number}");
 				}
 			}
 			else
 			{
-				Plugin.Log.LogWarning((object)("[UseShader] Property override '" + propertyName + "=" + rawValue + "' on mat '" + mat.name + "' did not parse as Color (#RRGGBB or #RRGGBBAA) or Float — skipped."));
+				Plugin.Log.LogWarning("[UseShader] Property override '" + propertyName + "=" + rawValue + "' on mat '" + mat.name + "' did not parse as Color (#RRGGBB or #RRGGBBAA) or Float — skipped.");
 			}
 		}
 	}
@@ -716,7 +716,7 @@ internal static class ReplacementCore
 			{
 				listCount = 0;
 			}
-			Plugin.Log.LogDebug((object)$"[UseShader] ApplyKeywords mat='{baseCheck}' mapHas={mapHas} listCount={listCount} mapTotalCount={Plugin._matShaderKeywordOverrides.Count}");
+			Plugin.Log.LogDebug($"[UseShader] ApplyKeywords mat='{baseCheck}' mapHas={mapHas} listCount={listCount} mapTotalCount={Plugin._matShaderKeywordOverrides.Count}");
 		}
 		if (!Plugin._matShaderKeywordOverrides.TryGetValue(baseCheck, out List<(string, bool)> keywords) || keywords == null)
 		{
@@ -730,7 +730,7 @@ internal static class ReplacementCore
 				mat.EnableKeyword(keyword);
 				if (useShaderTraceFirstHit)
 				{
-					Plugin.Log.LogDebug((object)("[UseShader] mat '" + mat.name + "': enabled keyword '" + keyword + "'"));
+					Plugin.Log.LogDebug("[UseShader] mat '" + mat.name + "': enabled keyword '" + keyword + "'");
 				}
 			}
 			else
@@ -738,7 +738,7 @@ internal static class ReplacementCore
 				mat.DisableKeyword(keyword);
 				if (useShaderTraceFirstHit)
 				{
-					Plugin.Log.LogDebug((object)("[UseShader] mat '" + mat.name + "': disabled keyword '" + keyword + "'"));
+					Plugin.Log.LogDebug("[UseShader] mat '" + mat.name + "': disabled keyword '" + keyword + "'");
 				}
 			}
 		}
@@ -765,7 +765,7 @@ internal static class ReplacementCore
 			int green = Convert.ToInt32(s.Substring(3, 2), 16);
 			int blue = Convert.ToInt32(s.Substring(5, 2), 16);
 			int alpha = ((s.Length != 9) ? 255 : Convert.ToInt32(s.Substring(7, 2), 16));
-			c = new Color((float)red / 255f, (float)green / 255f, (float)blue / 255f, (float)alpha / 255f);
+			c = new Color(red / 255f, green / 255f, blue / 255f, alpha / 255f);
 			return true;
 		}
 		catch
