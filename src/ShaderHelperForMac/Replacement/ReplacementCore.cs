@@ -73,8 +73,7 @@ internal static class ReplacementCore
 		}
 		Shader chosen = null;
 		string chosenName = "";
-		string[] transparentChain = Plugin.TransparentChain;
-		foreach (string name in transparentChain)
+		foreach (string name in Plugin.TransparentChain)
 		{
 			if (!Plugin.IsParticleCapableShaderName(name))
 			{
@@ -119,8 +118,7 @@ internal static class ReplacementCore
 			Plugin.Log.LogWarning($"Transparent material ready (Standard-Transparent placeholder, alpha=0 true-invisibility — Standard.isSupported={standard.isSupported}; will upgrade to a real particle shader if one becomes available after ZNetScene.Awake).");
 			return;
 		}
-		string[] lastResortChain = Plugin.TransparentChain;
-		foreach (string lastResortName in lastResortChain)
+		foreach (string lastResortName in Plugin.TransparentChain)
 		{
 			// Particle-capable names were already tried in the first loop.
 			if (Plugin.IsParticleCapableShaderName(lastResortName))
@@ -153,8 +151,7 @@ internal static class ReplacementCore
 		if (!(Plugin._transparentMat == null))
 		{
 			Shader[] fallbackShaderCatalog = Resources.FindObjectsOfTypeAll<Shader>();
-			string[] transparentChain = Plugin.TransparentChain;
-			foreach (string shaderName in transparentChain)
+			foreach (string shaderName in Plugin.TransparentChain)
 			{
 				// Resources is searched first so that bundle-loaded shaders that Shader.Find
 				// misses are found.
@@ -205,8 +202,7 @@ internal static class ReplacementCore
 		if (!(Plugin.FallbackShader == null))
 		{
 			Shader[] fallbackShaderCatalog = Resources.FindObjectsOfTypeAll<Shader>();
-			string[] fallbackChain = Plugin.FallbackChain;
-			foreach (string shaderName in fallbackChain)
+			foreach (string shaderName in Plugin.FallbackChain)
 			{
 				Shader shader = fallbackShaderCatalog.FirstOrDefault((Shader sh) => sh.name == shaderName && sh.isSupported) ?? Shader.Find(shaderName);
 				if (!(shader == null) && shader.isSupported)
@@ -442,17 +438,15 @@ internal static class ReplacementCore
 			// Decided before this call records the id, so the detailed per-property logging
 			// happens only on the first successful resolve for each material.
 			bool firstTrace = !_useShaderTracedMatIds.Contains(useShaderMatId);
-			int overrideCount;
+			int propertyOverrideCount;
 			if (!Plugin._matShaderPropertyOverrides.TryGetValue(baseName, out List<(string, string)> propertyOverrides))
 			{
-				overrideCount = 0;
+				propertyOverrideCount = 0;
 			}
 			else
 			{
-				int? listCount = propertyOverrides?.Count;
-				overrideCount = listCount.GetValueOrDefault();
+				propertyOverrideCount = propertyOverrides?.Count ?? 0;
 			}
-			int propertyOverrideCount = overrideCount;
 			if (firstTrace)
 			{
 				Plugin.Log.LogDebug($"[UseShader] mat:{mat.name} → {targetShaderName}  propertyOverrideCount={propertyOverrideCount}  (gate signals: shaderVanillaByName={shaderVanillaByName}, shaderCanonicalById={shaderCanonicalById}, prefabScopeOverride={prefabScopeOverride})");
