@@ -150,12 +150,12 @@ internal static class ReplacementCore
 	{
 		if (!(Plugin._transparentMat == null))
 		{
-			Shader[] fallbackShaderCatalog = Resources.FindObjectsOfTypeAll<Shader>();
+			Shader[] loadedShaders = Resources.FindObjectsOfTypeAll<Shader>();
 			foreach (string shaderName in Plugin.TransparentChain)
 			{
 				// Resources is searched first so that bundle-loaded shaders that Shader.Find
 				// misses are found.
-				Shader shader = fallbackShaderCatalog.FirstOrDefault((Shader sh) => sh.name == shaderName && sh.isSupported) ?? Shader.Find(shaderName);
+				Shader shader = loadedShaders.FirstOrDefault((Shader sh) => sh.name == shaderName && sh.isSupported) ?? Shader.Find(shaderName);
 				if (!(shader == null) && shader.isSupported)
 				{
 					int instanceID = Plugin._transparentMat.shader.GetInstanceID();
@@ -201,10 +201,10 @@ internal static class ReplacementCore
 	{
 		if (!(Plugin.FallbackShader == null))
 		{
-			Shader[] fallbackShaderCatalog = Resources.FindObjectsOfTypeAll<Shader>();
+			Shader[] loadedShaders = Resources.FindObjectsOfTypeAll<Shader>();
 			foreach (string shaderName in Plugin.FallbackChain)
 			{
-				Shader shader = fallbackShaderCatalog.FirstOrDefault((Shader sh) => sh.name == shaderName && sh.isSupported) ?? Shader.Find(shaderName);
+				Shader shader = loadedShaders.FirstOrDefault((Shader sh) => sh.name == shaderName && sh.isSupported) ?? Shader.Find(shaderName);
 				if (!(shader == null) && shader.isSupported)
 				{
 					int instanceID = Plugin.FallbackShader.GetInstanceID();
