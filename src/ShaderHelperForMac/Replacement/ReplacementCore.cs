@@ -30,7 +30,7 @@ internal static class ReplacementCore
 		foreach (string valheimShaderName in Plugin.ValheimShaderNames)
 		{
 			Shader shader = Shader.Find(valheimShaderName);
-			if (!(shader == null))
+			if (shader != null)
 			{
 				if (!shader.isSupported)
 				{
@@ -45,7 +45,7 @@ internal static class ReplacementCore
 		foreach (string unityBuiltInShaderName in Plugin.UnityBuiltInShaderNames)
 		{
 			Shader builtInShader = Shader.Find(unityBuiltInShaderName);
-			if (!(builtInShader == null))
+			if (builtInShader != null)
 			{
 				if (!builtInShader.isSupported)
 				{
@@ -148,7 +148,7 @@ internal static class ReplacementCore
 	/// </summary>
 	internal static void TryUpgradeTransparentShader()
 	{
-		if (!(Plugin._transparentMat == null))
+		if (Plugin._transparentMat != null)
 		{
 			Shader[] loadedShaders = Resources.FindObjectsOfTypeAll<Shader>();
 			foreach (string shaderName in Plugin.TransparentChain)
@@ -156,7 +156,7 @@ internal static class ReplacementCore
 				// Resources is searched first so that bundle-loaded shaders that Shader.Find
 				// misses are found.
 				Shader shader = loadedShaders.FirstOrDefault((Shader sh) => sh.name == shaderName && sh.isSupported) ?? Shader.Find(shaderName);
-				if (!(shader == null) && shader.isSupported)
+				if (shader != null && shader.isSupported)
 				{
 					int instanceID = Plugin._transparentMat.shader.GetInstanceID();
 					// Already on the best available shader, so there is nothing to do and no epoch
@@ -199,13 +199,13 @@ internal static class ReplacementCore
 	/// </summary>
 	internal static void TryUpgradeFallbackShader()
 	{
-		if (!(Plugin.FallbackShader == null))
+		if (Plugin.FallbackShader != null)
 		{
 			Shader[] loadedShaders = Resources.FindObjectsOfTypeAll<Shader>();
 			foreach (string shaderName in Plugin.FallbackChain)
 			{
 				Shader shader = loadedShaders.FirstOrDefault((Shader sh) => sh.name == shaderName && sh.isSupported) ?? Shader.Find(shaderName);
-				if (!(shader == null) && shader.isSupported)
+				if (shader != null && shader.isSupported)
 				{
 					int instanceID = Plugin.FallbackShader.GetInstanceID();
 					if (shader.GetInstanceID() == instanceID)
