@@ -434,10 +434,9 @@ internal static class ReplacementCore
 		}
 		if (Plugin._matShaderOverrides.TryGetValue(baseName, out var targetShaderName))
 		{
-			int useShaderMatId = mat.GetInstanceID();
 			// Decided before this call records the id, so the detailed per-property logging
 			// happens only on the first successful resolve for each material.
-			bool firstTrace = !_useShaderTracedMatIds.Contains(useShaderMatId);
+			bool firstTrace = !_useShaderTracedMatIds.Contains(matId);
 			int propertyOverrideCount;
 			if (!Plugin._matShaderPropertyOverrides.TryGetValue(baseName, out List<(string, string)> propertyOverrides))
 			{
@@ -463,7 +462,7 @@ internal static class ReplacementCore
 				}
 				return 0;
 			}
-			_useShaderTracedMatIds.Add(useShaderMatId);
+			_useShaderTracedMatIds.Add(matId);
 			if (targetShader.GetInstanceID() != mat.shader.GetInstanceID())
 			{
 				Plugin.Log.LogDebug("[UseShader] '" + mat.shader.name + "' → '" + targetShaderName + "' on mat '" + mat.name + "'");
