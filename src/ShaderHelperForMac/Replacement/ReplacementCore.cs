@@ -662,9 +662,9 @@ internal static class ReplacementCore
 	/// Each value is tried as a #RRGGBB/#RRGGBBAA colour first, then as an invariant-culture float.
 	/// Values that are neither are skipped with a warning.
 	/// </summary>
-	private static void ApplyUseShaderPropertyOverrides(Material mat, string baseCheck, bool useShaderTraceFirstHit)
+	private static void ApplyUseShaderPropertyOverrides(Material mat, string baseName, bool useShaderTraceFirstHit)
 	{
-		if (!Plugin._matShaderPropertyOverrides.TryGetValue(baseCheck, out List<(string, string)> overrides) || overrides == null)
+		if (!Plugin._matShaderPropertyOverrides.TryGetValue(baseName, out List<(string, string)> overrides) || overrides == null)
 		{
 			return;
 		}
@@ -695,13 +695,13 @@ internal static class ReplacementCore
 		}
 	}
 
-	private static void ApplyUseShaderKeywordOverrides(Material mat, string baseCheck, bool useShaderTraceFirstHit)
+	private static void ApplyUseShaderKeywordOverrides(Material mat, string baseName, bool useShaderTraceFirstHit)
 	{
 		if (useShaderTraceFirstHit)
 		{
-			bool mapHas = Plugin._matShaderKeywordOverrides.ContainsKey(baseCheck);
+			bool mapHas = Plugin._matShaderKeywordOverrides.ContainsKey(baseName);
 			int listCount;
-			if (mapHas && Plugin._matShaderKeywordOverrides.TryGetValue(baseCheck, out List<(string, bool)> traceList) && traceList != null)
+			if (mapHas && Plugin._matShaderKeywordOverrides.TryGetValue(baseName, out List<(string, bool)> traceList) && traceList != null)
 			{
 				listCount = traceList.Count;
 			}
@@ -709,9 +709,9 @@ internal static class ReplacementCore
 			{
 				listCount = 0;
 			}
-			Plugin.Log.LogDebug($"[UseShader] ApplyKeywords mat='{baseCheck}' mapHas={mapHas} listCount={listCount} mapTotalCount={Plugin._matShaderKeywordOverrides.Count}");
+			Plugin.Log.LogDebug($"[UseShader] ApplyKeywords mat='{baseName}' mapHas={mapHas} listCount={listCount} mapTotalCount={Plugin._matShaderKeywordOverrides.Count}");
 		}
-		if (!Plugin._matShaderKeywordOverrides.TryGetValue(baseCheck, out List<(string, bool)> keywords) || keywords == null)
+		if (!Plugin._matShaderKeywordOverrides.TryGetValue(baseName, out List<(string, bool)> keywords) || keywords == null)
 		{
 			return;
 		}
