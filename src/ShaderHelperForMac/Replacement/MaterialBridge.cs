@@ -89,15 +89,15 @@ namespace ShaderHelperForMac.Replacement
                     // This block only reads shared ReplacementCore state for logging and changes
                     // nothing.
                     bool processed = ReplacementCore._processedMaterialIds.Contains(matId);
-                    bool inShaderT = ReplacementCore._cachedShaderIdByMat.TryGetValue(matId, out int cIdT);
-                    bool inResolveT= ReplacementCore._replacedMats.TryGetValue(matId, out var rEntryT);
-                    bool inEpochT  = ReplacementCore._cacheEpochByMat.TryGetValue(matId, out int cachEpT);
+                    bool inCachedShaderId = ReplacementCore._cachedShaderIdByMat.TryGetValue(matId, out int cachedShaderId);
+                    bool inReplacedMats = ReplacementCore._replacedMats.TryGetValue(matId, out var previous);
+                    bool inCacheEpoch = ReplacementCore._cacheEpochByMat.TryGetValue(matId, out int cachedEpoch);
                     Plugin.Log.LogDebug(
                         $"[BridgeEntry-State] mat='{strippedNameEarly}'  matId={matId}" +
                         $"  inProcessed={processed}" +
-                        $"  inCachedShaderId={inShaderT}  cachedShaderId={(inShaderT ? cIdT.ToString() : "n/a")}" +
-                        $"  inReplacedMats={inResolveT}  prevReplacement='{(inResolveT ? $"{rEntryT.Item1} → {rEntryT.Item2}" : "<absent>")}'" +
-                        $"  currentEpoch={ReplacementCore._admissionEpoch}  cachedEpoch={(inEpochT ? cachEpT.ToString() : "n/a")}" +
+                        $"  inCachedShaderId={inCachedShaderId}  cachedShaderId={(inCachedShaderId ? cachedShaderId.ToString() : "n/a")}" +
+                        $"  inReplacedMats={inReplacedMats}  prevReplacement='{(inReplacedMats ? $"{previous.Item1} → {previous.Item2}" : "<absent>")}'" +
+                        $"  currentEpoch={ReplacementCore._admissionEpoch}  cachedEpoch={(inCacheEpoch ? cachedEpoch.ToString() : "n/a")}" +
                         $"  bridgeTraceMatNamesCount={traceNamesEarly.Count}  bridgeTraceMatNamesContainsBase=true");
                 }
             }
@@ -122,9 +122,9 @@ namespace ShaderHelperForMac.Replacement
                             emissionColorStr = $"RGBA({c.r:F3},{c.g:F3},{c.b:F3},{c.a:F3})";
                         }
 
-                        bool ivs  = Plugin.IsHdrEmission(mat);
+                        bool hdrEmission = Plugin.IsHdrEmission(mat);
                         bool kw   = mat.IsKeywordEnabled("_EMISSION");
-                        bool prop = Plugin.HasEmissiveIntent(mat);
+                        bool emissiveIntent = Plugin.HasEmissiveIntent(mat);
 
                         int targetId = target != null ? target.GetInstanceID() : 0;
                         Plugin.Log.LogDebug(
@@ -132,17 +132,17 @@ namespace ShaderHelperForMac.Replacement
                             $"  shader='{shaderName}'  shaderId={shaderId}" +
                             $"  target='{(target != null ? target.name : "<null>")}'  targetId={targetId}" +
                             $"  _EmissionColor={emissionColorStr}" +
-                            $"  Plugin.IsHdrEmission={ivs}  _EMISSION={kw}" +
-                            $"  Plugin.HasEmissiveIntent={prop}");
+                            $"  Plugin.IsHdrEmission={hdrEmission}  _EMISSION={kw}" +
+                            $"  Plugin.HasEmissiveIntent={emissiveIntent}");
                     }
                 }
             }
 
             // Snapshots are taken before the shader swap, because values of properties the new
             // shader lacks cannot be read back afterwards.
-            var ms = new Dictionary<string, Texture>();
-            var mv = new Dictionary<string, Color>();
-            var mf = new Dictionary<string, float>();
+            var savedTextures = new Dictionary<string, Texture>();
+            var savedColors = new Dictionary<string, Color>();
+            var savedFloats = new Dictionary<string, float>();
 
             // Emissive intent is read from the source shader; the cached backup below may override
             // it.
@@ -154,16 +154,16 @@ namespace ShaderHelperForMac.Replacement
                 switch (type)
                 {
                     case BridgeType.Texture:
-                        ms[key] = mat.GetTexture(actual); break;
+                        savedTextures[key] = mat.GetTexture(actual); break;
                     case BridgeType.Color:
-                        mv[key] = mat.GetColor(actual); break;
+                        savedColors[key] = mat.GetColor(actual); break;
                     case BridgeType.Float:
-                        mf[key] = mat.GetFloat(actual); break;
+                        savedFloats[key] = mat.GetFloat(actual); break;
                 }
             }
 
             // Check if metallic map is already saved
-            bool hasMetallicMap = (ms.TryGetValue("metallicMap", out var mtMap) && mtMap != null);
+            bool hasMetallicMap = (savedTextures.TryGetValue("metallicMap", out var mtMap) && mtMap != null);
             bool emKw = mat.IsKeywordEnabled("_EMISSION");
             // Recover emissive state from the cache when this material was seen before.
             int matInstanceId = mat.GetInstanceID();
@@ -173,14 +173,14 @@ namespace ShaderHelperForMac.Replacement
             {
                 emissive = backup.Item1;
                 emKw = backup.Item4;
-                mv["emissionCol"] = backup.Item2;
-                ms["emissionMap"] = backup.Item3;
+                savedColors["emissionCol"] = backup.Item2;
+                savedTextures["emissionMap"] = backup.Item3;
             }
             else
             {
                 // Backup-on-first-touch: snapshot the pre-swap emissive state for this mat.
-                Color bakedEmissionColor = mv.TryGetValue("emissionCol", out var bec) ? bec : Color.black;
-                Texture bakedEmissionMap = ms.TryGetValue("emissionMap", out var bem) ? bem : null;
+                Color bakedEmissionColor = savedColors.TryGetValue("emissionCol", out var bec) ? bec : Color.black;
+                Texture bakedEmissionMap = savedTextures.TryGetValue("emissionMap", out var bem) ? bem : null;
                 Plugin._originalEmissionByMat[matInstanceId] =
                     (emissive, bakedEmissionColor, bakedEmissionMap, emKw);
             }
@@ -276,13 +276,13 @@ namespace ShaderHelperForMac.Replacement
                     case BridgeType.Texture:
                         // A group the source lacked is skipped, so the target keeps its default
                         // for that group.
-                        if (!ms.TryGetValue(key, out var tex)) continue;
+                        if (!savedTextures.TryGetValue(key, out var tex)) continue;
                         mat.SetTexture(actual, tex); break;
                     case BridgeType.Color:
-                        if (!mv.TryGetValue(key, out var col)) continue;
+                        if (!savedColors.TryGetValue(key, out var col)) continue;
                         mat.SetColor(actual, col); break;
                     case BridgeType.Float:
-                        if (!mf.TryGetValue(key, out var f)) continue;
+                        if (!savedFloats.TryGetValue(key, out var f)) continue;
                         mat.SetFloat(actual, f); break;
                 }
             }
@@ -329,7 +329,7 @@ namespace ShaderHelperForMac.Replacement
 
             // Metal polish probe: smoothness state of metallic materials with a gloss map.
             {
-                float bridgedMetal = mf.TryGetValue("metallic", out var bm) ? bm : 0f;
+                float bridgedMetal = savedFloats.TryGetValue("metallic", out var bm) ? bm : 0f;
                 // This probe only fires for metallic values of 0.5 or more together with a gloss
                 // map; missing properties are logged as -1.
                 if (bridgedMetal >= 0.5f && hasMetallicMap)
