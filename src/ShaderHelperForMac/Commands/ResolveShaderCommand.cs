@@ -112,10 +112,8 @@ internal static class ResolveShaderCommand
         ml($"  ─── Materials with shader.name == '{targetName}' ───");
         ml($"  count: {materials.Length}");
 
-        // Despite the names, the first map counts every matching material per shader ID, and the
-        // second counts only those whose base name is in the baseline.
-        var bucketInCanonical = new Dictionary<int, int>();          // shaderId -> count of all mats with that shader
-        var bucketNotInCanonical = new Dictionary<int, int>();       // shaderId -> count of mats with that shader whose name is in the baseline
+        var matCountByShaderId = new Dictionary<int, int>();         // shaderId -> count of all mats with that shader
+        var baselineMatCountByShaderId = new Dictionary<int, int>(); // shaderId -> count of mats with that shader whose name is in the baseline
 
         for (var i = 0; i < materials.Length; i++)
         {
@@ -126,17 +124,17 @@ internal static class ResolveShaderCommand
             var nameInBaseline = !string.IsNullOrEmpty(matName) && _baselineMatNames.Contains(matName);
             var shaderInCanonical = CanonicalShaderIds.Contains(shaderId);
 
-            if (bucketInCanonical.ContainsKey(shaderId))
-                bucketInCanonical[shaderId] = bucketInCanonical[shaderId] + 1;
+            if (matCountByShaderId.ContainsKey(shaderId))
+                matCountByShaderId[shaderId] = matCountByShaderId[shaderId] + 1;
             else
-                bucketInCanonical[shaderId] = 1;
+                matCountByShaderId[shaderId] = 1;
 
             if (nameInBaseline)
             {
-                if (bucketNotInCanonical.ContainsKey(shaderId))
-                    bucketNotInCanonical[shaderId] = bucketNotInCanonical[shaderId] + 1;
+                if (baselineMatCountByShaderId.ContainsKey(shaderId))
+                    baselineMatCountByShaderId[shaderId] = baselineMatCountByShaderId[shaderId] + 1;
                 else
-                    bucketNotInCanonical[shaderId] = 1;
+                    baselineMatCountByShaderId[shaderId] = 1;
             }
 
             // Only the first 50 materials are listed one by one. The bucket totals still cover all
@@ -154,20 +152,20 @@ internal static class ResolveShaderCommand
         ml("");
         ml("  ─── Per-shader-instance bucket totals ───");
         // This returns early, so with no matching materials no bucket totals are printed.
-        if (bucketInCanonical.Count == 0)
+        if (matCountByShaderId.Count == 0)
         {
             ml("    (no materials matched)");
             return;
         }
 
         // Shader instances are listed with the most-used first.
-        foreach (var kv in bucketInCanonical.OrderByDescending(p => p.Value))
+        foreach (var kv in matCountByShaderId.OrderByDescending(p => p.Value))
         {
             var sid = kv.Key;
-            var totalC = kv.Value;
+            var totalMats = kv.Value;
             var shaderInCanonical = CanonicalShaderIds.Contains(sid);
-            var subC = bucketNotInCanonical.TryGetValue(sid, out var v) ? v : 0;
-            ml($"    shaderId={sid}  totalMats={totalC}  vanillaMats={subC}  inCanonical={shaderInCanonical}");
+            var vanillaMats = baselineMatCountByShaderId.TryGetValue(sid, out var v) ? v : 0;
+            ml($"    shaderId={sid}  totalMats={totalMats}  vanillaMats={vanillaMats}  inCanonical={shaderInCanonical}");
         }
     }
 }
