@@ -32,7 +32,7 @@ internal static class ResolveShaderCommand
     /// </summary>
     internal static void Handle(Plugin instance, Terminal.ConsoleEventArgs args)
     {
-        void ml(string line)
+        void Emit(string line)
         {
             args.Context.AddString(line);
             Log.LogInfo("[ResolveShader] " + line);
@@ -40,8 +40,8 @@ internal static class ResolveShaderCommand
 
         if (args.Args == null || args.Args.Length < 3)
         {
-            ml("Usage: shaderhelper resolveshader <ShaderName>");
-            ml("  Example: shaderhelper resolveshader Particles/Standard Unlit2");
+            Emit("Usage: shaderhelper resolveshader <ShaderName>");
+            Emit("  Example: shaderhelper resolveshader Particles/Standard Unlit2");
             return;
         }
         // Shader names can contain spaces, so every token after the subcommand is rejoined. For
@@ -49,24 +49,24 @@ internal static class ResolveShaderCommand
         var targetName = string.Join(" ", args.Args.Skip(2)).Trim();
         if (string.IsNullOrEmpty(targetName))
         {
-            ml("Usage: shaderhelper resolveshader <ShaderName>");
+            Emit("Usage: shaderhelper resolveshader <ShaderName>");
             return;
         }
 
         // The version is a fixed literal in the output.
-        ml($"ShaderHelperForMac v3.2.4 — resolveshader '{targetName}'");
+        Emit($"ShaderHelperForMac v3.2.4 — resolveshader '{targetName}'");
 
         var allShaders = Resources.FindObjectsOfTypeAll<Shader>();
         var allMaterials = Resources.FindObjectsOfTypeAll<Material>();
-        ml($"  snapshot: {allShaders.Length} loaded shader object(s), {allMaterials.Length} loaded material(s).");
-        ml("");
+        Emit($"  snapshot: {allShaders.Length} loaded shader object(s), {allMaterials.Length} loaded material(s).");
+        Emit("");
 
         // ----- Section A: every Shader instance with matching .name -----
         var shaderInstances = allShaders
             .Where(s => s != null && s.name == targetName)
             .ToArray();
-        ml($"  ─── Shader instances with name == '{targetName}' ───");
-        ml($"  Resources matches: {shaderInstances.Length}");
+        Emit($"  ─── Shader instances with name == '{targetName}' ───");
+        Emit($"  Resources matches: {shaderInstances.Length}");
 
         // Shader IDs of the two replacement materials:
         //   _fallbackMat.shader
@@ -87,10 +87,10 @@ internal static class ResolveShaderCommand
             var annotations = "";
             if (id == fallbackShaderId)     annotations += "  ← _fallbackMat.shader";
             if (id == transparentShaderId)  annotations += "  ← _transparentMat.shader";
-            ml($"    [{i}] id={id}  isSupported={s.isSupported}  passCount={passCount}  inCanonical={inCanonical}{annotations}");
+            Emit($"    [{i}] id={id}  isSupported={s.isSupported}  passCount={passCount}  inCanonical={inCanonical}{annotations}");
         }
 
-        ml("");
+        Emit("");
 
         // ----- Section B: Shader.Find(targetName) — the engine's lookup by name -----
         var findResult = Shader.Find(targetName);
@@ -98,19 +98,19 @@ internal static class ResolveShaderCommand
         {
             var findId = findResult.GetInstanceID();
             var findInCanonical = CanonicalShaderIds.Contains(findId);
-            ml($"  Shader.Find('{targetName}') = id={findId}  isSupported={findResult.isSupported}  inCanonical={findInCanonical}");
+            Emit($"  Shader.Find('{targetName}') = id={findId}  isSupported={findResult.isSupported}  inCanonical={findInCanonical}");
         }
         else
         {
-            ml($"  Shader.Find('{targetName}') = <null>");
+            Emit($"  Shader.Find('{targetName}') = <null>");
         }
 
-        ml("");
+        Emit("");
 
         // ----- Section C: every Material whose .shader.name == targetName -----
         var materials = allMaterials.Where(m => m != null && m.shader != null && m.shader.name == targetName).ToArray();
-        ml($"  ─── Materials with shader.name == '{targetName}' ───");
-        ml($"  count: {materials.Length}");
+        Emit($"  ─── Materials with shader.name == '{targetName}' ───");
+        Emit($"  count: {materials.Length}");
 
         var matCountByShaderId = new Dictionary<int, int>();         // shaderId -> count of all mats with that shader
         var baselineMatCountByShaderId = new Dictionary<int, int>(); // shaderId -> count of mats with that shader whose name is in the baseline
@@ -141,20 +141,20 @@ internal static class ResolveShaderCommand
             // of them.
             if (i < 50)
             {
-                ml($"    [{i}] mat='{matName}'  matId={matId}  shaderId={shaderId}  nameInBaseline={nameInBaseline}  shaderCanonicalById={shaderInCanonical}");
+                Emit($"    [{i}] mat='{matName}'  matId={matId}  shaderId={shaderId}  nameInBaseline={nameInBaseline}  shaderCanonicalById={shaderInCanonical}");
             }
             else if (i == 50)
             {
-                ml($"    … (truncated; per-instance totals below cover the full set of {materials.Length})");
+                Emit($"    … (truncated; per-instance totals below cover the full set of {materials.Length})");
             }
         }
 
-        ml("");
-        ml("  ─── Per-shader-instance bucket totals ───");
+        Emit("");
+        Emit("  ─── Per-shader-instance bucket totals ───");
         // This returns early, so with no matching materials no bucket totals are printed.
         if (matCountByShaderId.Count == 0)
         {
-            ml("    (no materials matched)");
+            Emit("    (no materials matched)");
             return;
         }
 
@@ -165,7 +165,7 @@ internal static class ResolveShaderCommand
             var totalMats = kv.Value;
             var shaderInCanonical = CanonicalShaderIds.Contains(sid);
             var vanillaMats = baselineMatCountByShaderId.TryGetValue(sid, out var v) ? v : 0;
-            ml($"    shaderId={sid}  totalMats={totalMats}  vanillaMats={vanillaMats}  inCanonical={shaderInCanonical}");
+            Emit($"    shaderId={sid}  totalMats={totalMats}  vanillaMats={vanillaMats}  inCanonical={shaderInCanonical}");
         }
     }
 }
