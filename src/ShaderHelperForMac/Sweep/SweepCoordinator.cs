@@ -40,7 +40,7 @@ namespace ShaderHelperForMac.Sweep
         /// Admission epoch the last full sweep walked against (taken at its start); periodic and
         /// Location.Awake sweeps skip while the epoch still equals this.
         /// </summary>
-        private static int _epochAtLastSweepEnd;
+        private static int _epochAtLastSweepStart;
         /// <summary>
         /// Stays false until one full sweep has finished, so the first periodic or Location.Awake
         /// trigger can never be skipped.
@@ -288,7 +288,7 @@ namespace ShaderHelperForMac.Sweep
                 // full sweep's snapshot. Other triggers always run.
                 if (trigger == "periodic" || trigger == "Location.Awake")
                 {
-                    if (_lastSweepSnapshotValid && ReplacementCore._admissionEpoch == _epochAtLastSweepEnd
+                    if (_lastSweepSnapshotValid && ReplacementCore._admissionEpoch == _epochAtLastSweepStart
                         && !ShaderHelperForMac.Plugin._forceNextPeriodicSweep
                         && ShaderHelperForMac.Plugin._consecutiveSweepSkips < MaxConsecutivePeriodicSkips)
                     {
@@ -517,7 +517,7 @@ namespace ShaderHelperForMac.Sweep
                 _previousSweepEndTime = DateTime.UtcNow;
                 // Skip-when-clean snapshot: the epoch this sweep walked against,
                 // so the next periodic/Location.Awake entry can fast-exit.
-                _epochAtLastSweepEnd = epochAtSweepStart;
+                _epochAtLastSweepStart = epochAtSweepStart;
                 _lastSweepSnapshotValid = true;
 
                 if (replaced > 0)
