@@ -157,7 +157,7 @@ namespace ShaderHelperForMac.Sweep
             {
                 // PatchAll is reached at most once per successful init path, because this point is
                 // only reached when FallbackShader is bound.
-                new Harmony("aaa.jalvalix.shaderhelperformac").PatchAll();
+                new Harmony(ShaderHelperForMac.Plugin.PluginGuid).PatchAll();
                 ShaderHelperForMac.Plugin.Log.LogDebug("Harmony patches installed.");
             }
             catch (System.Exception ex)
