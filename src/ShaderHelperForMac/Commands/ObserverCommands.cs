@@ -203,7 +203,7 @@ namespace ShaderHelperForMac.Commands
 
         // True iff some ancestor of <renderer> (including itself) has a name
         // that, after StripCloneSuffix, equals *<rootName>* OrdinalIgnoreCase.
-        private static bool RendererMatchesRoot(Renderer r, RendererWatchState a)
+        private static bool RendererMatchesRoot(Renderer r, RendererWatchState watch)
         {
             if (r == null) return false;
             Transform? cur = r.transform;
@@ -212,7 +212,7 @@ namespace ShaderHelperForMac.Commands
             while (cur != null)
             {
                 string candidate = Plugin.StripCloneSuffix(cur.name);
-                if (candidate.Equals(a.rootName, StringComparison.OrdinalIgnoreCase))
+                if (candidate.Equals(watch.rootName, StringComparison.OrdinalIgnoreCase))
                 {
                     return true;
                 }
@@ -224,7 +224,7 @@ namespace ShaderHelperForMac.Commands
         // Walk-based renderer discovery: every renderer from
         // Resources.FindObjectsOfTypeAll<Renderer>() that sits under an ancestor
         // named like the root.
-        private static List<Renderer> FindRenderersByAncestorNameWalk(RendererWatchState a)
+        private static List<Renderer> FindRenderersByAncestorNameWalk(RendererWatchState watch)
         {
             var union = new List<Renderer>();
             // FindObjectsOfTypeAll also returns inactive and non-scene renderers, so disabled
@@ -233,27 +233,27 @@ namespace ShaderHelperForMac.Commands
             foreach (Renderer r in all)
             {
                 if (r == null) continue;
-                if (RendererMatchesRoot(r, a)) union.Add(r);
+                if (RendererMatchesRoot(r, watch)) union.Add(r);
             }
             return union;
         }
 
         internal static IEnumerator WatchRenderersCoroutine(string rootName, float duration, bool light = false)
         {
-            var rootCandidateNames = new RendererWatchState { rootName = rootName };
+            var watch = new RendererWatchState { rootName = rootName };
             // The state struct only wraps the name; an empty name returns at once, before any scan
             // or log line.
-            if (string.IsNullOrEmpty(rootCandidateNames.rootName)) yield break;
+            if (string.IsNullOrEmpty(watch.rootName)) yield break;
 
             // As in watch, this first search only decides whether to start; each sample searches
             // again to pick up renderers that spawn later.
-            var initialRenderers = FindRenderersByAncestorNameWalk(rootCandidateNames);
+            var initialRenderers = FindRenderersByAncestorNameWalk(watch);
 
             int beginFrame = Time.frameCount;
-            Plugin.Log.LogInfo($"[WatchR] begin  root='{rootCandidateNames.rootName}'  duration={duration:F1}s  matches={initialRenderers.Count}  frame={beginFrame}");
+            Plugin.Log.LogInfo($"[WatchR] begin  root='{watch.rootName}'  duration={duration:F1}s  matches={initialRenderers.Count}  frame={beginFrame}");
             if (initialRenderers.Count == 0)
             {
-                Plugin.Log.LogInfo($"[WatchR] end    root='{rootCandidateNames.rootName}'  frames=0  renderer-count=0  (no matching renderers found — nothing to watch)");
+                Plugin.Log.LogInfo($"[WatchR] end    root='{watch.rootName}'  frames=0  renderer-count=0  (no matching renderers found — nothing to watch)");
                 yield break;
             }
 
@@ -275,7 +275,7 @@ namespace ShaderHelperForMac.Commands
                 {
                     sampleCount++;
                     int lightFrame = Time.frameCount;
-                    var lightFound = FindRenderersByAncestorNameWalk(rootCandidateNames);
+                    var lightFound = FindRenderersByAncestorNameWalk(watch);
                     foreach (Renderer r in lightFound)
                     {
                         if (r == null) continue;
@@ -313,7 +313,7 @@ namespace ShaderHelperForMac.Commands
                     yield return new WaitForSecondsRealtime(0.1f);
                 }
                 Plugin.Log.LogInfo(
-                    $"[WatchR-light] end    root='{rootCandidateNames.rootName}'  samples={sampleCount}  distinctNewLines={newLineCount}" +
+                    $"[WatchR-light] end    root='{watch.rootName}'  samples={sampleCount}  distinctNewLines={newLineCount}" +
                     $"  (0.1s throttled, dedup'd by go-path+sharedMats name-set; per-frame transition counters intentionally omitted in light mode)");
                 yield break;
             }
@@ -336,7 +336,7 @@ namespace ShaderHelperForMac.Commands
             {
                 frameCount++;
                 int frame = Time.frameCount;
-                var found = FindRenderersByAncestorNameWalk(rootCandidateNames);
+                var found = FindRenderersByAncestorNameWalk(watch);
                 // Bounds are read before any logging so that every renderer's overlap list can be
                 // built before the first renderer line is written.
                 var bounds = new Bounds[found.Count];
@@ -518,7 +518,7 @@ namespace ShaderHelperForMac.Commands
                 if (kv.Value.Count > 1) goPathsWithMultipleInstMatIds++;
             }
             Plugin.Log.LogInfo(
-                $"[WatchR] end    root='{rootCandidateNames.rootName}'  frames={frameCount}  startFrame={beginFrame}  endFrame={endFrame}" +
+                $"[WatchR] end    root='{watch.rootName}'  frames={frameCount}  startFrame={beginFrame}  endFrame={endFrame}" +
                 $"  distinctPaths={distinctPathsSeen}" +
                 $"  distinctEnabledTransitions={enabledTransitionCount}" +
                 $"  distinctSharedMatIdSetTransitions={sharedMatIdTransitionCount}" +
