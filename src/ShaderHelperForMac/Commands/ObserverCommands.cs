@@ -7,7 +7,7 @@ using UnityEngine;
 
 namespace ShaderHelperForMac.Commands
 {
-    // feature 8 — watch / watchr observer commands. Two coroutines plus their
+    // The watch / watchr observer commands. Two coroutines plus their
     // helpers: hierarchic GameObject path building and per-frame
     // material/renderer sampling, all logged as [Watch] / [WatchR] lines.
     internal static class ObserverCommands
