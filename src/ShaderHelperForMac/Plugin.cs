@@ -838,13 +838,13 @@ public class Plugin : BaseUnityPlugin
                     {
                         // Anything other than start or stop, including a missing word, prints the
                         // capture usage.
-                        string sub2 = args.Length > 2 ? args[2].ToLowerInvariant() : string.Empty;
-                        if (sub2 == "stop")
+                        string captureAction = args.Length > 2 ? args[2].ToLowerInvariant() : string.Empty;
+                        if (captureAction == "stop")
                         {
                             CaptureCommand.HandleStop(this, args);
                             break;
                         }
-                        if (sub2 == "start")
+                        if (captureAction == "start")
                         {
                             CaptureCommand.HandleStart(this, args);
                             break;
