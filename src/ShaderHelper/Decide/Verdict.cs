@@ -34,13 +34,13 @@ namespace ShaderHelper.Decide
         /// These rebinds land on an ordinary shader; whether a verdict writes is decided by
         /// Verdicts.WouldWrite.
         /// </summary>
-        EquipmentPieceToCreature,   // gate + r11 force, opaque, own queue restored
+        EquipmentPieceToCreature,   // gate + force, opaque, own queue restored
         MeshFallbackCreature,       // parity rule, shape 3: mesh fallback
         ParticleRebind,             // Sprites name, mirror fallback
         ParticleUndecided,          // Sprites name, no mirror evidence
         KindConflict,               // _AlphaClip reads the mesh family, the tag the particle
         KindUnknown,                // literal form-feed variants: meaning unproven
-        Unreadable,                 // R12: wrapper failed to read indexed fields
+        Unreadable,                 // wrapper failed to read indexed fields
         MeshFallbackPiece,          // parity rule, shape 3: fallback at PieceQueue queue
 
         ParticlePairRebind,             // sprites, asset-bundle target, proofs agree
