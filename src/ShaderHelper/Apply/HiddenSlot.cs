@@ -57,14 +57,14 @@ namespace ShaderHelper.Apply
     /// <summary>True when the texture is a Texture2D stored in a format without alpha.</summary>
     static bool NoAlpha(Material m, Texture main)
     {
-      var t2 = main as Texture2D;
+      var texture2D = main as Texture2D;
       // Render textures and other non-2D textures are never treated as lacking alpha, so they are
       // not replaced by the dissolve slot.
-      if (t2 == null) return false;
+      if (texture2D == null) return false;
       try
       {
-        if (!_noAlpha.Contains(t2.format)) return false;
-        ShaderHelperPlugin.Log.LogDebug("[Apply] dissolve for '" + m.name + "': '" + t2.name + "' format " + t2.format + " / " + t2.graphicsFormat);
+        if (!_noAlpha.Contains(texture2D.format)) return false;
+        ShaderHelperPlugin.Log.LogDebug("[Apply] dissolve for '" + m.name + "': '" + texture2D.name + "' format " + texture2D.format + " / " + texture2D.graphicsFormat);
         return true;
       }
       catch (Exception)
