@@ -33,8 +33,8 @@ namespace ShaderHelper.Apply
             {
                 return same;
             }
-            bool k = false;
-            Material temp = null;
+            bool sameTexture = false;
+            Material copy = null;
             try
             {
                 string slot = MainTextureSlot(valheim.shader);
@@ -43,14 +43,14 @@ namespace ShaderHelper.Apply
                     // The comparison reads from a temporary copy, so the mod material is never
                     // changed. Using the Valheim shader lets both textures be read from the same
                     // slot.
-                    temp = new Material(mod) { shader = valheim.shader };
-                    var modTex = temp.GetTexture(slot);
+                    copy = new Material(mod) { shader = valheim.shader };
+                    var modTex = copy.GetTexture(slot);
                     var valTex = valheim.GetTexture(slot);
-                    k = Same(modTex, valTex, out bool modNone);
+                    sameTexture = Same(modTex, valTex, out bool modNone);
                     // Counted only when the shader has a texture slot. With no slot the result is
                     // false and goes into no counter.
                     _compared++;
-                    if (k)
+                    if (sameTexture)
                     {
                         _sameTexture++;
                     }
@@ -71,16 +71,16 @@ namespace ShaderHelper.Apply
             }
             finally
             {
-                if (temp != null)
+                if (copy != null)
                 {
                     // Destroy is deferred by Unity, and the finally block destroys the copy even
                     // when the read throws.
-                    UnityEngine.Object.Destroy(temp);
+                    UnityEngine.Object.Destroy(copy);
                 }
             }
             // A failed comparison is cached as false as well.
-            _same[modId] = k;
-            return k;
+            _same[modId] = sameTexture;
+            return sameTexture;
         }
 
         static bool Same(Texture a, Texture b, out bool modNone)
