@@ -107,8 +107,8 @@ namespace ShaderHelper.Apply
         {
             // The prefix is removed before comparing, so "JVLmock_abc" and "abc" compare equal. A
             // null name becomes "".
-            return n != null && n.StartsWith("JVLmock_", StringComparison.Ordinal)
-                ? n.Substring("JVLmock_".Length) : (n ?? "");
+            return n != null && n.StartsWith(Names.JotunnMockPrefix, StringComparison.Ordinal)
+                ? n.Substring(Names.JotunnMockPrefix.Length) : (n ?? "");
         }
 
         /// <summary>The destination shader's main-map property, or null when it has none.</summary>

@@ -174,8 +174,8 @@ namespace ShaderHelper.Facts
                 // on a later sighting.
                 if (string.IsNullOrEmpty(n)) return false;            // retry, not a verdict
                 // Jotunn's mock prefix stripped so both sides are judged in the same terms.
-                if (n.StartsWith("JVLmock_", StringComparison.Ordinal))
-                    n = n.Substring("JVLmock_".Length);
+                if (n.StartsWith(Names.JotunnMockPrefix, StringComparison.Ordinal))
+                    n = n.Substring(Names.JotunnMockPrefix.Length);
                 seen = new Seen(baseName, slot, n, t.width, t.height);
                 return true;
             }

@@ -18,7 +18,7 @@ namespace ShaderHelper.Facts
         /// (Clone)" gives "Mat".
         /// </summary>
         private const string CloneSuffix = "(Clone)"; // Unity drops the space before "(Clone)"
-        private const string JotunnMockPrefix = "JVLmock_";
+        internal const string JotunnMockPrefix = "JVLmock_";
 
         /// <summary>
         /// The base name, and whether anything was removed. Right-to-left and repeated, since a
