@@ -110,14 +110,14 @@ namespace ShaderHelper.Facts
                 var tier = TargetTier.None;
                 // Tiers are tried in order and the first non-null wins; a later tier runs only
                 // after earlier ones refused, and refusals still bump their counters.
-                var ts = TryBundle(name, rivals, ref tier)
+                var chosen = TryBundle(name, rivals, ref tier)
                       ?? TryEngine(name, rivals, ref tier)
                       ?? TryStructural(name, rivals, ref tier);
 
                 // Kept for AddPrefabProven, which must run after Build and before the next Build
                 // clears this.
-                if (ts == null) { _unresolved[name] = rivals; continue; }
-                _byName[name] = new Target(ts, ts.GetInstanceID(), tier, rivals.Count);
+                if (chosen == null) { _unresolved[name] = rivals; continue; }
+                _byName[name] = new Target(chosen, chosen.GetInstanceID(), tier, rivals.Count);
                 _tierCounts[(int)tier]++;
             }
 
@@ -254,7 +254,7 @@ namespace ShaderHelper.Facts
                 return null;
             }
 
-            var by = new Dictionary<string, List<Shader>>(StringComparer.OrdinalIgnoreCase);
+            var byName = new Dictionary<string, List<Shader>>(StringComparer.OrdinalIgnoreCase);
             foreach (var sh in all)
             {
                 if (sh == null) continue;
@@ -262,17 +262,16 @@ namespace ShaderHelper.Facts
                 // A shader whose name cannot be read is skipped, not counted as a failure.
                 try { n = sh.name; } catch (Exception) { continue; }
                 if (string.IsNullOrEmpty(n)) continue;
-                if (!by.TryGetValue(n, out var list)) by[n] = list = new List<Shader>();
+                if (!byName.TryGetValue(n, out var list)) byName[n] = list = new List<Shader>();
                 // Deduped by instance id, so each list holds distinct loaded copies.
                 if (!Contains(list, sh)) list.Add(sh);
             }
-            return by;
+            return byName;
         }
 
         private static void ReadPlaceholder(Dictionary<string, List<Shader>> byName)
         {
-            var ours = byName.TryGetValue(UnityBuiltIns.ErrorShaderName, out var copies);
-            if (ours && copies.Count > 0)
+            if (byName.TryGetValue(UnityBuiltIns.ErrorShaderName, out var copies) && copies.Count > 0)
             {
                 // Only the first copy is read; if it is unreadable, the placeholder is marked
                 // unknown below.
@@ -309,8 +308,7 @@ namespace ShaderHelper.Facts
             _unresolved.Clear();
             PassThroughTarget.Clear();
             Array.Clear(_tierCounts, 0, _tierCounts.Length);
-            // The zero local only gives the chained assignment a statement form.
-            int zero = _prefabTier = _unreadable = _noneUsable = _ambiguous = _noVanillaAuthor = _bundleRefused = 0;
+            _prefabTier = _unreadable = _noneUsable = _ambiguous = _noVanillaAuthor = _bundleRefused = 0;
         }
     }
 }
