@@ -288,16 +288,16 @@ internal static class Decider
             }
             return ToTarget(in row, authored, CreatureShader, Verdict.EquipmentPieceToCreature);
         }
-        string first = ExactPair(authored, out bool strictOnly);
+        string second = ExactPair(authored, out bool strictOnly);
         // A strict particle pair forbids binding the authored name directly, so it must go to the
         // pair's second name.
         if (!strictOnly && Targets.TryGet(authored, out Target target))
         {
             return OnTarget(in row, authored, target, Verdict.MeshRebind);
         }
-        if (first != null)
+        if (second != null)
         {
-            return ToTarget(in row, authored, first, Verdict.ParticlePairRebind);
+            return ToTarget(in row, authored, second, Verdict.ParticlePairRebind);
         }
         // Vanilla and present built-in names are refused because they cannot be swapped for a mesh
         // target.
@@ -339,14 +339,14 @@ internal static class Decider
 
     private static Decision ParticleRule(in MaterialRow row, string authored, bool meshToo)
     {
-        string first = ExactPair(authored, out bool strictOnly);
+        string second = ExactPair(authored, out bool strictOnly);
         if (!strictOnly && Targets.TryGet(authored, out Target target))
         {
             return OnTarget(in row, authored, target, Verdict.ParticleRebind);
         }
-        if (first != null)
+        if (second != null)
         {
-            return ToTarget(in row, authored, first, Verdict.ParticlePairRebind);
+            return ToTarget(in row, authored, second, Verdict.ParticlePairRebind);
         }
         // Engine, empty and vanilla-authored names stay undecided instead of getting the additive
         // default.
@@ -433,10 +433,10 @@ internal static class Decider
         return ToTarget(in row, authored, ParticleDefaultTarget, Verdict.ParticleDefault);
     }
 
-    private static string ExactPair(string authored, out bool first)
+    private static string ExactPair(string authored, out bool strict)
     {
         // The out value is the matched pair's Strict flag, false when nothing matches.
-        first = false;
+        strict = false;
         if (string.IsNullOrEmpty(authored))
         {
             return null;
@@ -445,7 +445,7 @@ internal static class Decider
         {
             if (SameName(First, authored))
             {
-                first = Strict;
+                strict = Strict;
                 return Second;
             }
         }
@@ -454,9 +454,9 @@ internal static class Decider
 
     private static string Preferred(string name)
     {
-        string first = ExactPair(name, out bool strictOnly);
+        string second = ExactPair(name, out bool strictOnly);
         // Strict names map to their pair; all other names stay as given.
-        return strictOnly ? first : name;
+        return strictOnly ? second : name;
     }
 
     private static Decision SameNameFallback(in MaterialRow row, Decision d)
