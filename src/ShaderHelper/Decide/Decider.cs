@@ -250,7 +250,7 @@ internal static class Decider
         {
             return false;
         }
-        if (UnityBuiltIns.ShaderNames.Contains(authored) || SameName(authored, "Hidden/InternalErrorShader"))
+        if (UnityBuiltIns.ShaderNames.Contains(authored) || SameName(authored, UnityBuiltIns.ErrorShaderName))
         {
             return false;
         }

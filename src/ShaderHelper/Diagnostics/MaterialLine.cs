@@ -28,7 +28,7 @@ internal static class MaterialLine
 		if (string.IsNullOrEmpty(shader)) return "'" + name + "' shader unreadable";
 		// Materials on the engine's error shader are skipped entirely, matching the pass report,
 		// which counts them but leaves them alone.
-		if (string.Equals(shader, "Hidden/InternalErrorShader", StringComparison.Ordinal)) return null;
+		if (string.Equals(shader, UnityBuiltIns.ErrorShaderName, StringComparison.Ordinal)) return null;
 		string baseName = Names.MaterialBase(name, out bool copy);
 		// A row is built on the spot so the F8 line runs through the same decision path as a pass
 		// and cannot disagree with it.

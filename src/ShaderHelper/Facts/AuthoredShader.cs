@@ -144,7 +144,7 @@ internal static class AuthoredShader
         string name;
         try { name = s.name; } catch (Exception) { return null; }
         // The error shader says nothing about the authored shader, so it is treated as no shader.
-        if (string.IsNullOrEmpty(name) || string.Equals(name, "Hidden/InternalErrorShader", StringComparison.Ordinal)) return null;
+        if (string.IsNullOrEmpty(name) || string.Equals(name, UnityBuiltIns.ErrorShaderName, StringComparison.Ordinal)) return null;
         return Names.Shader(name);
     }
 }

@@ -121,7 +121,7 @@ namespace ShaderHelper.Facts
             string shaderName = s != null ? s.name : null;
             // Error-shader materials are only counted and never go into either id set, so Contains
             // is false for them.
-            if (string.Equals(shaderName, "Hidden/InternalErrorShader", StringComparison.Ordinal))
+            if (string.Equals(shaderName, UnityBuiltIns.ErrorShaderName, StringComparison.Ordinal))
             {
                 _errorShader++;
                 return;
@@ -157,11 +157,11 @@ namespace ShaderHelper.Facts
             Shader bc;
             // This only reads the shader for the summary line; a failure here is reported in that
             // line and does not stop the walk.
-            try { bc = Shader.Find("Hidden/BlitCopy"); }
+            try { bc = Shader.Find(UnityBuiltIns.PassThroughShaderName); }
             catch (Exception e) { return "pass-through 'Hidden/BlitCopy': Find threw " + e.GetType().Name; }
             if (bc == null) return "pass-through 'Hidden/BlitCopy': NOT found";
             ShaderShape sh = ShaderStructure.Read(bc);
-            return $"pass-through '{"Hidden/BlitCopy"}': found #{bc.GetInstanceID()} {sh} readable={YesNo(ShaderStructure.IsReadable(sh))} "
+            return $"pass-through '{UnityBuiltIns.PassThroughShaderName}': found #{bc.GetInstanceID()} {sh} readable={YesNo(ShaderStructure.IsReadable(sh))} "
                 + "placeholder=" + YesNo(ShaderStructure.IsPlaceholder(bc))
                 + " placeholderKnown=" + YesNo(ShaderStructure.PlaceholderKnown);
         }

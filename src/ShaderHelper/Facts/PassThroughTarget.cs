@@ -25,7 +25,7 @@ namespace ShaderHelper.Facts
             // recomputed on every call, so a previous world's target is never carried forward
             _target = default; _loaded = loaded;
             Shader found;
-            try { found = Shader.Find("Hidden/BlitCopy"); }
+            try { found = Shader.Find(UnityBuiltIns.PassThroughShaderName); }
             catch (Exception) { return; }
             // with no known placeholder shape, a real BlitCopy cannot be told from the
             // placeholder, so no target is taken

@@ -126,7 +126,7 @@ namespace ShaderHelper.Facts
             var s = m.shader;
             var shaderName = s != null ? s.name : null;
             // A missing shader or Unity's error shader can never prove a target.
-            if (string.IsNullOrEmpty(shaderName) || shaderName == "Hidden/InternalErrorShader") return null;
+            if (string.IsNullOrEmpty(shaderName) || shaderName == UnityBuiltIns.ErrorShaderName) return null;
             var name = Names.Shader(shaderName);
             var shipped = VanillaBaseline.TryGetPair(baseName, out var pair)
                 ? string.Equals(name, pair, StringComparison.OrdinalIgnoreCase)

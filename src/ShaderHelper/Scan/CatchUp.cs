@@ -48,7 +48,7 @@ namespace ShaderHelper.Scan
         {
             string name = sh.name;
             // Unnamed shaders and the error shader itself are not counted.
-            if (string.IsNullOrEmpty(name) || string.Equals(name, "Hidden/InternalErrorShader", System.StringComparison.Ordinal)) return false;
+            if (string.IsNullOrEmpty(name) || string.Equals(name, UnityBuiltIns.ErrorShaderName, System.StringComparison.Ordinal)) return false;
 
             if (ShaderHelper.Facts.VanillaShaders.IsHarvested(sid) || ShaderHelper.Facts.ValheimPrefabShaders.IsProven(sid)) return false;
 

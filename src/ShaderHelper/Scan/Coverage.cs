@@ -159,7 +159,7 @@ namespace ShaderHelper.Scan
                     if (sh == null) continue;
                     string name = sh.name;
                     if (string.IsNullOrEmpty(name)) continue;
-                    if (string.Equals(name, "Hidden/InternalErrorShader", System.StringComparison.Ordinal)) continue;
+                    if (string.Equals(name, UnityBuiltIns.ErrorShaderName, System.StringComparison.Ordinal)) continue;
 
                     int sid = sh.GetInstanceID();
                     if (!shapeCache.TryGetValue(sid, out bool placeholder))

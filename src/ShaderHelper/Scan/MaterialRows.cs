@@ -31,7 +31,7 @@ namespace ShaderHelper.Scan
                 }
 
                 // a mid-teardown error shader is a state, not an evaluation
-                if (string.Equals(raw, "Hidden/InternalErrorShader", StringComparison.Ordinal))
+                if (string.Equals(raw, UnityBuiltIns.ErrorShaderName, StringComparison.Ordinal))
                 {
                     report.CountErrorShader();
                     return false;
