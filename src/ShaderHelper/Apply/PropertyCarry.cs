@@ -115,9 +115,9 @@ namespace ShaderHelper.Apply
               && Array.IndexOf(vec, "_BaseTilingOffset") >= 0)
           {
             // _BaseTilingOffset packs scale in x,y and offset in z,w.
-            var bv = m.GetVector("_BaseTilingOffset");
-            v.MainScale = new Vector2(bv.x, bv.y);
-            v.MainOffset = new Vector2(bv.z, bv.w);
+            var tilingOffset = m.GetVector("_BaseTilingOffset");
+            v.MainScale = new Vector2(tilingOffset.x, tilingOffset.y);
+            v.MainOffset = new Vector2(tilingOffset.z, tilingOffset.w);
           }
           }
         }
@@ -186,10 +186,10 @@ namespace ShaderHelper.Apply
         {
           // The old value is read first so the count can tell a changed, stale emission from one
           // already at the default.
-          var keep = (Vector4)m.GetColor("_EmissionColor");
+          var before = (Vector4)m.GetColor("_EmissionColor");
           m.SetColor("_EmissionColor", v.EmissionDefault);
-          Count("_EmissionColor", keep != v.EmissionDefault ? "stale" : "reset");
-          if (keep != v.EmissionDefault) done.Add("_EmissionColor reset");
+          Count("_EmissionColor", before != v.EmissionDefault ? "stale" : "reset");
+          if (before != v.EmissionDefault) done.Add("_EmissionColor reset");
         }
 
         // A main slot the target declares that is still empty after the carry.
@@ -298,12 +298,12 @@ namespace ShaderHelper.Apply
       counts[from] = count + 1;
     }
 
-    static readonly string[] _map = { "_MainTex", "_BumpMap", "_Color", "_EmissionColor", "_TintColor" };
+    static readonly string[] _slots = { "_MainTex", "_BumpMap", "_Color", "_EmissionColor", "_TintColor" };
 
     internal static string Summary()
     {
       var sb = new StringBuilder("[Apply] carry:");
-      foreach (var slot in _map)
+      foreach (var slot in _slots)
       {
         Dictionary<string, int> counts;
         if (!_carried.TryGetValue(slot, out counts)) { sb.Append(" " + slot + "=0;"); continue; }
