@@ -17,14 +17,14 @@ namespace ShaderHelper.Apply
     internal static bool Listed(Material m, string[] vectors, out Color c, out string from)
     {
       c = default(Color); from = null;
-      foreach (var o in _colours)
-        if (System.Array.IndexOf(vectors, o) >= 0)
+      foreach (var property in _colours)
+        if (System.Array.IndexOf(vectors, property) >= 0)
         {
-          var col = m.GetColor(o);
+          var col = m.GetColor(property);
           // White is skipped because it leaves a tint unchanged; the search moves on to the next
           // listed name.
           if (col == Color.white) continue;
-          c = col; from = o;
+          c = col; from = property;
           return true;
         }
       return false;

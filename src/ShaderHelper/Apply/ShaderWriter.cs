@@ -212,12 +212,12 @@ namespace ShaderHelper.Apply
                         ? "; " + PropertyCheck.Describe(mat, now, target)
                         : "");
                 // Values to carry across the swap are read before it.
-                bool particleCan = d.Verdict == Verdict.ParticleDefault
+                bool particle = d.Verdict == Verdict.ParticleDefault
                     || d.Verdict == Verdict.ParticlePairRebind;
                 // Read against the bound shader while it is still assigned. Verdicts that keep the
                 // shader name carry the default value.
                 CarryValues carry = Verdicts.ChangesShaderName(d.Verdict)
-                    ? PropertyCarry.Read(mat, now, target, particleCan)
+                    ? PropertyCarry.Read(mat, now, target, particle)
                     : default;
                 // Cutoff is read only for verdicts that land an opaque shader.
                 bool cutoffCarry = Verdicts.LandsOpaque(d.Verdict)
