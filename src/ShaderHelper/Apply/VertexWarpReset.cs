@@ -43,8 +43,8 @@ namespace ShaderHelper.Apply
                 {
                     return 0;
                 }
-                string al = Names.Shader(bound.name);
-                if (SameName(al, "Custom/Creature") || SameName(al, "Custom/Piece"))
+                string shaderName = Names.Shader(bound.name);
+                if (SameName(shaderName, "Custom/Creature") || SameName(shaderName, "Custom/Piece"))
                 {
                     return 0;
                 }
