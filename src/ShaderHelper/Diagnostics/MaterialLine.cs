@@ -32,20 +32,20 @@ internal static class MaterialLine
 		string baseName = Names.MaterialBase(name, out bool copy);
 		// A row is built on the spot so the F8 line runs through the same decision path as a pass
 		// and cannot disagree with it.
-		var fake = new MaterialRow(m, m.GetInstanceID(), name, baseName, copy, bound, Names.Shader(shader), Names.IsMock(shader));
-		bool v = VanillaBaseline.IsVanillaMaterial(baseName);
-		var d = Scan.MaterialRows.DecideSafely(in fake);
+		var row = new MaterialRow(m, m.GetInstanceID(), name, baseName, copy, bound, Names.Shader(shader), Names.IsMock(shader));
+		bool vanilla = VanillaBaseline.IsVanillaMaterial(baseName);
+		var d = Scan.MaterialRows.DecideSafely(in row);
 		var sb = new StringBuilder(string.Format("'{0}' {1} {2}: bound '{3}'#{4} q={5}",
-			name, v ? "vanilla" : "mod", d.Verdict, shader, bound.GetInstanceID(), m.renderQueue));
+			name, vanilla ? "vanilla" : "mod", d.Verdict, shader, bound.GetInstanceID(), m.renderQueue));
 		// For a cache-named material the shipped state is shown; when the name has no shipped rows
 		// the line falls back to the authored source.
-		if (v && ShownRows(baseName, d, out var shown)) sb.Append("; cache ").Append(Shipped(shown));
+		if (vanilla && ShownRows(baseName, d, out var shown)) sb.Append("; cache ").Append(Shipped(shown));
 		else if (d.Source != null) sb.Append("; authored '").Append(d.Source).Append('\'');
 		if (d.Target.Shader != null) sb.Append(string.Format("; Valheim's #{0} via {1}", d.Target.InstanceId, d.Target.Tier));
 		if (d.Detail != null) sb.Append("; differs: ").Append(d.Detail);
 		// The surface check is only shown for mod materials; vanilla ones are described by their
 		// shipped row instead.
-		if (!v) sb.Append("; ").Append(PropertyCheck.Surface(m, bound, d.Target.Shader));
+		if (!vanilla) sb.Append("; ").Append(PropertyCheck.Surface(m, bound, d.Target.Shader));
 		if (ShaderWriter.TryGetNote(m.GetInstanceID(), bound.GetInstanceID(), out var note))
 			sb.Append("; WRITTEN by ShaderHelper: ").Append(note);
 		if (Verdicts.ChangesShaderName(d.Verdict)) sb.Append("; ").Append(PropertyCheck.Describe(m, bound, d.Target.Shader));
