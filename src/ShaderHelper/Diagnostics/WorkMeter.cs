@@ -20,15 +20,15 @@ internal static class WorkMeter
 	/// <summary>Adds one handler's ticks to the current frame (rolling an actual new frame into the previous-frame bucket) and to the pass total.</summary>
 	internal static void Add(long ticks)
 	{
-		int f = Time.frameCount;
+		int frame = Time.frameCount;
 		// The first Add on a new frame moves the old current frame into the previous slot; a frame
 		// with no Add in between is never recorded, so two frames apart the previous slot holds an
 		// older frame.
-		if (f != _curFrame)
+		if (frame != _curFrame)
 		{
 			_prevFrame = _curFrame;
 			_prev = _cur;
-			_curFrame = f;
+			_curFrame = frame;
 			_cur = 0;
 		}
 		_cur += ticks;
