@@ -64,13 +64,13 @@ namespace ShaderHelper.Scan
 
                 // This is true when Coverage has not seen the material. It feeds the unseen count
                 // and the example label.
-                bool seen = !Coverage.Seen(materialId);
-                if (seen) _batchUnseen++;
+                bool unseen = !Coverage.Seen(materialId);
+                if (unseen) _batchUnseen++;
                 if (Evaluator.IsRunning) _batchDuringPass = true;
                 // Examples cover only the first assignment of each distinct material, up to
                 // ExampleCap.
                 if (_batchIds.Add(materialId) && _batchExamples.Count < ExampleCap)
-                    _batchExamples.Add($"'{m.name}'#{materialId} on '{Names.Shader(sh.name)}'#{shaderId} {(seen ? "unseen" : "seen")}");
+                    _batchExamples.Add($"'{m.name}'#{materialId} on '{Names.Shader(sh.name)}'#{shaderId} {(unseen ? "unseen" : "seen")}");
 
                 // Only one report coroutine runs at a time. It clears _reporting when it ends.
                 if (!_reporting && ShaderHelperPlugin.Instance != null)
@@ -145,8 +145,8 @@ namespace ShaderHelper.Scan
                 // is cleared only at world close.
                 foreach (int id in _batchIds) if (_requested.Add(id)) newIds++;
 
-                bool go = request && newIds > 0 && ZNetScene.instance != null;
-                string verdict = go ? "one pass queued"
+                bool queuePass = request && newIds > 0 && ZNetScene.instance != null;
+                string verdict = queuePass ? "one pass queued"
                     : !request ? "no pass (world closing)"
                     : newIds == 0 ? "no pass (all requested earlier this world)"
                     : "no pass (no world)";
@@ -165,7 +165,7 @@ namespace ShaderHelper.Scan
                 if (request && newIds == 0) ShaderHelperPlugin.Log.LogDebug(line);
                 else ShaderHelperPlugin.Log.LogInfo(line);
 
-                if (go)
+                if (queuePass)
                 {
                     _passes++;
                     Evaluator.RequestPass(PassLabel);
