@@ -116,7 +116,7 @@ namespace ShaderHelper.Scan
                 RendererKinds.Begin();
                 foreach (var r in FindAll<Renderer>())
                 {
-                    if (slicer.Due(64)) { slicer.Pause(); yield return null; slicer.Resume(); }
+                    if (slicer.Due(Slicer.CheapItems)) { slicer.Pause(); yield return null; slicer.Resume(); }
                     RendererKinds.Record(r);
                 }
 
@@ -132,7 +132,7 @@ namespace ShaderHelper.Scan
                 ParticleBlend.BeginPass();
                 foreach (var m in materials)
                 {
-                    if (slicer.Due(64)) { slicer.Pause(); yield return null; slicer.Resume(); }
+                    if (slicer.Due(Slicer.CheapItems)) { slicer.Pause(); yield return null; slicer.Resume(); }
                     // A material destroyed while the pass was paused compares equal to null under
                     // Unity's overloaded operator.
                     if (m == null) { report.CountGone(); continue; }
@@ -150,7 +150,7 @@ namespace ShaderHelper.Scan
                 var candidates = new List<(MaterialRow Row, Decision Verdict)>();
                 foreach (var row in rows)
                 {
-                    if (slicer.Due(64)) { slicer.Pause(); yield return null; slicer.Resume(); }
+                    if (slicer.Due(Slicer.CheapItems)) { slicer.Pause(); yield return null; slicer.Resume(); }
                     // Rows are rechecked because frames may have passed since they were built.
                     if (row.Mat == null || row.Bound == null) { report.CountGone(); continue; }
 
@@ -166,7 +166,7 @@ namespace ShaderHelper.Scan
                 // 5. write the candidates
                 foreach (var (row, d) in candidates)
                 {
-                    if (slicer.Due(64)) { slicer.Pause(); yield return null; slicer.Resume(); }
+                    if (slicer.Due(Slicer.CheapItems)) { slicer.Pause(); yield return null; slicer.Resume(); }
                     // A real write yields at the next due check, so the cost of rebinding is
                     // spread across frames.
                     if (MaterialRows.Write(in row, d) && slicer.Due(1))
@@ -193,7 +193,7 @@ namespace ShaderHelper.Scan
                     var check = new CatchUp();
                     foreach (var m in loaded)
                     {
-                        if (catchSlicer.Due(64))
+                        if (catchSlicer.Due(Slicer.CheapItems))
                         {
                             catchSlicer.Pause();
                             yield return null;
