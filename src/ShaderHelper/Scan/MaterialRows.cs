@@ -20,7 +20,7 @@ namespace ShaderHelper.Scan
                 string name = m.name ?? "";
                 // Copy is set when the name marks an instanced copy, which selects NoteCopy over
                 // NoteOriginal below.
-                string mbase = Names.MaterialBase(name, out bool copy);
+                string baseName = Names.MaterialBase(name, out bool copy);
                 Shader sh = m.shader;
                 string raw = sh != null ? sh.name : null;
 
@@ -38,7 +38,7 @@ namespace ShaderHelper.Scan
                 }
 
                 // The id is taken now so it stays usable after the material is destroyed.
-                row = new MaterialRow(m, m.GetInstanceID(), name, mbase, copy, sh, Names.Shader(raw), Names.IsMock(raw));
+                row = new MaterialRow(m, m.GetInstanceID(), name, baseName, copy, sh, Names.Shader(raw), Names.IsMock(raw));
                 return true;
             }
             catch (Exception)
