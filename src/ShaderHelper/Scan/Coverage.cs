@@ -67,7 +67,7 @@ namespace ShaderHelper.Scan
                 return;
             }
 
-            int notSeen = 0, cache = 0, other = 0, unseenAmbiguous = 0, unreadable = 0;
+            int notSeen = 0, cache = 0, other = 0, notOnTarget = 0, unreadable = 0;
             var unseenByName = new Dictionary<string, int>(System.StringComparer.Ordinal);
 
             foreach (var m in all)
@@ -104,7 +104,7 @@ namespace ShaderHelper.Scan
                         continue;
                     }
 
-                    unseenAmbiguous++;
+                    notOnTarget++;
                     // Missing keys read as 0, so the first sighting stores 1.
                     unseenByName.TryGetValue(display, out int n);
                     unseenByName[display] = n + 1;
@@ -124,7 +124,7 @@ namespace ShaderHelper.Scan
             ShaderHelperPlugin.Log.LogInfo(
                 $"[Coverage] world close: {all.Length} loaded material(s), {notSeen} not seen by the world-load pass " +
                 $"(lower bound: teardown may have destroyed some): {cache} cache-named, {other} non-cache (mod, or " +
-                $"engine/UI) on a Valheim target instance, {unseenAmbiguous} non-cache NOT on one, {unreadable} unreadable" +
+                $"engine/UI) on a Valheim target instance, {notOnTarget} non-cache NOT on one, {unreadable} unreadable" +
                 $"{(Evaluator.IsRunning ? "; the pass was still running" : "")}; {WorkMeter.Ms(spent):F1} ms." +
                 (unseenByName.Count > 0 ? " Not on one, by bound shader: " + string.Join("; ", top) : ""));
 
@@ -174,11 +174,11 @@ namespace ShaderHelper.Scan
                     if (!groups.TryGetValue(entry, out var g))
                         g = (0, new List<string>(), new HashSet<string>(System.StringComparer.Ordinal));
 
-                    string bound = m.name ?? "";
+                    string materialName = m.name ?? "";
                     // Duplicate material names fill one example slot only; the count still
                     // includes all of them.
-                    if (g.examples.Count < ExamplesPerGroup && g.distinctNames.Add(bound))
-                        g.examples.Add($"'{bound}'#{m.GetInstanceID()}");
+                    if (g.examples.Count < ExamplesPerGroup && g.distinctNames.Add(materialName))
+                        g.examples.Add($"'{materialName}'#{m.GetInstanceID()}");
 
                     // Written back as a new tuple, since the value tuple read from the dictionary
                     // is a copy.
