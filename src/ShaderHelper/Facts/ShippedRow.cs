@@ -58,7 +58,7 @@ namespace ShaderHelper.Facts
 
             // Only a "bundle:" source names the bundle the row was measured from.
             string bundle = cols[2].StartsWith("bundle:", StringComparison.Ordinal)
-                ? cols[2].Substring(7)
+                ? cols[2].Substring("bundle:".Length)
                 : null;
 
             return new ShippedRow { Shader = cols[1], Source = cols[2], SourceBundle = bundle, Queue = queue, Keywords = keywords, Blend = blend };
