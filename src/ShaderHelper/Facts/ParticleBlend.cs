@@ -159,7 +159,7 @@ namespace ShaderHelper.Facts
                 + string.Format("no Unity blend pair {0}; pair declared {1}: listed {2} ({3}), ", _noPair, listed + unlisted, listed, Kinds(_listed))
                 + string.Format("not listed {0} (GetFloat: {1}), of which at the shader default {2}; ", unlisted, Kinds(_unlisted), _atDefault)
                 + string.Format("apart: off authored name {0}, rebound since read {1}, cache-named (from bound shader) {2}, ", _offAuthored, _rebound, _cacheNamed)
-                + string.Format("failed {0}; listed SrcAlpha/OneMinusSrcAlpha (to Legacy Alpha Blended when it resolves): {1}", _failed, _listed.TryGetValue(BlendKind.AlphaBlend, out int ll) ? ll : 0));
+                + string.Format("failed {0}; listed SrcAlpha/OneMinusSrcAlpha (to Legacy Alpha Blended when it resolves): {1}", _failed, _listed.TryGetValue(BlendKind.AlphaBlend, out int listedAlphaBlend) ? listedAlphaBlend : 0));
             // The 15 largest groups are shown, ties broken by ordinal label, and the rest are
             // summed. E.g. 20 groups show 15 and "+5 more".
             if (_groups.Count > 0)
