@@ -95,9 +95,9 @@ internal static class AuthoredShader
         {
             // A stored entry under a different base name means the instance id now belongs to
             // another material, so it counts as unknown.
-            if (!_byId.TryGetValue(id, out var standard) || !string.Equals(standard.MaterialName, baseName, StringComparison.Ordinal))
+            if (!_byId.TryGetValue(id, out var original) || !string.Equals(original.MaterialName, baseName, StringComparison.Ordinal))
                 return AuthoredStatus.Unknown;
-            authored = standard.Shader;
+            authored = original.Shader;
             return AuthoredStatus.Known;
         }
 
