@@ -48,8 +48,8 @@ namespace ShaderHelper.Facts
                 _listed.Clear();
                 foreach (var row in rows)
                     foreach (var slot in row.Materials)
-                        if (VanillaBaseline.IsVanillaMaterial(slot.Item2))
-                            _listed.Add(slot.Item2);
+                        if (VanillaBaseline.IsVanillaMaterial(slot.Base))
+                            _listed.Add(slot.Base);
                 // A listed prefab with no vanilla material slots is neither counted nor walked.
                 if (_listed.Count == 0) return;
                 _prefabs++;

@@ -213,7 +213,7 @@ namespace ShaderHelper.Facts
         internal string Container { get; private set; }
         internal int ItemType { get; private set; }
         internal bool Piece { get; private set; }
-        internal List<(string Base, string Name)> Materials { get; private set; }
+        internal List<(string Renderer, string Base)> Materials { get; private set; }
 
         internal static VanillaPrefab Parse(string[] cols)
         {
