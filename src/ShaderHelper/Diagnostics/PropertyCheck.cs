@@ -25,10 +25,10 @@ internal static class PropertyCheck
 			var tex = m.GetPropertyNames(MaterialPropertyType.Texture);
 			var vec = m.GetPropertyNames(MaterialPropertyType.Vector);
 			var flo = m.GetPropertyNames(MaterialPropertyType.Float);
-			var rng = m.GetPropertyNames(MaterialPropertyType.Int);
+			var ints = m.GetPropertyNames(MaterialPropertyType.Int);
 			// The Int type is counted alongside the others; it is checked against the target
 			// together with the floats.
-			int stored = tex.Length + vec.Length + flo.Length + rng.Length;
+			int stored = tex.Length + vec.Length + flo.Length + ints.Length;
 			// The bound shader may be unreadable; -1 stands for that and prints as "?".
 			int boundN = -1; try { if (bound != null) boundN = bound.GetPropertyCount(); } catch (Exception) { }
 			sb.Append($"props: material lists {stored}, bound shader declares {(boundN < 0 ? "?" : boundN.ToString())}");
@@ -49,7 +49,7 @@ internal static class PropertyCheck
 			// twice, once as a texture and again as its _ST.
 			var lostVec = Missing(WithoutTextureAux(vec, tex), target);
 			var lostFloat = Missing(flo, target);
-			lostFloat.AddRange(Missing(rng, target));
+			lostFloat.AddRange(Missing(ints, target));
 			if (lostVec.Count > 0) sb.Append($"; colors/vectors LOST [{Join(lostVec)}]");
 			if (lostFloat.Count > 0) sb.Append($"; floats LOST [{Join(lostFloat)}]");
 			// Lost textures do not affect this clause; it speaks only of colours and floats.
