@@ -52,7 +52,7 @@ namespace ShaderHelper.Patches
                     return;
                 }
                 new Harmony(HarmonyIdString).Patch(
-                    (MethodBase)setupOverlays, postfix: new HarmonyMethod(AccessTools.Method(typeof(JotunnOverlayPatches), nameof(AfterSetupOverlays))));
+                    setupOverlays, postfix: new HarmonyMethod(AccessTools.Method(typeof(JotunnOverlayPatches), nameof(AfterSetupOverlays))));
                 ShaderHelperPlugin.Log.LogDebug("[Overlay] armed on Jotunn's SetupOverlays.");
 
                 // Overlays already set up: install the hooks now.
