@@ -1,7 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Globalization;
+using ShaderHelperForMac.Replacement;
 using UnityEngine;
 
 namespace ShaderHelperForMac.Commands
@@ -45,7 +45,7 @@ namespace ShaderHelperForMac.Commands
             // The radius is the fourth token, after "shaderhelper capture start". If the token is
             // missing or doesn't parse, the radius stays at 30 metres. A negative value passes the
             // parse but matches nothing, because distance is never below zero.
-            if (args.Length > 3 && float.TryParse(args[3], NumberStyles.Float, CultureInfo.InvariantCulture, out float parsed)) radius = parsed;
+            if (args.Length > 3 && ReplacementCore.TryParseFloat(args[3], out float parsed)) radius = parsed;
 
             _captureRadius = radius;
             _captureStartFrame = Time.frameCount;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using ShaderHelperForMac.Replacement;
 using UnityEngine;
 
 namespace ShaderHelperForMac.Commands
@@ -35,7 +36,7 @@ namespace ShaderHelperForMac.Commands
             // last one wins.
             for (int i = 2; i < args.Length; i++)
             {
-                if (float.TryParse(args[i], NumberStyles.Float, CultureInfo.InvariantCulture, out float r)) radius = r;
+                if (ReplacementCore.TryParseFloat(args[i], out float r)) radius = r;
                 else forceDll = args[i];
             }
             // If the user passed a DLL that matches a known mod shader DLL case-insensitively,

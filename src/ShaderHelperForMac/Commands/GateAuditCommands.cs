@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using ShaderHelperForMac.Config;
@@ -78,7 +77,7 @@ namespace ShaderHelperForMac.Commands
             string? filter = null;
             for (int i = 2; i < args.Length; i++)
             {
-                if (float.TryParse(args[i], NumberStyles.Float, CultureInfo.InvariantCulture, out float r)) radius = r;
+                if (ReplacementCore.TryParseFloat(args[i], out float r)) radius = r;
                 else filter = args[i];
             }
             bool modOnly = filter != null && filter.Equals("mod", StringComparison.OrdinalIgnoreCase);

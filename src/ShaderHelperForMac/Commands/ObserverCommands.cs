@@ -1,7 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Globalization;
+using ShaderHelperForMac.Replacement;
 using System.Linq;
 using UnityEngine;
 
@@ -24,7 +24,7 @@ namespace ShaderHelperForMac.Commands
             string matName = args[2];
             float duration = 5f;
             // An unparsable seconds value is ignored silently and the 5 s default stays.
-            if (args.Length > 3 && float.TryParse(args[3], NumberStyles.Float, CultureInfo.InvariantCulture, out float parsed))
+            if (args.Length > 3 && ReplacementCore.TryParseFloat(args[3], out float parsed))
             {
                 duration = parsed;
             }
@@ -69,7 +69,7 @@ namespace ShaderHelperForMac.Commands
                 }
                 // Any numeric argument sets the duration and the last one wins; words that are
                 // neither --light nor a number are ignored.
-                if (float.TryParse(args[i], NumberStyles.Float, CultureInfo.InvariantCulture, out float parsedDuration))
+                if (ReplacementCore.TryParseFloat(args[i], out float parsedDuration))
                 {
                     duration = parsedDuration;
                 }

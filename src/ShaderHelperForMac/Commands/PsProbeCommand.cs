@@ -2,7 +2,7 @@ namespace ShaderHelperForMac.Commands;
 
 using System.Collections;
 using System.Collections.Generic;
-using System.Globalization;
+using ShaderHelperForMac.Replacement;
 using JetBrains.Annotations;
 using UnityEngine;
 using static ShaderHelperForMac.Plugin;
@@ -27,12 +27,12 @@ internal static class PsProbeCommand
         var radius = 30f;
         // A radius that does not parse leaves the default of 30. A negative radius is accepted,
         // and then no renderer passes the distance test.
-        if (args.Length > 2 && float.TryParse(args[2], NumberStyles.Float, CultureInfo.InvariantCulture, out var parsedRadius)) radius = parsedRadius;
+        if (args.Length > 2 && ReplacementCore.TryParseFloat(args[2], out var parsedRadius)) radius = parsedRadius;
 
         // A positive duration switches to the watch window: the coroutine samples at ~10Hz
         // and logs a [PSProbe-Watch] line only when a renderer's state fingerprint changes.
         // It only covers renderers carrying a material under a [useshader] mat: rule.
-        if (args.Length > 3 && float.TryParse(args[3], NumberStyles.Float, CultureInfo.InvariantCulture, out var watchSeconds) && watchSeconds > 0f)
+        if (args.Length > 3 && ReplacementCore.TryParseFloat(args[3], out var watchSeconds) && watchSeconds > 0f)
         {
             // The cap bounds how long the coroutine keeps rescanning every loaded renderer. For
             // example, 90 becomes 60 and 5 stays 5.

@@ -770,7 +770,7 @@ internal static class ReplacementCore
 	/// <summary>
 	/// The invariant culture makes "0.5" parse the same way under comma-decimal locales.
 	/// </summary>
-	private static bool TryParseFloat(string s, out float f)
+	internal static bool TryParseFloat(string s, out float f)
 	{
 		return float.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out f);
 	}
