@@ -189,13 +189,12 @@ namespace Host
         /// <summary>The world: ObjectDB, ZNetScene, the console, the local player, the world's objects and locations.</summary>
         public void EnterWorld()
         {
-            var prefabs = _vanillaPrefabs.ToList();
             _gameMain = new GameObject("_GameMain");
             _gameMain.SetActive(false);
             var db = _gameMain.AddComponent<ObjectDB>();
-            db.m_items = prefabs.Where(p => p.GetComponent<ItemDrop>() != null).ToList();
+            db.m_items = _vanillaPrefabs.Where(p => p.GetComponent<ItemDrop>() != null).ToList();
             var scene = _gameMain.AddComponent<ZNetScene>();
-            scene.m_prefabs = prefabs.ToList();
+            scene.m_prefabs = _vanillaPrefabs.ToList();
             _gameMain.AddComponent<MessageHud>();
             _gameMain.SetActive(true);
 

@@ -14,7 +14,6 @@ namespace UnityEngine
     {
         internal Action Work;
         public bool isDone { get; private set; }
-        public float progress => isDone ? 1f : 0f;
         public event Action<AsyncOperation> completed
         {
             add { if (isDone) value(this); else _completed += value; }
@@ -109,8 +108,6 @@ namespace UnityEngine
         /// <summary>Asset paths, lower case, as the bundle's table of contents lists them.</summary>
         public string[] GetAllAssetNames() => Contents.Assets.Select(a => a.Path).ToArray();
 
-        public bool Contains(string name) => Contents.Find(name, typeof(Object)) != null;
-
         [MethodImpl(MethodImplOptions.NoInlining)] public Object LoadAsset(string name) => LoadAsset(name, typeof(Object));
         [MethodImpl(MethodImplOptions.NoInlining)] public Object LoadAsset(string name, Type type) => Contents.Find(name, type)?.Get(Contents);
         public T LoadAsset<T>(string name) where T : Object => (T)LoadAsset(name, typeof(T));
@@ -129,18 +126,8 @@ namespace UnityEngine
 
         [MethodImpl(MethodImplOptions.NoInlining)] public AssetBundleRequest LoadAssetAsync(string name) => LoadAssetAsync(name, typeof(Object));
         [MethodImpl(MethodImplOptions.NoInlining)] public AssetBundleRequest LoadAssetAsync(string name, Type type) => Request(() => { var o = Contents.Find(name, type)?.Get(Contents); return o == null ? new Object[0] : new[] { o }; });
-        public AssetBundleRequest LoadAssetAsync<T>(string name) => LoadAssetAsync(name, typeof(T));
         [MethodImpl(MethodImplOptions.NoInlining)] public AssetBundleRequest LoadAllAssetsAsync() => LoadAllAssetsAsync(typeof(Object));
         [MethodImpl(MethodImplOptions.NoInlining)] public AssetBundleRequest LoadAllAssetsAsync(Type type) => Request(() => Contents.Assets.Where(a => type.IsAssignableFrom(a.Type)).Select(a => a.Get(Contents)).ToArray());
-        public AssetBundleRequest LoadAllAssetsAsync<T>() => LoadAllAssetsAsync(typeof(T));
-
-        public void Unload(bool unloadAllLoadedObjects)
-        {
-            _loaded.Remove(this);
-            if (unloadAllLoadedObjects)
-                foreach (var a in Contents.Assets) if (a.Created) Destroy(a.Created);
-            Destroy(this);
-        }
     }
 }
 

@@ -15,17 +15,10 @@ namespace UnityEngine
         /// <summary>True for objects that sit in a loaded bundle rather than the scene: they get no messages.</summary>
         internal bool IsAsset;
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name)
         {
             this.name = name;
             AddComponentInternal(new Transform());
-        }
-
-        public GameObject(string name, params Type[] components) : this(name)
-        {
-            foreach (var t in components) AddComponent(t);
         }
 
         public Transform transform => (Transform)Components[0];
@@ -58,25 +51,12 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => Components.Where(c => c).OfType<T>().FirstOrDefault();
-        public Component GetComponent(Type type) => Components.FirstOrDefault(c => c && type.IsInstanceOfType(c));
         public T[] GetComponents<T>() => Components.Where(c => c).OfType<T>().ToArray();
         public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(GetComponents<T>()); }
 
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => Walk(includeInactive).SelectMany(g => g.GetComponents<T>()).ToArray();
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(GetComponentsInChildren<T>(includeInactive)); }
-        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
-
-        public T GetComponentInParent<T>()
-        {
-            for (var t = transform; t != null; t = t.parent)
-            {
-                var c = t.gameObject.GetComponent<T>();
-                if (c != null) return c;
-            }
-            return default;
-        }
 
         internal IEnumerable<GameObject> Walk(bool includeInactive)
         {
@@ -121,14 +101,11 @@ namespace UnityEngine
         public string tag { get => gameObject.tag; set => gameObject.tag = value; }
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => gameObject.GetComponent(type);
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public void GetComponents<T>(List<T> results) => gameObject.GetComponents(results);
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
-        public T[] GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => gameObject.GetComponentsInChildren<T>(includeInactive);
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => gameObject.GetComponentsInChildren(includeInactive, results);
-        public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
 
         /// <summary>A copy for a cloned GameObject; per-object lists are copied by the subclasses.</summary>
         internal virtual Component CloneFor(GameObject go)

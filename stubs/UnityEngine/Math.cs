@@ -68,7 +68,6 @@ namespace UnityEngine
         public static Color black => new Color(0, 0, 0, 1);
         public static Color clear => new Color(0, 0, 0, 0);
         public static Color magenta => new Color(1, 0, 1, 1);
-        public static Color grey => new Color(0.5f, 0.5f, 0.5f, 1);
         public float maxColorComponent => Math.Max(r, Math.Max(g, b));
         public static Color operator *(Color c, float f) => new Color(c.r * f, c.g * f, c.b * f, c.a * f);
         public static Color operator *(Color x, Color y) => new Color(x.r * y.r, x.g * y.g, x.b * y.b, x.a * y.a);
@@ -111,7 +110,6 @@ namespace UnityEngine
         public static float Max(float a, float b) => a > b ? a : b;
         public static int Max(int a, int b) => a > b ? a : b;
         public static float Clamp01(float v) => v < 0 ? 0 : v > 1 ? 1 : v;
-        public static float Clamp(float v, float lo, float hi) => v < lo ? lo : v > hi ? hi : v;
         public static float Abs(float v) => Math.Abs(v);
 
         /// <summary>sRGB to linear, per channel.</summary>
@@ -137,7 +135,6 @@ namespace UnityEngine
         /// <summary>Where the engine's own log lines go; the host points it at its console.</summary>
         public static Action<LogType, string> Sink = (t, s) => Console.WriteLine(s);
         public static void Log(object message) => Sink(LogType.Log, message?.ToString());
-        public static void LogWarning(object message) => Sink(LogType.Warning, message?.ToString());
         public static void LogError(object message) => Sink(LogType.Error, message?.ToString());
         public static void LogException(Exception e) => Sink(LogType.Exception, e?.ToString());
     }

@@ -29,8 +29,6 @@ namespace UnityEngine
 
         public int GetInstanceID() => _id;
 
-        internal bool IsDestroyed => _destroyed;
-
         public static void Destroy(Object obj)
         {
             if ((object)obj == null || obj._destroyed) return;
@@ -81,8 +79,5 @@ namespace UnityEngine
         /// <summary>Every live object of the type: assets, prefabs and inactive objects included.</summary>
         public static T[] FindObjectsOfTypeAll<T>() where T : Object =>
             Object.LiveSnapshot().OfType<T>().ToArray();
-
-        public static Object[] FindObjectsOfTypeAll(Type type) =>
-            Object.LiveSnapshot().Where(type.IsInstanceOfType).ToArray();
     }
 }

@@ -180,8 +180,6 @@ namespace UnityEngine
     {
         internal Color32[] Pixels;
 
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
-
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             this.width = width;
@@ -205,8 +203,6 @@ namespace UnityEngine
         public Color32[] GetPixels32() { if (!isReadable) throw new InvalidOperationException("Texture '" + name + "' is not readable."); return (Color32[])Pixels.Clone(); }
         public void SetPixels32(Color32[] colors) => Array.Copy(colors, Pixels, Pixels.Length);
 
-        public void Apply() => Apply(true, false);
-        public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
         {
             if (makeNoLongerReadable) isReadable = false;
