@@ -1,7 +1,9 @@
 using System.Linq;
 using ShaderHelper.Apply;
 using ShaderHelper.Decide;
+using ShaderHelper.Diagnostics;
 using ShaderHelper.Facts;
+using ShaderHelper.Scan;
 using UnityEngine;
 using Xunit;
 
@@ -16,8 +18,11 @@ namespace ShaderHelper.Tests
         static Shader Loaded(string name, bool supported) =>
             Resources.FindObjectsOfTypeAll<Shader>().First(s => s.name == name && s.isSupported == supported);
 
-        static MaterialRow Row(Material m) =>
-            new MaterialRow(m, m.GetInstanceID(), m.name, Names.MaterialBase(m.name, out bool copy), copy, m.shader, m.shader.name, false);
+        static MaterialRow Row(Material m)
+        {
+            Assert.True(MaterialRows.TryBuild(m, new Report(), out var row));
+            return row;
+        }
 
         [Fact]
         public void VanillaNamedMaterialIsCorrectDriftedOrOnATwin()
